@@ -27,7 +27,7 @@ sealed class WritableTree : IDokanOperations {
     // Backend detail codes take priority over the error class. Any exception that is not from the
     // backend maps to Unsuccessful.
     if (remote == null) return NtStatus.Unsuccessful; if (remote.Detail == "DALVIDEX_VAULT_FULL") return DokanResult.DiskFull; if (remote.Detail == "DALVIDEX_DIRECTORY_NOT_EMPTY") return DokanResult.DirectoryNotEmpty;
-    switch (remote.Code) { case "FileNotFoundError": return DokanResult.FileNotFound; case "FileExistsError": return DokanResult.FileExists; case "PermissionError": return DokanResult.AccessDenied; case "IsADirectoryError": return NtStatus.FileIsADirectory; case "NotADirectoryError": return NtStatus.NotADirectory; case "ValueError": return DokanResult.InvalidParameter; default: return NtStatus.Unsuccessful; }
+    switch (remote.Code) { case "FileNotFoundError": return DokanResult.FileNotFound; case "FileExistsError": return DokanResult.FileExists; case "PermissionError": return DokanResult.AccessDenied; case "IsADirectoryError": return (NtStatus)0xC00000BAL; case "NotADirectoryError": return NtStatus.NotADirectory; case "ValueError": return DokanResult.InvalidParameter; default: return NtStatus.Unsuccessful; }
   }
   object Call(string op, string path, params object[] pairs) {
     var request = new Dictionary<string, object>{{"op", op}, {"path", path}};
@@ -68,7 +68,7 @@ sealed class WritableTree : IDokanOperations {
       // A read-only entry refuses any write access, even on a plain open.
       if (exists && (current.Attributes & FileAttributes.ReadOnly) != 0 && write) return DokanResult.AccessDenied;
       if (folder) { if (!exists) { if (mode == FileMode.Open || mode == FileMode.Truncate) return DokanResult.PathNotFound; current = Info(Call("create", path, "folder", true, "mode", (int)mode)); } else { if ((current.Attributes & FileAttributes.Directory) == 0) return NtStatus.NotADirectory; if (mode == FileMode.CreateNew) return DokanResult.FileExists; } }
-      else { if (exists && (current.Attributes & FileAttributes.Directory) != 0) return NtStatus.FileIsADirectory; if (!exists || mode == FileMode.CreateNew || mode == FileMode.Create || mode == FileMode.Truncate) current = Info(Call("create", path, "folder", false, "mode", (int)mode)); }
+      else { if (exists && (current.Attributes & FileAttributes.Directory) != 0) return (NtStatus)0xC00000BAL; if (!exists || mode == FileMode.CreateNew || mode == FileMode.Create || mode == FileMode.Truncate) current = Info(Call("create", path, "folder", false, "mode", (int)mode)); }
       var handle = new Handle { Id = ++next, Path = path, Read = read, Write = write, Delete = delete, Share = share, Directory = folder }; handles[handle.Id] = handle; info.Context = handle; info.IsDirectory = folder; return DokanResult.Success; }
     catch (Exception error) { return Failure(error); }
   }
