@@ -512,7 +512,7 @@ namespace DalviDexRecovery
         private string Ask(string title, string label, bool secret)
         {
             if(secret){using(DalviDex.KeyPasswordDialog d=new DalviDex.KeyPasswordDialog(false)){return d.ShowDialog(this)==DialogResult.OK?d.Password:null;}}
-            using(Prompt d = new Prompt(title, label, false)) return d.ShowDialog(this) == DialogResult.OK ? d.Value : null;
+            using(DalviDex.TextPrompt d = new DalviDex.TextPrompt(title, label, false)) { RecoveryLanguage.Localize(d); return d.ShowDialog(this) == DialogResult.OK ? d.Value : null; }
         }
 
         private string SelectSanitizeMethod()

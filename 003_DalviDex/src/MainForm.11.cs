@@ -24,6 +24,8 @@ namespace DalviDex
         {
             if (!LicenseGate.RequirePaid(this)) return;
             bool editing = existing != null;
+            string id = PlanValue(existing, "Id");
+            information = new Dictionary<string, object>();
             // A plan counts as a smart user backup when user-profile preset paths were handed in
             // or the stored plan's SourceType is "smart-user". This flag relabels the Files entry,
             // locks the type, hides retention and dedup, and sends the save down the AccountData
@@ -249,6 +251,8 @@ namespace DalviDex
                     dialog.Controls.Add(protection);
                 }
                 save.Click += delegate {
+                    var plan = new ScheduleWizard { rx = this, f = dialog, editing = editing, cloud = cloud, smart = smart, kind = kind.SelectedIndex, source = source.SelectedItem as ScheduleDiskChoice, selectedPaths = selectedPaths, googleCopy = googleCopy.Checked, replacementProtection = replacementProtection == null ? null : replacementProtection[0] };
+                    if (!plan.Check(name.Text, folder.Text)) return;
                     // A destination that does not exist must first pass the space check. Existing
                     // folders skip it.
                     if (!Directory.Exists(folder.Text) && !EnsureEnoughSpace(folder.Text)) return;
@@ -262,7 +266,7 @@ namespace DalviDex
                     BackupRequest request;
                     if (kind.SelectedIndex == 0) {
                         if (source.SelectedIndex < 0) return;
-                        string disk = source.Items[source.SelectedIndex].ToString(); request = BackupRequest.ForPhysicalDisk(disk, folder.Text, BackupTrigger.Schedule, cloud);
+                        string disk = ((ScheduleDiskChoice)source.Items[source.SelectedIndex]).Number; request = BackupRequest.ForPhysicalDisk(disk, folder.Text, BackupTrigger.Schedule, cloud);
                     }
                     else if (kind.SelectedIndex == 1) { if (selectedPaths.Count != 1) { MessageBox.Show(this, T("Choose one folder for a folder plan.", "Klasör planı için tek klasör seçin."), null, MessageBoxButtons.OK, MessageBoxIcon.Asterisk); return; } request = new BackupRequest(BackupKind.Folder, selectedPaths[0], folder.Text, BackupTrigger.Schedule, cloud); }
                     else if (bareFile) request = new BackupRequest(BackupKind.File, selectedPaths[0], folder.Text, BackupTrigger.Schedule, cloud);
@@ -342,12 +346,15 @@ namespace DalviDex
                     string googleDestination = smart && information.TryGetValue("SmartGoogleDrive", out object googleValue) && googleValue.ToString() == "True"
                         && googleStatus.Text.StartsWith(T("Connected", "Bağlı"), StringComparison.OrdinalIgnoreCase)
                         ? googleControl.SelectedItem.ToString() : null;
+                    plan.planSplitBytes = planSplitBytes;
+                    if (!plan.Prepare(name.Text, folder.Text, repeat.Text, plannedAt, idle.Checked)) return;
                     // Only one schedule save or repair runs at a time. Every early return after
                     // this point must reset the flag to 0, or later saves stay blocked.
                     if (System.Threading.Interlocked.CompareExchange(ref schedulingInProgress, 1, 0) != 0) {
                         MessageBox.Show(this, T("Another schedule operation is still running. Wait until the previous plan save or repair has completed.", "Başka bir zamanlama işlemi hâlâ sürüyor. Önce önceki plan kaydı veya onarım işlemi bitmelidir."), Text, MessageBoxButtons.OK, MessageBoxIcon.Information);
                         return;
                     }
+                    string reportFolder = editing ? PlanValue(existing, "Folder") : folder.Text;
                     // When editing with an existing report folder, an already-configured
                     // destination is not recreated.
                     if ((!editing || !Directory.Exists(reportFolder)) && !Directory.Exists(folder.Text)) {
@@ -364,7 +371,7 @@ namespace DalviDex
                     // Registration runs on a separate task. After the save finishes there, the
                     // remaining steps are responsible for clearing schedulingInProgress.
                     // Exceptions thrown while scheduling are caught here and clear the flag.
-                    try { prepareTask.RunOnNewTask(delegate { TaskRegistrar.Register(name.Text, kind.SelectedIndex == 0 ? "" : request.Source, folder.Text, codes[repeat.SelectedIndex], plannedAt, (int)keep.Value, idle.Checked, cloud, googleDestination, dedup.Checked, splitArchive, editing ? id : null, editing ? Guid.NewGuid().ToString("N") : ""); RunOnForeground(delegate { GooglePlanStore.SaveForArchive(reportFolder, googleDestination); }); SaveCustomSetLocked(name.Text, selectedPaths, kind.SelectedIndex == 1, information); smartPresetPaths = null; CompleteScheduleSaveLocked(kind.SelectedIndex == 1, planSplitBytes); }); }
+                    try { prepareTask.RunOnNewTask(delegate { TaskRegistrar.Register(plan, name.Text, kind.SelectedIndex == 0 ? "" : request.Source, folder.Text, codes[repeat.SelectedIndex], plannedAt, (int)keep.Value, idle.Checked, cloud, googleDestination, dedup.Checked, splitArchive, editing ? id : null); RunOnForeground(delegate { GooglePlanStore.SaveForArchive(reportFolder, googleDestination); }); SaveCustomSetLocked(name.Text, selectedPaths, kind.SelectedIndex == 1, information); smartPresetPaths = null; CompleteScheduleSaveLocked(kind.SelectedIndex == 1, planSplitBytes); }); }
                     catch (Exception ex) { System.Threading.Interlocked.Exchange(ref schedulingInProgress, 0); MessageBox.Show(this, ex.Message, "DalviDex"); return; }
                     information.Remove("GoogleDriveCopyFolder");
                     if (googleDestination != null) { information["GoogleDriveCopy"] = "True"; if (Directory.Exists(BackupDirectory())) File.WriteAllText(Path.Combine(ProgramDataDirectory(), "latest-google-destination.txt"), googleDestination); }
@@ -372,7 +379,7 @@ namespace DalviDex
                     // stays open.
                     if (editing && replacementProtection != null)
                     {
-                        if (!CompleteEditDeferred(name.Text, kind.SelectedIndex == 0 ? "" : request.Source, folder.Text, codes[repeat.SelectedIndex], plannedAt, (int)keep.Value, idle.Checked, cloud, dedup.Checked, splitArchive, id, information))
+                        if (!CompleteEditDeferred(plan, name.Text, kind.SelectedIndex == 0 ? "" : request.Source, folder.Text, codes[repeat.SelectedIndex], plannedAt, (int)keep.Value, idle.Checked, cloud, dedup.Checked, splitArchive, id, information))
                             return;
                         RefreshTasks();
                         dialog.DialogResult = DialogResult.OK;

@@ -64,7 +64,7 @@ namespace DalviDex
 
                 // SetBusy(true) comes before the worker starts, so a second Run called during this
                 // operation is rejected by the busy check above.
-                SetBusy(true); Add("> " + arguments); SetState(UiLanguage.Text("Starting operation…"), 0);
+                SetBusy(true); MarkOperationStart(); Add("> " + arguments); SetState(UiLanguage.Text("Starting operation…"), 0);
                 BeginOperationControl(arguments);
                 BackgroundWorker worker = new BackgroundWorker();
                 worker.DoWork += delegate(object s, DoWorkEventArgs e){
@@ -90,8 +90,20 @@ namespace DalviDex
             {
                 // RunWorkerCompleted runs on the UI thread. Busy is cleared first so that a `done`
                 // callback can start another operation.
-                SetBusy(false); Log("", true);
-                if (e.Error != null) { SetState(UiLanguage.Text("The operation did not finish."), 0); MessageBox.Show(this, EngineError(e.Error), "DalviDex", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
+                SetBusy(false); Log("", true); EndOperationControl();
+                bool cancelled = e.Error is OperationCanceledException;
+                SaveHistory(arguments, e.Error == null, cancelled);
+                NotifyCompletion(e.Error == null, cancelled);
+                if (cancelled) {
+                    SetState(T("Operation cancelled; source access restored","İşlem iptal edildi; kaynak erişimi geri açıldı"),0);
+                    operationDetail.Text="";
+                    return;
+                }
+                if (e.Error != null) {
+                    SetState(UiLanguage.Text("The operation did not finish."), 0); Add("ERROR: "+e.Error.Message);
+                    // If AuthRetry takes over the failure, no further error is shown.
+                    if(AuthRetry(arguments,input,done,cleanup,e.Error)) return;
+                    MessageBox.Show(this, EngineError(e.Error), "DalviDex", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
                 // Exceptions thrown by `done`, such as a parse failure, are reported as a failed
                 // operation, not passed on.
                 try { done((string)e.Result); SetState(UiLanguage.Text("Completed"), 100); MessageBox.Show(this, UiLanguage.Text("The operation completed."), "DalviDex", MessageBoxButtons.OK, MessageBoxIcon.Information); }
@@ -173,16 +185,19 @@ namespace DalviDex
                 {
                     list.Items.Clear();
                     folderAddress.Text = string.IsNullOrEmpty(current) ? (T("Vault · ", "Kasa · ") + Path.GetFileName(path)) : (Path.GetFileName(path) + " › " + current.Replace("/", " › "));
+                    HashSet<string> shownRows = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                     foreach (Dictionary<string, object> entry in entries)
                     {
                         string itemPath = Convert.ToString(entry["Path"]);
                         if (!itemPath.StartsWith(current, StringComparison.OrdinalIgnoreCase)) continue;
-                        string rest = itemPath.Substring(current.Length);
+                        string rest = itemPath.Substring(current.Length).TrimEnd('/');
                         bool folder = Convert.ToBoolean(entry["IsFolder"]);
-                        // Folders are cut at their first remaining '/' and files at their last, so
-                        // each row is trimmed to one path segment with its trailing '/'.
-                        int split = folder ? rest.IndexOf('/') : rest.LastIndexOf('/');
-                        if (split >= 0) rest = rest.Substring(0, split + 1);
+                        // Each row is one path segment below the open folder: an entry deeper down
+                        // shows as the folder that holds it, once, with its trailing '/'.
+                        int split = rest.IndexOf('/');
+                        if (split >= 0) { rest = rest.Substring(0, split); folder = true; }
+                        if (rest.Length == 0 || !shownRows.Add(rest)) continue;
+                        if (folder) { itemPath = current + rest; rest += "/"; }
                         // Size is in KiB with no decimals. For example, 1536 bytes is shown as "2
                         // KiB".
                         ListViewItem item = new ListViewItem(rest); item.SubItems.Add(folder ? T("Folder", "Klasör") : T("File", "Dosya")); item.SubItems.Add(folder ? "" : ((Convert.ToInt64(entry["Size"]) / 1024.0).ToString("N0") + " KiB"));
@@ -197,7 +212,7 @@ namespace DalviDex
                 // Only folders navigate. The entry path plus '/' becomes the new prefix, and
                 // double-clicking a file does nothing.
                 list.DoubleClick += delegate { if (list.SelectedItems.Count == 0) return; object[] tag = (object[])list.SelectedItems[0].Tag; if ((bool)tag[1]) { current = tag[0] + "/"; refreshView(); } };
-                Panel actions = new Panel { Dock = DockStyle.Bottom, Height = 60, Padding = new Padding(10) };
+                Panel actions = new Panel { Dock = DockStyle.Bottom, Height = 60, Width = explorer.ClientSize.Width, Padding = new Padding(10) };
                 Button extractAll = new Button { Text = UiLanguage.Text("Extract all…"), Location = new System.Drawing.Point(10, 11), Size = new System.Drawing.Size(150, 36) };
                 Button verifyAll = new Button { Text = UiLanguage.Text("Verify archive"), Location = new System.Drawing.Point(170, 11), Size = new System.Drawing.Size(150, 36) };
                 Button closeExplorer = new Button { Text = UiLanguage.Text("Close"), Location = new System.Drawing.Point(760, 11), Size = new System.Drawing.Size(120, 36), Anchor = AnchorStyles.Top | AnchorStyles.Right };
@@ -223,10 +238,10 @@ namespace DalviDex
             {
                 confirm.Controls.Add(new Label { Text = T("Encrypted disk image", "Şifreli disk imajı"), Font = new Font("Segoe UI", 18f, FontStyle.Bold), Location = new Point(24,24), AutoSize = true });
                 confirm.Controls.Add(new Label { Text = T("Open as a read-only drive to browse and copy files. You can also verify, convert or restore the image.", "Dosyaları görüntülemek ve kopyalamak için salt okunur sürücü olarak açın. İmajı doğrulayabilir, dönüştürebilir veya geri yükleyebilirsiniz."), Location = new Point(27,70), Size = new Size(620,55) });
-                Button browse = new Button { Text = T("Open as a drive", "Sanal disk olarak aç"), Location = new Point(27,137), Size = new Size(250,38) }; browse.Click += delegate { confirm.Close(); BrowseDiskImage(path); };
-                Button verifyImage = new Button { Text = UiLanguage.Text("Verify"), Location = new Point(27,190), Size = new Size(140,38) }; verifyImage.Click += delegate { confirm.Close(); VerifyDiskArchive(); };
-                Button convert = new Button { Text = T("Convert to unencrypted image…", "Şifresiz imaja dönüştür…"), Location = new Point(177,190), Size = new Size(250,38) }; convert.Click += delegate { confirm.Close(); ConvertDiskArchive(); };
-                Button openRestore = new Button { Text = UiLanguage.Text("Open Restore"), Location = new Point(437,190), Size = new Size(190,38) }; openRestore.Click += delegate { confirm.Close(); tabs.SelectedTab = restorePage; restoreArchive.Text = path; BrowseRestoreArchive(); };
+                Button browse = new Button { Text = T("Open as a drive", "Sanal disk olarak aç"), Location = new Point(27,137), Size = new Size(250,38) }; browse.Click += delegate { confirm.Close(); MountImagePath(path); };
+                Button verifyImage = new Button { Text = UiLanguage.Text("Verify"), Location = new Point(27,190), Size = new Size(140,38) }; verifyImage.Click += delegate { confirm.Close(); string p=AskPassword(false); if(p!=null) Run("--password-stdin verify "+Quote(path),p+"\r\n",delegate(string x){MessageBox.Show(this,UiLanguage.Text("Disk image verified."));}); };
+                Button convert = new Button { Text = T("Convert to unencrypted image…", "Şifresiz imaja dönüştür…"), Location = new Point(177,190), Size = new Size(250,38) }; convert.Click += delegate { confirm.Close(); ExportImagePath(path); };
+                Button openRestore = new Button { Text = UiLanguage.Text("Open Restore"), Location = new Point(437,190), Size = new Size(190,38) }; openRestore.Click += delegate { confirm.Close(); ShowPage("Restore"); };
                 confirm.Controls.AddRange(new Control[] { browse, verifyImage, convert, openRestore });
                 DialogDesign.Show(confirm, this);
             }
@@ -353,6 +368,7 @@ namespace DalviDex
                 // PowerShell string.
                 string escaped = folder.Replace("'", "''");
                 PowerShell("$ErrorActionPreference='Stop'; Set-MpPreference -EnableControlledFolderAccess Enabled; Add-MpPreference -ControlledFolderAccessProtectedFolders '" + escaped + "'; " + DefenderApplicationCommand("Add"));
+                Directory.CreateDirectory(Path.GetDirectoryName(defenderMarker)); File.WriteAllText(defenderMarker, DateTime.UtcNow.ToString("o"));
                 MessageBox.Show(this, T("Ransomware protection is enabled and DalviDex is allowed.", "Fidye yazılımı koruması etkin ve DalviDex'e izin verildi."), "DalviDex", MessageBoxButtons.OK, MessageBoxIcon.Information); ShowPage("Ransomware Protection");
             }
             catch (Exception ex) { MessageBox.Show(this, T("Windows Defender could not enable protection:\n", "Windows Defender korumayı etkinleştiremedi:\n") + ex.Message, "DalviDex", MessageBoxButtons.OK, MessageBoxIcon.Error); }

@@ -243,10 +243,10 @@ internal sealed partial class MainForm : Form
  bool HandleMeasuredProgress(string line){
   if(!line.StartsWith("DALVIDEX_PROGRESS="))return false;
   try{
-   // 17 is the length of "DALVIDEX_PROGRESS=", so only the JSON after the prefix is parsed. A
+   // 18 is the length of "DALVIDEX_PROGRESS=", so only the JSON after the prefix is parsed. A
    // malformed line is swallowed, but the method still returns true, so a prefixed line is never
    // treated as ordinary output.
-   var values=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(line.Substring(17));
+   var values=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(line.Substring(18));
    long done=Convert.ToInt64(values["done"]),total=Convert.ToInt64(values["total"]);
    // The update is posted to the form's thread rather than applied here.
    BeginInvoke(new Action(delegate{ShowMeasuredProgress(done,total);}));

@@ -102,9 +102,10 @@ namespace DalviDex {
                 // After the password is sent on standard input, the captured variable is
                 // overwritten, so later code in this closure never sees the password again.
                 pass = "0000000000000000";
-                // The helper signals a finished mount with one exact first line on standard
-                // output. Any other line, end of stream or exception is treated as a failed open.
-                try { string line = helper.StandardOutput.ReadLine(); e.Result = line == "DALVIDEX_MOUNT_READY"; }
+                // The helper signals a finished mount with a first line on standard output that
+                // starts DALVIDEX_MOUNT_READY (followed by =X:\). Any other line, end of stream or
+                // exception is treated as a failed open.
+                try { string line = helper.StandardOutput.ReadLine(); e.Result = line != null && line.StartsWith("DALVIDEX_MOUNT_READY", StringComparison.Ordinal); }
                 catch { e.Result = false; }
             };
             starter.RunWorkerCompleted += delegate(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e) {
@@ -334,12 +335,12 @@ namespace DalviDex {
         }
         private bool HandleOperationLine(string line) {
             if (HandleMeasuredProgress(line)) return true;
-            // The prefix "DALVIDEX_DETAIL=" is 15 characters long, and the JSON follows it. UI
+            // The prefix "DALVIDEX_DETAIL=" is 16 characters long, and the JSON follows it. UI
             // updates are marshalled with BeginInvoke because this runs on the output reader
             // thread.
             if (line.StartsWith("DALVIDEX_DETAIL=")) {
                 try {
-                    var serializer = new JavaScriptSerializer(); var detail = serializer.Deserialize<Dictionary<string,object>>(line.Substring(15));
+                    var serializer = new JavaScriptSerializer(); var detail = serializer.Deserialize<Dictionary<string,object>>(line.Substring(16));
                     string text = DetailText(Convert.ToString(detail["phase"]), Convert.ToString(detail["file"]));
                     BeginInvoke(new Action(delegate { operationDetail.Text = text; operationTip.SetToolTip(operationDetail, text + "\n" + Convert.ToString(detail["file"])); SetState(T("Working: ", "İşleniyor: ") + Convert.ToString(detail["phase"]), operationProgress.Value); }));
                 } catch { }

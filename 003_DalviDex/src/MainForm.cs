@@ -146,9 +146,9 @@ internal sealed partial class MainForm : Form {
     private bool HandlePartProgress(string line,Label mountDetail=null,ProgressBar mountBar=null,Form mountDialog=null) {
         if(!line.StartsWith("DALVIDEX_PART_PROGRESS=",StringComparison.Ordinal))return false;
         try {
-            // 22 is the length of the "DALVIDEX_PART_PROGRESS=" prefix, so the JSON payload starts
+            // 23 is the length of the "DALVIDEX_PART_PROGRESS=" prefix, so the JSON payload starts
             // right after the equals sign.
-            var item=new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string,object>>(line.Substring(22));
+            var item=new System.Web.Script.Serialization.JavaScriptSerializer().Deserialize<Dictionary<string,object>>(line.Substring(23));
             long done=Convert.ToInt64(item["done"]),total=Convert.ToInt64(item["total"]);
             int part=Convert.ToInt32(item["part"]),parts=Convert.ToInt32(item["parts"]);
             double elapsed=Convert.ToDouble(item["elapsed"]),rate=Convert.ToDouble(item["rate"]);
@@ -218,7 +218,7 @@ internal sealed partial class MainForm : Form {
         var bottom=new Panel(){Dock=DockStyle.Bottom,Height=95};
         bottom.Controls.Add(new Label(){Text=T("Cloud-only files must be downloaded first. Missing sources fail visibly; system and application folders are not selected.","Yalnızca bulutta bulunan dosyalar önce indirilmelidir. Eksik kaynaklar açık hata verir; sistem ve uygulama klasörleri seçilmez."),Location=new Point(12,4),Size=new Size(730,42)});
         var halt=new Button(){Text=T("Next: schedule","Devam: zamanlama"),Location=new Point(530,50),Size=new Size(205,34),BackColor=accent,ForeColor=Color.White,FlatStyle=FlatStyle.Flat};
-        halt.Click+=(s,x)=>{if(!list.Items.Cast<ListViewItem>().Any(i=>i.Checked)){MessageBox(T("Select at least one Windows user folder.","En az bir Windows kullanıcı klasörü seçin."),MessageBoxIcon.Error);return;}dialog.DialogResult=DialogResult.OK;dialog.Close();};
+        halt.Click+=(s,x)=>{if(!list.Items.Cast<ListViewItem>().Any(i=>i.Checked)){MsgBox(T("Select at least one Windows user folder.","En az bir Windows kullanıcı klasörü seçin."),MessageBoxIcon.Error);return;}dialog.DialogResult=DialogResult.OK;dialog.Close();};
         bottom.Controls.Add(halt);dialog.Controls.Add(list);dialog.Controls.Add(bottom);dialog.Controls.Add(help);
         var cancelEstimates=new System.Threading.CancellationTokenSource();var estimateToken=cancelEstimates.Token;
         // The paths are copied out before the background estimate starts, so the worker thread
@@ -233,7 +233,9 @@ internal sealed partial class MainForm : Form {
             // for the row at the same index.
             dialog.BeginInvoke(new Action(()=>{for(int i=0;i<list.Items.Count;i++)list.Items[i].SubItems[2].Text=result[i]==-1?T("More than 2 TB","2 TB'tan fazla"):HumanBytes(result[i]);}));
         }catch{}});
-        if(DialogDesign.Show(dialog,this)!=DialogResult.OK)return;}
+        if(DialogDesign.Show(dialog,this)!=DialogResult.OK)return;
+        // The ticked folders are handed to the plan editor as its preset sources.
+        smartPresetPaths=list.Items.Cast<ListViewItem>().Where(i=>i.Checked).Select(i=>(string)i.Tag).ToArray();}
         // smartPresetPaths is cleared in finally, so a preset left over from this flow cannot leak
         // into a later, unrelated schedule edit.
         try{OpenScheduleEditor(null);}finally{smartPresetPaths=null;}
@@ -252,7 +254,7 @@ internal sealed partial class MainForm : Form {
             var clean=new Button{Text=T("Clean selected","Seçilenleri temizle"),Width=190,Height=36,Enabled=false,BackColor=accent,ForeColor=Color.White,FlatStyle=FlatStyle.Flat};
             var stop=new Button{Text=T("Stop","Durdur"),Width=130,Height=36,Enabled=false};
             var windowsCleanup=new Button{Text=T("Windows cleanup…","Windows temizliği…"),Width=190,Height=36};
-            filesBottom.Controls.AddRange(new Control[]{scan,clean,stop,windowsCleanup});
+            filesBottom.Controls.AddRange(new Control[]{scan,clean,stop,windowsCleanup});windowsCleanup.Click+=new CleanupDialogScope{f=window}.OpenDiskCleanup;
             var note=new Label{Dock=DockStyle.Top,Height=78,Padding=new Padding(10),Text=T("Only temporary files and archived Windows error reports older than 7 days are proposed. Nothing is selected automatically. Personal files, backups, cloud folders and the Recycle Bin are excluded. Locked or changed files are skipped.","Yalnızca 7 günden eski geçici dosyalar ve arşivlenmiş Windows hata raporları önerilir. Hiçbir kategori otomatik seçilmez. Kişisel dosyalar, yedekler, bulut klasörleri ve Geri Dönüşüm Kutusu dahil edilmez. Kilitli veya değişmiş dosyalar atlanır.")};
             filesTab.Controls.Add(files);filesTab.Controls.Add(filesBottom);filesTab.Controls.Add(note);
             var apps=new ListView{Dock=DockStyle.Fill,View=View.Details,FullRowSelect=true};
@@ -262,7 +264,7 @@ internal sealed partial class MainForm : Form {
                 item.Name,item.Bytes>0?CleanupSize(item.Bytes):T("Not reported","Bildirilmedi"),item.Publisher}));
             var appNote=new Label{Dock=DockStyle.Top,Height=70,Padding=new Padding(10),Text=T("Review large apps you no longer need. Sizes are reported by installers; DalviDex cannot reliably tell whether an app is unused. Removal opens Windows Installed apps; no application is automatically uninstalled.","Artık ihtiyaç duymadığınız büyük uygulamaları inceleyin. Boyutlar kurulumun bildirdiği değerlerdir; DalviDex uygulamanın kullanılmadığını kesin belirleyemez. Kaldırma Windows'un Yüklü uygulamalar ekranından yapılır; otomatik kaldırma yapılmaz.")};
             var open=new Button{Dock=DockStyle.Bottom,Height=45,Text=T("Open Windows Installed apps","Windows Yüklü uygulamalar ekranını aç")};
-            open.Click+=delegate{System.Diagnostics.Process.Start("ms-settings:appsfeatures");};
+            open.Click+=new CleanupDialogScope{f=window}.OpenInstalledApps;
             appsTab.Controls.Add(apps);appsTab.Controls.Add(open);appsTab.Controls.Add(appNote);
             tabs.TabPages.Add(filesTab);tabs.TabPages.Add(appsTab);
             var state=new Label{Dock=DockStyle.Bottom,Height=46,Padding=new Padding(10),Text=T("Scan to see reclaimable temporary files.","Temizlenebilecek geçici dosyaları görmek için tarayın.")};
@@ -291,7 +293,7 @@ internal sealed partial class MainForm : Form {
                 var token=cancellation.Token;
                 // The continuation is scheduled on the UI synchronization context, so it can touch
                 // the list and labels directly.
-                Task.Factory.StartNew(()=>PcCleanup.InventoryAvailableLimits(roots,token)).ContinueWith(result=>{
+                Task.Factory.StartNew(()=>PcCleanup.InventoryAvailableLimits(roots,token),token).ContinueWith(result=>{
                     if(result.IsCanceled){state.Text=T("Scan stopped.","Tarama durduruldu.");finish();}
                     else if(result.IsFaulted){state.Text=T("Cleanup could not be scanned.","Temizlenebilir alan taranamadı.");finish();}
                     else{
@@ -317,10 +319,10 @@ internal sealed partial class MainForm : Form {
                 if(selection.Count==0)return;
                 long bytes=selection.Sum(item=>item.Bytes);
                 // Only a Yes answer continues. Closing the prompt leaves every file in place.
-                if(MessageBox(T("Move {0} selected files ({1}) to DalviDex quarantine? No file is permanently deleted.","Seçilen {0} dosya ({1}) DalviDex karantinasına taşınsın mı? Hiçbir dosya kalıcı olarak silinmez.",selection.Count,CleanupSize(bytes)),MessageBoxIcon.Warning,MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
+                if(MsgBox(T("Move {0} selected files ({1}) to DalviDex quarantine? No file is permanently deleted.","Seçilen {0} dosya ({1}) DalviDex karantinasına taşınsın mı? Hiçbir dosya kalıcı olarak silinmez.",selection.Count,CleanupSize(bytes)),MessageBoxIcon.Warning,MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
                 working=true;files.Enabled=false;clean.Enabled=false;stop.Enabled=true;scan.Enabled=false;state.Text=T("Cleaning…","Temizleniyor…");
                 cancellation=new System.Threading.CancellationTokenSource();var token=cancellation.Token;
-                Task.Factory.StartNew(()=>PcCleanup.Move(selection,token)).ContinueWith(result=>{
+                Task.Factory.StartNew(()=>PcCleanup.Move(selection,token),token).ContinueWith(result=>{
                     if(result.IsCanceled)state.Text=T("Cleanup stopped. Already moved files stay in quarantine.","Temizlik durduruldu. Taşınmış dosyalar karantinada kalır.");
                     else if(result.IsFaulted)state.Text=T("Cleanup could not be completed.","Temizlik tamamlanamadı.");
                     else{state.Text=T("{0} files moved to DalviDex quarantine. Open quarantine from Options when you decide its final disposition.","{0} dosya DalviDex karantinasına taşındı. Son kararınızı Seçenekler'deki karantinadan verin.",result.Result.Files);

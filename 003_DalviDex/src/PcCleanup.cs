@@ -8,7 +8,8 @@ using System.Security;
 using Microsoft.Win32;
 
 namespace DalviDex {
-    internal sealed class CleanupFile { public string Path, Root, Category; public long Size; public DateTime Modified; }
+    internal sealed class TempCandidate { public string Path, Root, Kind; public long Bytes; public DateTime Modified; }
+    internal sealed class QuarantineResult { public int Files; }
     internal sealed class LargeApp { public string Name, Publisher; public long Bytes; }
 
     internal static class PcCleanup {
@@ -36,14 +37,14 @@ namespace DalviDex {
         /// reparse point, so links cannot lead deletion outside root. Any error counts as unsafe.
         /// </summary>
         internal static bool SafePath(string path,string root){
-            // Adding a trailing backslash to root stops C:\Temp from matching C:\Temp2.
-            try{string full=Path.GetFullPath(root);root=full.TrimEnd('\\')+'\\';path=Path.GetFullPath(path);if(!path.StartsWith(root,StringComparison.OrdinalIgnoreCase))return false;
-                for(string current=path;current!=null;current=Path.GetDirectoryName(current)){if((File.GetAttributes(current)&FileAttributes.ReparsePoint)!=0)return false;if(string.Equals(current.TrimEnd('\\'),root.TrimEnd('\\'),StringComparison.OrdinalIgnoreCase))return true;}return false;
+            // Adding a trailing separator to root stops C:\Temp from matching C:\Temp2.
+            try{string full=Path.GetFullPath(root);root=full.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;path=Path.GetFullPath(path);if(!path.StartsWith(root,StringComparison.OrdinalIgnoreCase))return false;
+                for(string current=path;current!=null;current=Path.GetDirectoryName(current)){if((File.GetAttributes(current)&FileAttributes.ReparsePoint)!=0)return false;if(string.Equals(current.TrimEnd(Path.DirectorySeparatorChar),root.TrimEnd(Path.DirectorySeparatorChar),StringComparison.OrdinalIgnoreCase))return true;}return false;
             }catch{return false;}
         }
-        internal static List<CleanupFile> Scan(Dictionary<string,string> roots,System.Threading.CancellationToken cancel){
+        internal static List<TempCandidate> InventoryAvailableLimits(Dictionary<string,string> roots,System.Threading.CancellationToken cancel){
             // Only files last written more than seven days ago are collected.
-            var result=new List<CleanupFile>();DateTime cutoff=DateTime.UtcNow.AddDays(-7);
+            var result=new List<TempCandidate>();DateTime cutoff=DateTime.UtcNow.AddDays(-7);
             foreach(var pair in roots){
                 // An explicit stack avoids recursion depth limits on deep trees.
                 if(!Directory.Exists(pair.Value))continue;var pending=new Stack<string>();pending.Push(pair.Value);
@@ -54,7 +55,7 @@ namespace DalviDex {
                         foreach(string file in Directory.GetFiles(path)){cancel.ThrowIfCancellationRequested();
                             // Scanning stops with an exception at 100000 entries to bound memory;
                             // unreadable files are skipped.
-                            try{var info=new FileInfo(file);if(Excluded(file)||info.LastWriteTimeUtc>=cutoff||!SafePath(file,pair.Value))continue;result.Add(new CleanupFile{Path=file,Root=pair.Value,Category=pair.Key,Size=info.Length,Modified=info.LastWriteTimeUtc});if(result.Count>=100000)throw new InvalidOperationException("Scan limit reached; clean a smaller selection first.");
+                            try{var info=new FileInfo(file);if(Excluded(file)||info.LastWriteTimeUtc>=cutoff||!SafePath(file,pair.Value))continue;result.Add(new TempCandidate{Path=file,Root=pair.Value,Kind=pair.Key,Bytes=info.Length,Modified=info.LastWriteTimeUtc});if(result.Count>=100000)throw new InvalidOperationException("Scan limit reached; clean a smaller selection first.");
                             }catch(IOException){}catch(UnauthorizedAccessException){}
                         }
                         foreach(string dir in Directory.GetDirectories(path))pending.Push(dir);
@@ -63,7 +64,7 @@ namespace DalviDex {
             }
             return result;
         }
-        internal static bool DeleteScanned(CleanupFile file){
+        internal static bool DeleteScanned(TempCandidate file){
             // Revalidate immediately before deletion and delete the already-open handle.
             if(Excluded(file.Path)||!SafePath(file.Path,file.Root))return false;
             // Opens with delete access, no sharing and without following reparse points, so checks
@@ -78,12 +79,48 @@ namespace DalviDex {
                 var size=((long)info.High<<32)|info.Low;var modified=((long)(uint)info.Write.dwHighDateTime<<32)|(uint)info.Write.dwLowDateTime;
                 // Size and write time must still equal the scanned values, and the file must still
                 // be over seven days old, otherwise it changed since the scan.
-                if(size!=file.Size||DateTime.FromFileTimeUtc(modified)!=file.Modified||file.Modified>=DateTime.UtcNow.AddDays(-7))return false;
+                if(size!=file.Bytes||DateTime.FromFileTimeUtc(modified)!=file.Modified||file.Modified>=DateTime.UtcNow.AddDays(-7))return false;
                 var disposition=new Disposition{Delete=true};
                 // Class 4 sets the delete disposition; the file is removed when this handle
                 // closes.
                 return SetFileInformationByHandle(handle,4,ref disposition,(uint)Marshal.SizeOf(typeof(Disposition)));
             }
+        }
+        /// <summary>
+        /// Selected files are moved, never deleted, into a new dated folder of the per-user DalviDex quarantine, under
+        /// their category and their path below the scanned root; manifest.tsv there lists each original path. A stop
+        /// request ends the loop between files, and files already moved stay in quarantine.
+        /// </summary>
+        internal static QuarantineResult Move(List<TempCandidate> items,System.Threading.CancellationToken cancel){
+            var result=new QuarantineResult();string batch=Path.Combine(QuarantineRoot,DateTime.UtcNow.ToString("yyyyMMdd-HHmmss-fff"));
+            foreach(var item in items){cancel.ThrowIfCancellationRequested();
+                // Each file is checked again right before it moves, with the same rules as DeleteScanned; a refused,
+                // locked or vanished file is skipped.
+                try{if(!Unchanged(item))continue;
+                    string root=Path.GetFullPath(item.Root).TrimEnd(Path.DirectorySeparatorChar),category=string.Join("_",item.Kind.Split(Path.GetInvalidFileNameChars()));
+                    string target=Path.Combine(batch,category,Path.GetFullPath(item.Path).Substring(root.Length+1));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));File.Move(item.Path,target);
+                    File.AppendAllText(Path.Combine(batch,"manifest.tsv"),item.Path+"\t"+target+Environment.NewLine);result.Files++;
+                }catch(IOException){}catch(UnauthorizedAccessException){}
+            }
+            return result;
+        }
+        internal static string QuarantineRoot{get{return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"DalviDex","Quarantine");}}
+        /// <summary>
+        /// False for excluded types, unsafe paths, offline files and links, more than one hard link, and
+        /// files whose size or write time differ from the scan or that are no longer over seven days old.
+        /// </summary>
+        internal static bool Unchanged(TempCandidate file){
+            if(Excluded(file.Path)||!SafePath(file.Path,file.Root))return false;var info=new FileInfo(file.Path);
+            if(!info.Exists||(info.Attributes&(FileAttributes.Offline|FileAttributes.ReparsePoint))!=0)return false;
+            return info.Length==file.Bytes&&info.LastWriteTimeUtc==file.Modified&&file.Modified<DateTime.UtcNow.AddDays(-7)&&Links(file.Path)==1;
+        }
+        /// <summary>
+        /// The hard link count from the file's own handle on Windows, from the file system (Mono.Unix) elsewhere.
+        /// </summary>
+        static long Links(string path){
+            if(Environment.OSVersion.Platform!=PlatformID.Win32NT){var type=Type.GetType("Mono.Unix.UnixFileInfo, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756",true);return Convert.ToInt64(type.GetProperty("LinkCount").GetValue(Activator.CreateInstance(type,path),null));}
+            using(var handle=CreateFile(path,0x00000080,7,IntPtr.Zero,3,0x00200000,IntPtr.Zero)){FileInfoNative info;if(handle.IsInvalid||!GetFileInformationByHandle(handle,out info))throw new IOException("File information could not be read.");return info.Links;}
         }
         internal static List<LargeApp> Applications(){
             var apps=new Dictionary<string,LargeApp>(StringComparer.OrdinalIgnoreCase);

@@ -2,6 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 
+// The form tests share the process environment (DALVIDEX_STANDIN_DISKS) and the open windows.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace DalviDex.Tests
 {
     /// <summary>Starts a program of the suite from the test folder as a user or a caller does.</summary>

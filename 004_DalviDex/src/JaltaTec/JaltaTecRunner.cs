@@ -12,9 +12,10 @@ namespace JaltaTec {
     internal class Store {
         /// <summary>
         /// Every access rebuilds a protected ACL with no inheritance, granting full control only to
-        /// LocalSystem, Administrators and the current user.
+        /// LocalSystem, Administrators and the current user. Windows ACLs exist only on Windows (Mono
+        /// implements neither WindowsIdentity.User nor SetAccessControl), so elsewhere the folder keeps its own permissions.
         /// </summary>
-        static string Root {get{string d=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"DalviDex","Plans");Directory.CreateDirectory(d);var acl=new DirectorySecurity();acl.SetAccessRuleProtection(true,false);var inherit=InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit;foreach(string sid in new[]{"S-1-5-18","S-1-5-32-544",WindowsIdentity.GetCurrent().User.Value})acl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid),FileSystemRights.FullControl,inherit,PropagationFlags.None,AccessControlType.Allow));Directory.SetAccessControl(d,acl);return d;}}
+        internal static string Root {get{string d=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"DalviDex","Plans");Directory.CreateDirectory(d);if(Environment.OSVersion.Platform!=PlatformID.Win32NT)return d;var acl=new DirectorySecurity();acl.SetAccessRuleProtection(true,false);var inherit=InheritanceFlags.ContainerInherit|InheritanceFlags.ObjectInherit;foreach(string sid in new[]{"S-1-5-18","S-1-5-32-544",WindowsIdentity.GetCurrent().User.Value})acl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid),FileSystemRights.FullControl,inherit,PropagationFlags.None,AccessControlType.Allow));Directory.SetAccessControl(d,acl);return d;}}
         /// <summary>
         /// Rejects empty ids and filename-invalid characters, so an id cannot add path separators
         /// or leave the plans folder.

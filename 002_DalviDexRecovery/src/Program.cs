@@ -1,0 +1,11 @@
+using System;
+using System.Windows.Forms;
+
+namespace DalviDexRecovery
+{
+    internal static class Program
+    {
+        [STAThread]
+        static void Main() { Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false); Application.Run(new RecoveryForm()); }
+    }
+}

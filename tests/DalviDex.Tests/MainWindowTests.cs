@@ -1,0 +1,336 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using DalviDex;
+using Xunit;
+
+namespace DalviDex.Tests
+{
+    // The main window's jobs, driven through MainForm's own members with the engine stand-in
+    // (DalviDexEngine.exe beside DalviDex.exe). Modal dialogs are answered by the Dialogs timer.
+    public class MainWindowTests : IDisposable
+    {
+        const BindingFlags All = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+        readonly string work = Path.Combine(Path.GetTempPath(), "dalvidex-main-" + Guid.NewGuid().ToString("N"));
+        readonly MainForm form;
+        readonly Dialogs dialogs;
+
+        public MainWindowTests()
+        {
+            Directory.CreateDirectory(work);
+            Environment.SetEnvironmentVariable("DALVIDEX_STANDIN_DISKS", Path.Combine(work, "disks"));
+            form = new MainForm(false, null);
+            dialogs = new Dialogs(form);
+            form.Show();
+            Pump(() => !Get<bool>(form, "busy"));
+            dialogs.Seen.Clear();
+        }
+        public void Dispose()
+        {
+            try { Pump(() => !Get<bool>(form, "busy")); Set(form, "allowExit", true); form.Close(); form.Dispose(); } catch { }
+            foreach (var timer in typeof(MainForm).GetFields(All).Where(f => f.FieldType == typeof(System.Windows.Forms.Timer)).Select(f => f.GetValue(form)).OfType<System.Windows.Forms.Timer>()) timer.Dispose();
+            dialogs.Dispose();
+            try { Directory.Delete(work, true); } catch { }
+        }
+
+        static object Call(object target, string name, params object[] args)
+        {
+            var method = target.GetType().GetMethods(All).First(m => m.Name == name && m.GetParameters().Length == args.Length);
+            try { return method.Invoke(target, args); } catch (TargetInvocationException e) { throw e.InnerException; }
+        }
+        static T Get<T>(object target, string name)
+        {
+            var field = target.GetType().GetField(name, All);
+            return (T)(field != null ? field.GetValue(target) : target.GetType().GetProperty(name, All).GetValue(target));
+        }
+        static void Set(object target, string name, object value) { target.GetType().GetField(name, All).SetValue(target, value); }
+        static void Pump(Func<bool> until, int seconds = 60)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!until() && clock.Elapsed.TotalSeconds < seconds) { Application.DoEvents(); Thread.Sleep(10); }
+            Assert.True(until(), "timed out");
+        }
+        string Status { get { return Get<Label>(form, "status").Text; } }
+        // Runs an engine command through MainForm.Run and waits until the window is idle again.
+        string Run(string arguments, string input)
+        {
+            string result = null;
+            Call(form, "Run", arguments, input, new Action<string>(r => result = r), null);
+            Pump(() => !Get<bool>(form, "busy"));
+            Application.DoEvents();
+            return result;
+        }
+        string Disk(byte[] image)
+        {
+            string folder = Path.Combine(work, "disks"); Directory.CreateDirectory(folder);
+            File.WriteAllBytes(Path.Combine(folder, "disk1.img"), image);
+            File.WriteAllText(Path.Combine(folder, "disk1.json"), "{\"Number\":1,\"FriendlyName\":\"Test HDD\",\"SerialNumber\":\"S1\",\"UniqueId\":\"UID-1\",\"MediaType\":\"HDD\",\"BusType\":\"SATA\",\"IsBoot\":false,\"IsSystem\":false,\"IsOffline\":false,\"Volumes\":[]}");
+            return Path.Combine(folder, "disk1.img");
+        }
+        string DiskArchive(byte[] image, string password)
+        {
+            string raw = Path.Combine(work, "raw.img"), archive = Path.Combine(work, "disk.dk2");
+            File.WriteAllBytes(raw, image);
+            Run("--password-stdin pack " + WindowsCommandLine.Quote(raw) + " --out " + WindowsCommandLine.Quote(archive) + " --mode full --compression fast", password + "\r\n");
+            Assert.True(File.Exists(archive));
+            return archive;
+        }
+        static byte[] Bytes(int length) { var data = new byte[length]; new Random(7).NextBytes(data); return data; }
+
+        [Fact]
+        public void Window_OpensOnDashboard_AndEveryPageBuildsInEnglishAndTurkish()
+        {
+            Assert.Equal("Dashboard", Get<string>(form, "currentPage"));
+            var navigation = Get<Dictionary<string, Button>>(form, "navigation");
+            Assert.Equal(12, navigation.Count);
+            foreach (string language in new[] { "en", "tr" })
+            {
+                Set(form, "language", language);
+                foreach (string page in navigation.Keys.ToArray())
+                {
+                    Call(form, "ShowPage", page);
+                    Assert.NotEmpty(Get<Label>(form, "pageTitle").Text);
+                    Assert.NotEmpty(Get<FlowLayoutPanel>(form, "body").Controls.Cast<Control>());
+                }
+            }
+            Assert.Equal("Araçlar", navigation["Tools"].Text);
+            Set(form, "language", "en");
+        }
+
+        [Fact]
+        public void TrayMenu_OpensRefreshesAndExits()
+        {
+            var menu = Get<NotifyIcon>(form, "tray").ContextMenuStrip;
+            Assert.Equal(new[] { "Open DalviDex", "Refresh disk list", "", "Exit" }, menu.Items.Cast<ToolStripItem>().Select(i => i is ToolStripSeparator ? "" : i.Text));
+            form.Hide();
+            menu.Items[0].PerformClick();
+            Assert.True(form.Visible);
+            menu.Items[3].PerformClick();
+            Assert.True(Get<bool>(form, "allowExit"));
+            Assert.True(form.IsDisposed || !form.Visible);
+        }
+
+        [Fact]
+        public void RefreshDiskList_ListsTheEngineDisksWithTheirIdentity()
+        {
+            Disk(Bytes(1 << 20));
+            Call(form, "RefreshDisks", null, null);
+            Pump(() => !Get<bool>(form, "busy"));
+            var row = Get<ListView>(form, "disks").Items.Cast<ListViewItem>().Single();
+            Assert.Equal("1", row.Tag);
+            Assert.Equal("Online", row.SubItems[4].Text);
+            Assert.Equal("UID-1", Call(form, "ExpectedSourceId", "1"));
+        }
+
+        [Fact]
+        public void VerifyDiskImage_PassesWithThePassword_AndOffersARetryWithAWrongOne()
+        {
+            string archive = DiskArchive(Bytes(300000), "pw-1");
+            Run("--password-stdin verify " + WindowsCommandLine.Quote(archive), "pw-1\r\n");
+            Assert.Equal("Completed", Status);
+            dialogs.Seen.Clear();
+            Run("--password-stdin verify " + WindowsCommandLine.Quote(archive), "wrong\r\n");
+            Assert.Equal("The operation did not finish.", Status);
+            Assert.Contains(dialogs.Seen, d => d.Contains("The password is incorrect or the backup may be damaged. You can enter the password again."));
+        }
+
+        [Fact]
+        public void RestoreSelectedDisk_WritesTheArchiveBackToTheDisk()
+        {
+            byte[] original = Bytes(400000);
+            string archive = DiskArchive(original, "pw-2"), image = Disk(new byte[original.Length]);
+            Run("--desktop-confirm --password-stdin restore " + WindowsCommandLine.Quote(archive) + " --disk 1", "pw-2\r\nSIL DISK 1\r\n");
+            Assert.Equal("Completed", Status);
+            Assert.Equal(original, File.ReadAllBytes(image));
+        }
+
+        [Fact]
+        public void ConvertToUnencryptedImage_WritesTheRawImageAndShowsWhereItIs()
+        {
+            byte[] original = Bytes(200000);
+            string archive = DiskArchive(original, "pw-3"), output = Path.Combine(work, "plain.img");
+            string result = Run("--password-stdin export " + WindowsCommandLine.Quote(archive) + " --out " + WindowsCommandLine.Quote(output), "pw-3\r\n");
+            Call(form, "ShowImageSetup", form, result);
+            Assert.Equal(original, File.ReadAllBytes(output));
+            Assert.Contains(dialogs.Seen, d => d.Contains("Unencrypted disk image saved to:\n" + output));
+        }
+
+        [Fact]
+        public void ArchiveHandedToTheRunningWindow_OpensTheFileVaultExplorer()
+        {
+            string source = Path.Combine(work, "docs"); Directory.CreateDirectory(source);
+            File.WriteAllText(Path.Combine(source, "a.txt"), "alpha"); File.WriteAllText(Path.Combine(source, "b.txt"), "beta");
+            string vault = Path.Combine(work, "docs.dkf");
+            Run("--password-stdin file-backup --out " + WindowsCommandLine.Quote(vault) + " " + WindowsCommandLine.Quote(source), "pw-4\r\n");
+            int shown = -1;
+            dialogs.Handle = f =>
+            {
+                if (f is KeyPasswordDialog) { f.Controls.OfType<TextBox>().First(t => t.UseSystemPasswordChar).Text = "pw-4"; f.Controls.OfType<Button>().First(b => b.Text == "Unlock").PerformClick(); return true; }
+                if (f.Text.StartsWith("DalviDex Archive Explorer")) { shown = f.Controls.OfType<ListView>().Single().Items.Count; f.Close(); return true; }
+                return false;
+            };
+            form.AcceptInstance(vault, false);
+            Pump(() => shown >= 0);
+            Assert.Equal(1, shown);
+        }
+
+        [Fact]
+        public void DiskArchiveHandedToTheWindow_VerifiesFromItsDialog()
+        {
+            string archive = DiskArchive(Bytes(100000), "pw-8");
+            dialogs.Handle = f =>
+            {
+                if (f.Text.StartsWith("DalviDex Disk Image")) { f.Controls.OfType<Button>().First(b => b.Text == "Verify").PerformClick(); return true; }
+                if (f is KeyPasswordDialog) { f.Controls.OfType<TextBox>().First(t => t.UseSystemPasswordChar).Text = "pw-8"; f.Controls.OfType<Button>().First(b => b.Text == "Unlock").PerformClick(); return true; }
+                return false;
+            };
+            form.AcceptInstance(archive, false);
+            Pump(() => dialogs.Seen.Any(d => d.Contains("Disk image verified.")));
+        }
+
+        [Fact]
+        public void Footer_PausesAndCancelsTheRunningOperation()
+        {
+            string source = Path.Combine(work, "big"); Directory.CreateDirectory(source);
+            File.WriteAllBytes(Path.Combine(source, "data.bin"), Bytes(8 << 20));
+            dialogs.Handle = f => { f.DialogResult = DialogResult.Yes; return true; };
+            Call(form, "Run", "--password-stdin file-backup --out " + WindowsCommandLine.Quote(Path.Combine(work, "big.dkf")) + " " + WindowsCommandLine.Quote(source), "pw-5\r\n", new Action<string>(r => { }), null);
+            Call(form, "RequestOperation", "paused");
+            Pump(() => Get<bool>(form, "manualPaused"));
+            Assert.True(Get<Button>(form, "resumeOperation").Enabled);
+            Call(form, "RequestOperation", "cancel");
+            Pump(() => !Get<bool>(form, "busy"));
+            Assert.Equal("Operation cancelled; source access restored", Status);
+            Assert.False(File.Exists(Path.Combine(work, "big.dkf")));
+        }
+
+        // Runs tests/servers/<script> (a local FTPS or S3 server) and returns its KEY=VALUE lines.
+        static Dictionary<string, string> Server(string script, string arguments, [System.Runtime.CompilerServices.CallerFilePath] string here = null)
+        {
+            var start = new ProcessStartInfo("bash", "\"" + Path.Combine(Path.GetDirectoryName(here), "..", "servers", script) + "\" " + arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (var process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd(); process.WaitForExit();
+                return output.Split('\n').Where(l => l.Contains("=")).ToDictionary(l => l.Substring(0, l.IndexOf('=')), l => l.Substring(l.IndexOf('=') + 1).Trim());
+            }
+        }
+
+        [Fact]
+        public void UploadToFtps_PutsTheArchiveOnTheServer()
+        {
+            var server = Server("ftps.sh", "start");
+            try
+            {
+                Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", server["CONFIG_HOME"]);
+                string archive = DiskArchive(Bytes(150000), "pw-6");
+                Run("--password-stdin upload-ftps " + WindowsCommandLine.Quote(archive) + " --host " + WindowsCommandLine.Quote("127.0.0.1") + " --username " + WindowsCommandLine.Quote(server["USER"]) + " --folder " + WindowsCommandLine.Quote("/") + " --port " + server["PORT"], "pw-6\r\n" + server["PASSWORD"] + "\r\n");
+                Assert.Equal(File.ReadAllBytes(archive), File.ReadAllBytes(Path.Combine(server["ROOT"], "disk.dk2")));
+            }
+            finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null); Server("ftps.sh", "stop " + server["DIR"]); }
+        }
+
+        [Fact]
+        public void UploadToR2_PutsTheArchiveInTheBucket()
+        {
+            var server = Server("s3.sh", "start");
+            try
+            {
+                Environment.SetEnvironmentVariable("AWS_CA_BUNDLE", server["CA_BUNDLE"]);
+                string archive = DiskArchive(Bytes(150000), "pw-7"), copy = Path.Combine(work, "copy.dk2");
+                Run("--password-stdin upload-s3 " + WindowsCommandLine.Quote(archive) + " --endpoint " + WindowsCommandLine.Quote(server["ENDPOINT"]) + " --bucket " + WindowsCommandLine.Quote(server["BUCKET"]) + " --access-key " + WindowsCommandLine.Quote(server["ACCESS_KEY"]) + " --prefix " + WindowsCommandLine.Quote("up"), "pw-7\r\n" + server["SECRET_KEY"] + "\r\n");
+                Server("s3.sh", "get " + server["DIR"] + " up/disk.dk2 \"" + copy + "\"");
+                Assert.Equal(File.ReadAllBytes(archive), File.ReadAllBytes(copy));
+            }
+            finally { Environment.SetEnvironmentVariable("AWS_CA_BUNDLE", null); Server("s3.sh", "stop " + server["DIR"]); }
+        }
+
+        [Fact]
+        public void LicenceGate_RefusesListedHandlersByName_AndOpensTheNotice()
+        {
+            Assert.Equal("ShowLicenseRestrictionFor", LicenseGate.RestrictionNotice.Method.Name);
+            var notices = new List<Form>();
+            LicenseGate.RestrictionNotice = notices.Add;
+            try
+            {
+                Assert.False((bool)Call(form, "AllowLicensedAction", Delegate.CreateDelegate(typeof(EventHandler), form, "BackupDisk")));
+                Assert.Single(notices);
+                Assert.True((bool)Call(form, "AllowLicensedAction", Delegate.CreateDelegate(typeof(EventHandler), form, "Verify")));
+                Assert.Single(notices);
+            }
+            finally { LicenseGate.RestrictionNotice = null; }
+        }
+
+        [Fact]
+        public void ProgressMarkers_AreParsedIntoTheFooter()
+        {
+            var handle = form.Handle;
+            Assert.True((bool)Call(form, "HandleOperationLine", "DALVIDEX_PROGRESS={\"done\":30,\"total\":120}"));
+            Application.DoEvents();
+            Assert.Equal(25, Get<ProgressBar>(form, "progress").Value);
+            Assert.True((bool)Call(form, "HandleOperationLine", "DALVIDEX_DETAIL={\"phase\":\"verify\",\"file\":\"/x/a.dk2\"}"));
+            Application.DoEvents();
+            Assert.Equal("Verifying encrypted archive · a.dk2", Get<Label>(form, "operationDetail").Text);
+            Assert.True((bool)Call(form, "HandlePartProgress", "DALVIDEX_PART_PROGRESS={\"done\":300,\"total\":1200,\"part\":2,\"parts\":3,\"elapsed\":1.5,\"rate\":1048576,\"phase\":\"verify\"}", null, null, null));
+            Application.DoEvents();
+            Assert.Equal("Part 2/3", Status);
+            Assert.Equal(25, Get<ProgressBar>(form, "progress").Value);
+            Assert.False((bool)Call(form, "HandleOperationLine", "Copying 10%"));
+        }
+
+        [Fact]
+        public void EngineError_TurnsEngineMarkersIntoMessages()
+        {
+            Assert.Equal("The operation was cancelled.", Call(form, "EngineError", new OperationCanceledException()));
+            Assert.Equal("The password is incorrect or the backup may be damaged.", Call(form, "EngineError", new Exception("DALVIDEX_AUTH_FAILED: Incorrect password")));
+            Assert.StartsWith("The selected files exceed vault capacity.", (string)Call(form, "EngineError", new Exception("DALVIDEX_VAULT_CAPACITY: 5")));
+            Assert.StartsWith("Some cloud files are still online-only.", (string)Call(form, "EngineError", new Exception("DALVIDEX_CLOUD_OFFLINE: a")));
+            Assert.Equal("Disk 4 not found", Call(form, "EngineError", new Exception("DALVIDEX_STATE=running\nDisk 4 not found\n")));
+        }
+
+        [Fact]
+        public void AuthRetry_TakesOnlyAuthenticationFailuresOfReadingCommands()
+        {
+            Action<string> done = r => { };
+            Assert.False((bool)Call(form, "AuthRetry", "--password-stdin verify \"a.dk2\"", "p\r\n", done, null, new Exception("Disk 4 not found")));
+            Assert.False((bool)Call(form, "AuthRetry", "--password-stdin restore \"a.dk2\" --disk 1", "p\r\n", done, null, new Exception("DALVIDEX_AUTH_FAILED")));
+            Assert.Empty(dialogs.Seen);
+            Assert.True((bool)Call(form, "AuthRetry", "--password-stdin file-list \"a.dkf\"", "p\r\n", done, null, new Exception("DALVIDEX_AUTH_FAILED")));
+            Assert.Single(dialogs.Seen);
+        }
+
+        // Answers every window other than the main form: Handle may act on it, otherwise it is
+        // closed with OK. Seen records each window's title and texts.
+        sealed class Dialogs : IDisposable
+        {
+            readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
+            readonly HashSet<Form> handled = new HashSet<Form>();
+            public readonly List<string> Seen = new List<string>();
+            public Func<Form, bool> Handle = f => false;
+            public Dialogs(Form main)
+            {
+                timer.Tick += delegate
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                    {
+                        if (f == main || !f.Visible || handled.Contains(f)) continue;
+                        Seen.Add(f.Text + "|" + Texts(f));
+                        if (Handle(f)) { if (!f.Visible || f.IsDisposed) handled.Add(f); continue; }
+                        handled.Add(f); f.DialogResult = DialogResult.OK;
+                    }
+                };
+                timer.Start();
+            }
+            static string Texts(Control c)
+            {
+                var box = c.GetType().GetField("msgbox_text", All);
+                return (box != null ? box.GetValue(c) + "|" : "") + string.Join("|", c.Controls.Cast<Control>().Select(x => x.Text + Texts(x)));
+            }
+            public void Dispose() { timer.Stop(); timer.Dispose(); }
+        }
+    }
+}
