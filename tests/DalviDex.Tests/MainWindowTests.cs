@@ -185,7 +185,7 @@ namespace DalviDex.Tests
             string archive = DiskArchive(Bytes(100000), "pw-8");
             dialogs.Handle = f =>
             {
-                if (f.Text.StartsWith("DalviDex Disk Image")) { f.Controls.OfType<Button>().First(b => b.Text == "Verify").PerformClick(); return true; }
+                if (f.Text.StartsWith("DalviDex Disk Image")) { f.BeginInvoke(new Action(f.Controls.OfType<Button>().First(b => b.Text == "Verify").PerformClick)); return true; }
                 if (f is KeyPasswordDialog) { f.Controls.OfType<TextBox>().First(t => t.UseSystemPasswordChar).Text = "pw-8"; f.Controls.OfType<Button>().First(b => b.Text == "Unlock").PerformClick(); return true; }
                 return false;
             };
@@ -303,8 +303,9 @@ namespace DalviDex.Tests
             Assert.Single(dialogs.Seen);
         }
 
-        // Answers every window other than the main form: Handle may act on it, otherwise it is
-        // closed with OK. Seen records each window's title and texts.
+        // Answers every window other than the main form once: Handle may act on it (a click that
+        // opens another modal window goes through BeginInvoke, as the timer does not tick inside
+        // its own handler), otherwise it is closed with OK. Seen records each window's texts.
         sealed class Dialogs : IDisposable
         {
             readonly System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -319,8 +320,8 @@ namespace DalviDex.Tests
                     {
                         if (f == main || !f.Visible || handled.Contains(f)) continue;
                         Seen.Add(f.Text + "|" + Texts(f));
-                        if (Handle(f)) { if (!f.Visible || f.IsDisposed) handled.Add(f); continue; }
-                        handled.Add(f); f.DialogResult = DialogResult.OK;
+                        handled.Add(f);
+                        if (!Handle(f)) f.DialogResult = DialogResult.OK;
                     }
                 };
                 timer.Start();

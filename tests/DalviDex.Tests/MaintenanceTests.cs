@@ -199,7 +199,8 @@ namespace DalviDex.Tests
         public void RestartProtectionDialogShowsAnUnsupportedEditionWithNothingToChange()
         {
             string text = null; bool[] enabled = null;
-            OnForm(form => Call(form, "ShowRebootProtection", null, EventArgs.Empty), dialog =>
+            // The dialog does not open while the window is busy (its disk list refresh), so it is asked for again then.
+            OnForm(form => { for (var clock = Stopwatch.StartNew(); text == null && clock.Elapsed.TotalSeconds < 30; Application.DoEvents()) Call(form, "ShowRebootProtection", null, EventArgs.Empty); }, dialog =>
             {
                 var controls = dialog.Controls.Cast<Control>().ToList();
                 if (!controls.OfType<NumericUpDown>().Any()) { dialog.DialogResult = DialogResult.OK; return; }
@@ -217,7 +218,7 @@ namespace DalviDex.Tests
         {
             // Run calls CompleteDatabaseBackup from its cleanup (no archive), then from done; PowerShell is missing here,
             // so the one restart fails and is shown once.
-            var warnings = new List<string>(); string archive = Path.Combine(work, "db.dkf");
+            var warnings = new List<string>(); var answered = new HashSet<Form>(); string archive = Path.Combine(work, "db.dkf");
             OnForm(form =>
             {
                 var stopped = new[] { "MSSQL$TEST" };
@@ -226,7 +227,7 @@ namespace DalviDex.Tests
             }, dialog =>
             {
                 var text = dialog.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic);
-                if (text != null && Convert.ToString(text.GetValue(dialog)).Contains("SQL Server")) warnings.Add(Convert.ToString(text.GetValue(dialog)));
+                if (answered.Add(dialog) && text != null && Convert.ToString(text.GetValue(dialog)).Contains("SQL Server")) warnings.Add(Convert.ToString(text.GetValue(dialog)));
                 dialog.DialogResult = DialogResult.OK;
             });
             Assert.Single(warnings);

@@ -26,7 +26,9 @@ namespace DalviDex.Tests
     {
         const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
         static SchedulePlanTests() { Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH")); }
-        readonly MainForm form = new MainForm(false, null);
+        // One main window for all these tests, as in the program: a closed window's timers would go on ticking.
+        static MainForm shared;
+        readonly MainForm form;
         readonly System.Windows.Forms.Timer dialogs = new System.Windows.Forms.Timer { Interval = 50 };
         readonly List<string> seen = new List<string>(), ids = new List<string>();
         readonly string work = Path.Combine(Path.GetTempPath(), "plan-test-" + Guid.NewGuid().ToString("N"));
@@ -36,13 +38,19 @@ namespace DalviDex.Tests
         public SchedulePlanTests()
         {
             Directory.CreateDirectory(work);
-            dialogs.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) if (f != form && f.Visible) { seen.Add(f.Text + "|" + Texts(f)); answer(f); } };
+            dialogs.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) if (!(f is MainForm) && f.Visible) { seen.Add(f.Text + "|" + Texts(f)); answer(f); } };
             dialogs.Start();
-            form.Show(); Application.DoEvents();
+            if (shared == null)
+            {
+                string disks = Path.Combine(Path.GetTempPath(), "plan-test-disks"); Directory.CreateDirectory(disks);
+                Environment.SetEnvironmentVariable("DALVIDEX_STANDIN_DISKS", disks);
+                shared = new MainForm(false, null); shared.Show();
+            }
+            form = shared; Pump(() => !Get<bool>(form, "busy"), 60);
         }
         public void Dispose()
         {
-            dialogs.Stop(); typeof(MainForm).GetField("allowExit", All).SetValue(form, true); form.Close(); form.Dispose();
+            dialogs.Stop(); dialogs.Dispose();
             foreach (string id in ids) { File.Delete(Store.FileFor(id)); File.Delete(Agent.RunFile(id)); File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tasks", "DalviDex", id + ".xml")); }
             Directory.Delete(work, true);
         }
