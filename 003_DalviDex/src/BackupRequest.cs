@@ -111,11 +111,10 @@ namespace DalviDex {
 
     /// <summary>
     /// Gives a backup folder a protected ACL: no inheritance, full control only for SYSTEM, Administrators and the
-    /// current user. Windows ACLs exist only on Windows (as in JaltaTec's Store.Root), elsewhere the folder keeps its own.
+    /// current user.
     /// </summary>
     internal static class WindowsSafeLocation {
         public static void Secure(string path) {
-            if (Environment.OSVersion.Platform != PlatformID.Win32NT) return;
             var acl = new DirectorySecurity(); acl.SetAccessRuleProtection(true, false); var inherit = InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit;
             foreach (string sid in new[] { "S-1-5-18", "S-1-5-32-544", WindowsIdentity.GetCurrent().User.Value }) acl.AddAccessRule(new FileSystemAccessRule(new SecurityIdentifier(sid), FileSystemRights.FullControl, inherit, PropagationFlags.None, AccessControlType.Allow));
             Directory.SetAccessControl(path, acl);

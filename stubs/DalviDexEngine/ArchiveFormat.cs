@@ -5,7 +5,9 @@
 //   salt    16 random bytes
 //   iter    int32 LE, PBKDF2-HMAC-SHA256 iterations; PBKDF2(credential, salt, iter) gives 64 bytes:
 //           bytes 0..31 = AES-256 key, 32..63 = HMAC-SHA256 key
-//   check   32 bytes HMAC(macKey, magic|salt|iter): a wrong credential fails here (ArchiveAuthException)
+//   [iter 1 = written with an SDXLOCK2 encryption-only key: 32 bytes ephemeral X25519 public key E; the credential is
+//           HKDF-SHA256(X25519(e, L), salt E|L, "DalviDex lock v2"), L the lock's public key (see Credential.Lock*)]
+//   check   32 bytes HMAC(macKey, header before it): a wrong credential fails here (ArchiveAuthException)
 //   records until one with last=1, nothing after it:
 //           int32 LE n, byte last, 16-byte IV, n bytes AES-256-CBC/PKCS7 ciphertext of ≤ 1 MiB payload stream,
 //           32-byte HMAC(macKey, check|record number int64|last|IV|ciphertext)
@@ -23,7 +25,8 @@
 //
 // PUBLIC API (used by DalviDexMountReader; keep stable):
 //   Credential.Key(string credentialLine)      -> byte[] key material (plain password, SDXKEY1:, SDXOPEN2: give the same
-//                                                  key for the same key file + password; SDXLOCK2: is refused)
+//                                                  key for the same key file + password; SDXLOCK2: only writes archives,
+//                                                  which then open with the SDXOPEN2:/SDXKEY1: form of its key file)
 //   ArchiveWriter.Create(path, magic, credential, CompressionLevel) -> .Payload (BinaryWriter); Dispose() finishes the file
 //   ArchiveReader.Open(path, credential)        -> .Magic, .Payload (BinaryReader), VerifyEnd() checks every remaining record
 //   Storage.Commit(tempPath, outPath, splitBytes) / Storage.OpenRead(path) / Storage.Resolve(path) / Storage.Delete(path)
@@ -45,6 +48,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Crypto.Generators;
+using Org.BouncyCastle.Crypto.Parameters;
+using Org.BouncyCastle.Security;
 
 namespace DalviDexEngine {
     public static class Credential {
@@ -65,23 +72,45 @@ namespace DalviDexEngine {
             if (secret.Length != 32) throw new ArchiveAuthException("Invalid key credential.");
             return Tuple.Create(secret, Convert.ToString(v["password"]));
         }
+        // The encryption-only key pair of a key file + password: export-lock publishes the public half of this private key.
+        public static X25519PrivateKeyParameters LockPrivate(string line) { using (var mac = new HMACSHA256(Key(line))) return new X25519PrivateKeyParameters(mac.ComputeHash(Encoding.ASCII.GetBytes("DalviDex lock v2"))); }
+        internal static byte[] LockShared(X25519PrivateKeyParameters own, byte[] other, byte[] ephemeral, byte[] lockKey) {
+            byte[] secret = new byte[32], key = new byte[32]; own.GenerateSecret(new X25519PublicKeyParameters(other), secret, 0);
+            var hkdf = new HkdfBytesGenerator(new Sha256Digest()); hkdf.Init(new HkdfParameters(secret, ephemeral.Concat(lockKey).ToArray(), Encoding.ASCII.GetBytes("DalviDex lock v2"))); hkdf.GenerateBytes(key, 0, 32); return key;
+        }
         internal static byte[] Derive(byte[] material, byte[] salt, int iterations) {
             using (var kdf = new Rfc2898DeriveBytes(material, salt, iterations, HashAlgorithmName.SHA256)) return kdf.GetBytes(64);
         }
     }
 
+    // What the streams here leave unsupported: each overrides only the direction it serves.
+    abstract class PlainStream : Stream {
+        public override void Flush() { }
+        public override bool CanRead => false; public override bool CanSeek => false; public override bool CanWrite => false;
+        public override long Length => throw new NotSupportedException(); public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override int Read(byte[] b, int o, int c) => throw new NotSupportedException(); public override void Write(byte[] b, int o, int c) => throw new NotSupportedException();
+        public override long Seek(long o, SeekOrigin s) => throw new NotSupportedException();
+        public override void SetLength(long v) => throw new NotSupportedException();
+    }
+
     // Write side of the record stream: plaintext in, header + authenticated encrypted records out.
-    sealed class EncryptingStream : Stream {
+    sealed class EncryptingStream : PlainStream {
         const int Chunk = 1 << 20;
         readonly Stream output; readonly byte[] encKey, macKey, check; readonly MemoryStream buffer = new MemoryStream();
         long index; bool closed;
-        public EncryptingStream(Stream output, string magic, byte[] credential) {
+        public EncryptingStream(Stream output, string magic, string credential) {
             this.output = output;
-            byte[] salt = new byte[16]; using (var r = RandomNumberGenerator.Create()) r.GetBytes(salt);
+            byte[] salt = new byte[16], ephemeral = new byte[0], material; using (var r = RandomNumberGenerator.Create()) r.GetBytes(salt);
             int iter = 20000;
-            byte[] keys = Credential.Derive(credential, salt, iter);
+            if (credential.StartsWith("SDXLOCK2:", StringComparison.Ordinal)) {
+                // Encryption-only: a fresh key pair agrees the archive key with the lock, whose private half is not here.
+                var lockFile = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(Convert.FromBase64String(credential.Substring(9))));
+                byte[] lockKey = Convert.FromBase64String(Convert.ToString(lockFile["public"])); var own = new X25519PrivateKeyParameters(new SecureRandom());
+                ephemeral = own.GeneratePublicKey().GetEncoded(); material = Credential.LockShared(own, lockKey, ephemeral, lockKey); iter = 1;
+            } else material = Credential.Key(credential);
+            byte[] keys = Credential.Derive(material, salt, iter);
             encKey = keys.Take(32).ToArray(); macKey = keys.Skip(32).ToArray();
-            var header = new MemoryStream(); header.Write(Encoding.ASCII.GetBytes(magic), 0, 8); header.Write(salt, 0, 16); header.Write(BitConverter.GetBytes(iter), 0, 4);
+            var header = new MemoryStream(); header.Write(Encoding.ASCII.GetBytes(magic), 0, 8); header.Write(salt, 0, 16); header.Write(BitConverter.GetBytes(iter), 0, 4); header.Write(ephemeral, 0, ephemeral.Length);
             using (var mac = new HMACSHA256(macKey)) check = mac.ComputeHash(header.ToArray());
             header.Write(check, 0, 32); output.Write(header.ToArray(), 0, (int)header.Length);
         }
@@ -108,26 +137,27 @@ namespace DalviDexEngine {
             if (disposing && !closed) { closed = true; try { if (Failure == null) Emit(true); } finally { output.Dispose(); } }
             base.Dispose(disposing);
         }
-        public override void Flush() { }
-        public override bool CanRead => false; public override bool CanSeek => false; public override bool CanWrite => true;
-        public override long Length => throw new NotSupportedException(); public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override int Read(byte[] b, int o, int c) => throw new NotSupportedException();
-        public override long Seek(long o, SeekOrigin s) => throw new NotSupportedException();
-        public override void SetLength(long v) => throw new NotSupportedException();
+        public override bool CanWrite => true;
     }
 
     // Read side: checks the header and every record before handing out its plaintext; EOF only after the last record.
-    sealed class DecryptingStream : Stream {
+    sealed class DecryptingStream : PlainStream {
         readonly Stream input; readonly byte[] encKey, macKey, check; byte[] plain = new byte[0]; int pos; long index; bool ended;
         public readonly string Magic;
-        public DecryptingStream(Stream input, byte[] credential) {
+        public DecryptingStream(Stream input, string credential) {
             this.input = input;
             byte[] header = Records.ReadExactly(input, 28);
             Magic = Encoding.ASCII.GetString(header, 0, 8);
             if (Magic != FileArchive.Magic && Magic != DiskArchive.Magic) throw new InvalidDataException("Unsupported or damaged encrypted backup.");
             int iter = BitConverter.ToInt32(header, 24);
-            if (iter < 1000 || iter > 10000000) throw new ArchiveAuthException("Damaged archive header.");
-            byte[] keys = Credential.Derive(credential, header.Skip(8).Take(16).ToArray(), iter);
+            if (iter != 1 && (iter < 1000 || iter > 10000000)) throw new ArchiveAuthException("Damaged archive header.");
+            byte[] material;
+            if (iter == 1) {
+                // Written with an encryption-only key: only the private key of its key file and password opens it.
+                byte[] ephemeral = Records.ReadExactly(input, 32); header = header.Concat(ephemeral).ToArray();
+                var own = Credential.LockPrivate(credential); material = Credential.LockShared(own, ephemeral, ephemeral, own.GeneratePublicKey().GetEncoded());
+            } else material = Credential.Key(credential);
+            byte[] keys = Credential.Derive(material, header.Skip(8).Take(16).ToArray(), iter);
             encKey = keys.Take(32).ToArray(); macKey = keys.Skip(32).ToArray();
             check = Records.ReadExactly(input, 32);
             using (var mac = new HMACSHA256(macKey)) if (!Records.Same(mac.ComputeHash(header), check)) throw new ArchiveAuthException("The header authentication failed.");
@@ -154,12 +184,7 @@ namespace DalviDexEngine {
             int k = Math.Min(count, plain.Length - pos); Buffer.BlockCopy(plain, pos, data, offset, k); pos += k; return k;
         }
         protected override void Dispose(bool disposing) { if (disposing) input.Dispose(); base.Dispose(disposing); }
-        public override void Flush() { }
-        public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException(); public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Write(byte[] b, int o, int c) => throw new NotSupportedException();
-        public override long Seek(long o, SeekOrigin s) => throw new NotSupportedException();
-        public override void SetLength(long v) => throw new NotSupportedException();
+        public override bool CanRead => true;
     }
 
     static class Records {
@@ -182,13 +207,13 @@ namespace DalviDexEngine {
         ArchiveWriter(EncryptingStream records, CompressionLevel level) { this.records = records; Payload = new BinaryWriter(new GuardStream(new DeflateStream(records, level), () => records.Failure), Encoding.UTF8); }
         public static ArchiveWriter Create(string path, string magic, string credential, CompressionLevel level) {
             var file = new FileStream(path, FileMode.CreateNew, FileAccess.Write);
-            return new ArchiveWriter(new EncryptingStream(file, magic, Credential.Key(credential)), level);
+            return new ArchiveWriter(new EncryptingStream(file, magic, credential), level);
         }
         public void Dispose() { Payload.Dispose(); GuardStream.Rethrow(records.Failure); }
     }
 
     // Passes reads and writes through and rethrows a failure that the stream below (through DeflateStream) recorded.
-    sealed class GuardStream : Stream {
+    sealed class GuardStream : PlainStream {
         readonly Stream inner; readonly Func<Exception> failure;
         public GuardStream(Stream inner, Func<Exception> failure) { this.inner = inner; this.failure = failure; }
         public static void Rethrow(Exception e) { if (e != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e).Throw(); }
@@ -196,10 +221,7 @@ namespace DalviDexEngine {
         public override void Write(byte[] b, int o, int c) { try { inner.Write(b, o, c); } catch { Rethrow(failure()); throw; } Rethrow(failure()); }
         protected override void Dispose(bool disposing) { if (disposing) inner.Dispose(); base.Dispose(disposing); }
         public override void Flush() { inner.Flush(); }
-        public override bool CanRead => inner.CanRead; public override bool CanSeek => false; public override bool CanWrite => inner.CanWrite;
-        public override long Length => throw new NotSupportedException(); public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override long Seek(long o, SeekOrigin s) => throw new NotSupportedException();
-        public override void SetLength(long v) => throw new NotSupportedException();
+        public override bool CanRead => inner.CanRead; public override bool CanWrite => inner.CanWrite;
     }
 
     public sealed class ArchiveReader : IDisposable {
@@ -207,7 +229,7 @@ namespace DalviDexEngine {
         public readonly BinaryReader Payload;
         public string Magic => records.Magic;
         ArchiveReader(DecryptingStream records) { this.records = records; Payload = new BinaryReader(new GuardStream(new DeflateStream(records, CompressionMode.Decompress), () => records.Failure), Encoding.UTF8); }
-        public static ArchiveReader Open(string path, string credential) { return new ArchiveReader(new DecryptingStream(Storage.OpenRead(path), Credential.Key(credential))); }
+        public static ArchiveReader Open(string path, string credential) { return new ArchiveReader(new DecryptingStream(Storage.OpenRead(path), credential)); }
         // Reads and authenticates the records after the payload's end, up to the last one.
         public void VerifyEnd() { GuardStream.Rethrow(records.Failure); byte[] b = new byte[65536]; while (records.Read(b, 0, b.Length) > 0) { } }
         public void Dispose() { Payload.Dispose(); }
@@ -285,7 +307,7 @@ namespace DalviDexEngine {
         public static string Hex(byte[] b) { return BitConverter.ToString(b).Replace("-", "").ToLowerInvariant(); }
     }
 
-    sealed class ConcatStream : Stream {
+    sealed class ConcatStream : PlainStream {
         readonly List<string> parts; readonly bool report; readonly long total; readonly DateTime start = DateTime.UtcNow; Stream current; int next; long done;
         public ConcatStream(List<string> parts, bool report) { this.parts = parts; this.report = report; total = parts.Sum(p => new FileInfo(p).Length); }
         public override int Read(byte[] b, int o, int c) {
@@ -298,12 +320,7 @@ namespace DalviDexEngine {
             }
         }
         protected override void Dispose(bool disposing) { current?.Dispose(); base.Dispose(disposing); }
-        public override void Flush() { }
-        public override bool CanRead => true; public override bool CanSeek => false; public override bool CanWrite => false;
-        public override long Length => throw new NotSupportedException(); public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
-        public override void Write(byte[] b, int o, int c) => throw new NotSupportedException();
-        public override long Seek(long o, SeekOrigin s) => throw new NotSupportedException();
-        public override void SetLength(long v) => throw new NotSupportedException();
+        public override bool CanRead => true;
     }
 
     public sealed class ArchiveEntry {

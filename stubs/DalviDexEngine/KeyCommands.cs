@@ -4,20 +4,16 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
-using Org.BouncyCastle.Crypto.Parameters;
 
 namespace DalviDexEngine {
     static class KeyCommands {
         // --password-stdin export-lock --out x.sdxlock; stdin an SDXOPEN2: credential (key-file secret + password).
-        // Writes the encryption-only public key: X25519 public key of a private key derived from secret and password.
+        // Writes the encryption-only public key: X25519 public key of the private key Credential.LockPrivate derives from them.
         public static int ExportLock(string[] args) {
             string output = Program.Required(args, "--out"), line = Program.ReadCredential();
             if (!line.StartsWith("SDXOPEN2:", StringComparison.Ordinal)) throw new InvalidOperationException("export-lock needs the original key file and its password.");
             if (File.Exists(output)) throw new IOException("The output already exists: " + output);
-            var open = Credential.Open2(line);
-            byte[] secret;
-            using (var mac = new HMACSHA256(open.Item1)) secret = mac.ComputeHash(Encoding.UTF8.GetBytes("DalviDex lock v2\0" + open.Item2));
-            byte[] pub = new X25519PrivateKeyParameters(secret).GeneratePublicKey().GetEncoded();
+            byte[] pub = Credential.LockPrivate(line).GeneratePublicKey().GetEncoded();
             string fingerprint; using (var sha = SHA256.Create()) fingerprint = Storage.Hex(sha.ComputeHash(pub));
             File.WriteAllText(output, Progress.Json(new Dictionary<string, object> { { "public", Convert.ToBase64String(pub) }, { "version", 2 }, { "suite", "X25519-HKDF-SHA256-AES256GCM" }, { "fingerprint", fingerprint } }), new UTF8Encoding(false));
             Console.WriteLine(output);

@@ -4,7 +4,6 @@
 //   schtasks /Create [/F] /TN <name> /XML <file>    store the task (an existing one only with /F)
 //   schtasks /Change /TN <name> /ENABLE|/DISABLE     set <Enabled> in the stored task
 //   schtasks /Delete [/F] /TN <name>                 remove the stored task
-//   schtasks /Query /TN <name> /XML                  print the stored task
 // Messages and exit codes (0 success, 1 failure) follow schtasks.exe.
 using System;
 using System.Collections.Generic;
@@ -18,8 +17,8 @@ static class Program {
             var o = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < args.Length; i++) {
                 string key = args[i].ToUpperInvariant();
-                // /TN takes a value, /XML one when a file follows (a switch is a slash and letters only).
-                if (key == "/TN" || key == "/XML" && i + 1 < args.Length && !Regex.IsMatch(args[i + 1], "^/[A-Za-z]+$")) o[key] = args[++i]; else o[key] = "";
+                // /TN and /XML take a value.
+                if ((key == "/TN" || key == "/XML") && i + 1 < args.Length) o[key] = args[++i]; else o[key] = "";
             }
             string name;
             if (!o.TryGetValue("/TN", out name) || name == "") throw new ArgumentException("ERROR: Invalid syntax. Mandatory option '/TN' is missing.");
@@ -47,7 +46,6 @@ static class Program {
                 Console.WriteLine("SUCCESS: The scheduled task \"" + name + "\" was successfully deleted.");
                 return 0;
             }
-            if (o.ContainsKey("/QUERY")) { Console.Write(File.ReadAllText(file)); return 0; }
             throw new ArgumentException("ERROR: Invalid syntax.");
         } catch (Exception e) {
             Console.Error.WriteLine(e.Message.StartsWith("ERROR:") ? e.Message : "ERROR: " + e.Message);

@@ -46,7 +46,7 @@ public class GoogleDriveTests : IDisposable {
         Directory.CreateDirectory(folder); GoogleDriveClient.Transport = () => google; GoogleDriveClient.TokenFolder = Path.Combine(folder, "tokens"); GoogleDriveClient.ClientFile = Path.Combine(folder, "google-drive-client.json");
         File.WriteAllText(GoogleDriveClient.ClientFile, "{\"installed\":{\"client_id\":\"id.apps.example\",\"client_secret\":\"s\"}}");
     }
-    public void Dispose() { GoogleDriveClient.ClientFile = clientFile; GoogleDriveClient.TokenFolder = tokenFolder; GoogleDriveClient.OpenBrowser = browser; GoogleDriveClient.Transport = transport; Directory.Delete(folder, true); }
+    public void Dispose() { GoogleDriveClient.ClientFile = clientFile; GoogleDriveClient.TokenFolder = tokenFolder; GoogleDriveClient.OpenBrowser = browser; GoogleDriveClient.Transport = transport; File.Delete(Path.Combine(ReliabilityData.Root, ReliabilityData.Id(Path.Combine(folder, "set.dkf")) + ".json")); Directory.Delete(folder, true); }
 
     // Connects the way the settings dialog does: the browser's redirect comes back to the loopback address.
     GoogleDriveClient Connect(out Dictionary<string, string> consent) {
@@ -114,9 +114,9 @@ public class GoogleDriveTests : IDisposable {
         Task wait = Task.Run(() => client.WaitConnect(refused));
         using (var web = new WebClient()) web.DownloadString(Uri.UnescapeDataString(redirect) + "?state=" + state + "&error=access_denied");
         Assert.Contains("access_denied", Assert.Throws<AggregateException>(() => wait.Wait(20000)).InnerException.Message);
-        string cancelled = GoogleDriveClient.BeginConnect(); wait = Task.Run(() => client.WaitConnect(cancelled));
-        System.Threading.Thread.Sleep(500); client.Cancel(cancelled);
-        Assert.IsAssignableFrom<OperationCanceledException>(Assert.Throws<AggregateException>(() => wait.Wait(20000)).InnerException);
+        // The wait runs on this thread, so it is waiting before the cancel (from another thread) arrives.
+        string cancelled = GoogleDriveClient.BeginConnect(); Task.Run(() => { System.Threading.Thread.Sleep(500); client.Cancel(cancelled); });
+        Assert.ThrowsAny<OperationCanceledException>(() => client.WaitConnect(cancelled));
         Assert.False(client.Connected); Assert.Null(google.TokenForm);
     }
 

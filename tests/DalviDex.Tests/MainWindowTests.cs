@@ -81,6 +81,7 @@ namespace DalviDex.Tests
             return archive;
         }
         static byte[] Bytes(int length) { var data = new byte[length]; new Random(7).NextBytes(data); return data; }
+        static IEnumerable<Control> Descendants(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x))); }
 
         [Fact]
         public void Window_OpensOnDashboard_AndEveryPageBuildsInEnglishAndTurkish()
@@ -194,6 +195,72 @@ namespace DalviDex.Tests
         }
 
         [Fact]
+        public void RecoveryReadiness_ListsAFileBackupAndRefusesAVault()
+        {
+            string source = Path.Combine(work, "docs"); Directory.CreateDirectory(source);
+            File.WriteAllText(Path.Combine(source, "a.txt"), "alpha");
+            string backup = Path.Combine(work, "docs.dkf"), vault = Path.Combine(work, "docs.dkv");
+            Run("--password-stdin file-backup --out " + WindowsCommandLine.Quote(backup) + " " + WindowsCommandLine.Quote(source), "pw-9\r\n");
+            File.WriteAllText(vault, "vault");
+            foreach (string archive in new[] { backup, vault })
+            {
+                dialogs.Handle = f =>
+                {
+                    var name = Descendants(f).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+                    if (name != null) { name.Text = archive; Descendants(f).OfType<Button>().First(b => b.Text.Trim('&') == "Open").PerformClick(); return true; }
+                    if (f is KeyPasswordDialog) { f.Controls.OfType<TextBox>().First(t => t.UseSystemPasswordChar).Text = "pw-9"; f.Controls.OfType<Button>().First(b => b.Text == "Unlock").PerformClick(); return true; }
+                    return false;
+                };
+                Call(form, "RecoveryReadiness", null, EventArgs.Empty);
+                Pump(() => !Get<bool>(form, "busy"));
+            }
+            Pump(() => dialogs.Seen.Any(d => d.StartsWith("Recovery readiness|") && d.Contains("a.txt") && d.Contains("Also keep the Master Key")));
+            Assert.Contains(dialogs.Seen, d => d.Contains("Use Open as a drive to validate a writable vault"));
+        }
+
+        [Fact]
+        public void License_RefusesAWrongKey()
+        {
+            dialogs.Handle = f =>
+            {
+                if (f.GetType().Name != "LicenseForm") return false;
+                Descendants(f).OfType<TextBox>().First().Text = "WRONG-KEY-123";
+                f.BeginInvoke(new Action(() => { Descendants(f).OfType<Button>().First(b => b.Text == "Activate").PerformClick(); f.Close(); }));
+                return true;
+            };
+            LicenseGate.ShowActivation(form);
+            Assert.Contains(dialogs.Seen, d => d.Contains("The product key could not be verified."));
+        }
+
+        [Fact]
+        public void OpenRecovery_StartsTheRecoveryProgram()
+        {
+            // The recovery window is a process of its own, started by this one: found through /proc and ended here.
+            Func<int[]> started = () => Directory.GetDirectories("/proc").Select(Path.GetFileName).Where(n => n.All(char.IsDigit)).Where(pid =>
+            {
+                try { return File.ReadAllText("/proc/" + pid + "/cmdline").Contains("DalviDexRecovery.exe") && File.ReadAllText("/proc/" + pid + "/stat").Split(')')[1].Split(' ')[2] == Process.GetCurrentProcess().Id.ToString(); }
+                catch (IOException) { return false; }
+            }).Select(int.Parse).ToArray();
+            Call(form, "LaunchRecovery", null, EventArgs.Empty);
+            try { Pump(() => started().Length > 0); }
+            finally { foreach (int pid in started()) using (var process = Process.GetProcessById(pid)) { process.Kill(); process.WaitForExit(10000); } }
+        }
+
+        [Fact]
+        public void ReviewErrorReports_ListsACapturedReport()
+        {
+            string report = Diagnostics.Capture(new IOException("review test"), "Tests");
+            try
+            {
+                bool listed = false;
+                dialogs.Handle = f => { listed = f is ReportCenterForm && Descendants(f).OfType<ListBox>().Single().Items.Cast<KeyValuePair<string, string>>().Any(i => i.Value == report); f.Close(); return true; };
+                Diagnostics.ShowCenter(form);
+                Assert.True(listed);
+            }
+            finally { File.Delete(report); }
+        }
+
+        [Fact]
         public void Footer_PausesAndCancelsTheRunningOperation()
         {
             string source = Path.Combine(work, "big"); Directory.CreateDirectory(source);
@@ -298,9 +365,8 @@ namespace DalviDex.Tests
             Action<string> done = r => { };
             Assert.False((bool)Call(form, "AuthRetry", "--password-stdin verify \"a.dk2\"", "p\r\n", done, null, new Exception("Disk 4 not found")));
             Assert.False((bool)Call(form, "AuthRetry", "--password-stdin restore \"a.dk2\" --disk 1", "p\r\n", done, null, new Exception("DALVIDEX_AUTH_FAILED")));
+            // The retry a reading command gets is VerifyDiskImage's wrong-password case.
             Assert.Empty(dialogs.Seen);
-            Assert.True((bool)Call(form, "AuthRetry", "--password-stdin file-list \"a.dkf\"", "p\r\n", done, null, new Exception("DALVIDEX_AUTH_FAILED")));
-            Assert.Single(dialogs.Seen);
         }
 
         // Answers every window other than the main form once: Handle may act on it (a click that

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
-using System.Threading.Tasks;
 using System.Windows.Forms;
 using DalviDex;
 using Xunit;
@@ -129,11 +128,8 @@ namespace DalviDex.Tests
             Assert.Equal(new[] { "old1.log", "old2.tmp" }, found.Select(item => Path.GetFileName(item.Path)).OrderBy(x => x));
             Assert.All(found, item => Assert.Equal("User temporary files", item.Kind));
             Assert.Equal(found.Sum(item => new FileInfo(item.Path).Length), found.Sum(item => item.Bytes));
-            // The Scan button starts the inventory with the token, so a stop ends as cancelled, not as a fault.
-            var stop = new CancellationTokenSource(); stop.Cancel();
-            var scan = Task.Factory.StartNew(() => PcCleanup.InventoryAvailableLimits(roots, stop.Token), stop.Token);
-            Assert.Throws<AggregateException>(() => scan.Wait());
-            Assert.True(scan.IsCanceled);
+            // The Scan button's worker reports "Scan stopped." when the inventory ends in OperationCanceledException.
+            Assert.ThrowsAny<OperationCanceledException>(() => PcCleanup.InventoryAvailableLimits(roots, new CancellationToken(true)));
         }
 
         [Fact]

@@ -19,9 +19,10 @@ namespace DalviDex.Tests
             {
                 if (input != null) process.StandardInput.Write(input);
                 process.StandardInput.Close();
-                var error = process.StandardError.ReadToEndAsync();
-                output = process.StandardOutput.ReadToEnd() + error.Result;
+                // Both streams are read while waiting, so a program that never ends (a dialog nobody answers) fails at the timeout.
+                var text = process.StandardOutput.ReadToEndAsync(); var error = process.StandardError.ReadToEndAsync();
                 if (!process.WaitForExit(120000)) { process.Kill(); throw new TimeoutException(exe + " " + arguments); }
+                output = text.Result + error.Result;
                 return process.ExitCode;
             }
         }

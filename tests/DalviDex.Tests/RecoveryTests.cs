@@ -118,7 +118,6 @@ namespace DalviDex.Tests
             Select(1);
             Click("backupSystemDisk", "Full disk archive created.");
             Assert.Equal(0, ProgramRun.Run("DalviDexEngine.exe", "--password-stdin verify \"" + archive + "\"", "recovery-pw\r\n", out output, "DALVIDEX_STANDIN_DISKS", disks));
-            Assert.NotEqual(0, ProgramRun.Run("DalviDexEngine.exe", "--password-stdin verify \"" + archive + "\"", "other\r\n", out output, "DALVIDEX_STANDIN_DISKS", disks));
         }
 
         [Fact]

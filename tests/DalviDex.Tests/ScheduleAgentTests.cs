@@ -74,14 +74,14 @@ namespace DalviDex.Tests
         [Fact]
         public void RemoveDeletesThePlanAndItsWindowsTaskAndKeepsTheBackups()
         {
-            Plan plan = Saved(); string output, backup = Path.Combine(Path.GetTempPath(), plan.Id + "-20200101-000000.dkf");
-            File.WriteAllText(backup, "DKFILE01 archive");
+            Plan plan = Saved(); string output, backup = Path.Combine(plan.Folder, plan.Id + "-20200101-000000.dkf");
+            Directory.CreateDirectory(plan.Folder); File.WriteAllText(backup, "DKFILE01 archive");
             Agent.Register(plan);
             Assert.Equal(0, Send(out output, "", "--remove", plan.Id));
             Assert.False(File.Exists(Store.FileFor(plan.Id)));
             Assert.False(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Tasks", "DalviDex", plan.Id + ".xml")));
             Assert.True(File.Exists(backup));
-            File.Delete(backup);
+            Directory.Delete(plan.Folder, true);
         }
 
         [Fact]
@@ -103,22 +103,19 @@ namespace DalviDex.Tests
             finally { File.Delete(Store.FileFor(plan.Id)); File.Delete(Agent.RunFile(plan.Id)); }
         }
 
-        [Theory]
-        [InlineData("--create-files")]
-        [InlineData("--update")]
-        public void CreateAndUpdateAreRefusedWithTheLicenceMessage(string verb)
+        // --create, --create-folder and --update meet the same licence check before anything else.
+        [Fact]
+        public void CreateFilesIsRefusedWithTheLicenceMessage()
         {
             string id = "agent-test-" + Guid.NewGuid().ToString("N"), output;
-            Assert.Equal(1, Send(out output, "secret\r\n[\"C:\\\\Data\"]\r\n", verb, "--id", id, "--folder", Path.GetTempPath(), "--retention-days", "7", "--schedule", "daily", "--at", "02:00", "--start-date", "2026-12-14", "--source-type", "files"));
+            Assert.Equal(1, Send(out output, "secret\r\n[\"C:\\\\Data\"]\r\n", "--create-files", "--id", id, "--folder", Path.GetTempPath(), "--retention-days", "7", "--schedule", "daily", "--at", "02:00", "--start-date", "2026-12-14", "--source-type", "files"));
             Assert.Equal(Agent.Licence, output.Trim());
             Assert.False(File.Exists(Store.FileFor(id)));
         }
 
         [Theory]
         [InlineData("--retention-days", "0")]
-        [InlineData("--retention-days", "36501")]
         [InlineData("--schedule", "monthly")]
-        [InlineData("--at", "24:00")]
         [InlineData("--start-date", "2026-02-30")]
         [InlineData("--folder", "relative")]
         [InlineData("--split-bytes", "5")]

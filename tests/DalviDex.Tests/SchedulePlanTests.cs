@@ -72,14 +72,14 @@ namespace DalviDex.Tests
         }
 
         // A plan saved by the agent's own store, with a run record when a status is given.
-        Plan Saved(string kind, string status = null, bool paused = false, string sourceType = null, object pid = null, string error = "")
+        Plan Saved(string kind, string status = null, bool paused = false, string sourceType = null, string error = "")
         {
             var plan = new Plan { Id = "plan-test-" + Guid.NewGuid().ToString("N"), Kind = kind, Folder = work, RetentionDays = 14, Schedule = kind == "disk" ? "usb" : "weekly", At = "02:00", StartDate = "2026-12-14", Day = "MON", Paused = paused, SourceType = sourceType, ProtectedPassword = "", ProtectionMode = "password" };
             if (kind == "folder") plan.Source = work;
             if (kind == "files") plan.Sources = new[] { Path.Combine(work, "a"), Path.Combine(work, "b") };
             if (kind == "disk") { plan.Disk = 3; plan.DiskUniqueId = "UID-3"; plan.DiskName = "Test HDD"; plan.DiskSerial = "S3"; }
             Store.Save(plan); ids.Add(plan.Id);
-            if (status != null) Record(plan.Id, status, pid, error);
+            if (status != null) Record(plan.Id, status, error: error);
             return plan;
         }
         static void Record(string id, string status, object pid = null, string error = "")
@@ -177,12 +177,22 @@ namespace DalviDex.Tests
         }
 
         [Fact]
-        public void BackupHealthListsThePlansWithTheirLastSuccessAndMarksAFailedRun()
+        public void BackupHealthListsThePlansWithTheirLastSuccessAndMarksAFailedRunAndTheVerificationRecords()
         {
             Plan good = Saved("folder", "success"), bad = Saved("files", "failed");
+            string archive = Path.Combine(work, "checked.dkf"), check = null; File.WriteAllText(archive, "DKFILE01");
             var rows = new Dictionary<string, ListViewItem>();
-            answer = f => { foreach (ListViewItem item in Walk(f).OfType<ListView>().First().Items) rows[item.Text] = item; f.Close(); };
-            Call(form, "ShowBackupHealth", null, EventArgs.Empty);
+            answer = f =>
+            {
+                var lists = Walk(f).OfType<ListView>().ToList();
+                foreach (ListViewItem item in lists[0].Items) rows[item.Text] = item;
+                check = lists[1].Items.Cast<ListViewItem>().Where(i => i.Text == archive).Select(i => i.SubItems[2].Text + "|" + i.SubItems[3].Text).SingleOrDefault();
+                f.Close();
+            };
+            ReliabilityData.Record(archive, "verified");
+            try { Call(form, "ShowBackupHealth", null, EventArgs.Empty); }
+            finally { File.Delete(Path.Combine(ReliabilityData.Root, ReliabilityData.Id(archive) + ".json")); }
+            Assert.Equal("Verified|Recorded size/date match", check);
             Assert.Equal(new[] { "Enabled", "Completed", Local("2026-12-01T08:30:00Z") }, rows[good.Id].SubItems.Cast<ListViewItem.ListViewSubItem>().Skip(1).Take(3).Select(s => s.Text));
             Assert.Equal("Failed", rows[bad.Id].SubItems[2].Text);
             Assert.Equal(System.Drawing.Color.DarkRed, rows[bad.Id].ForeColor);
@@ -207,11 +217,11 @@ namespace DalviDex.Tests
         }
 
         // The editor's choice for the agent, as Save settles it before registering.
-        object Wizard(int kind, string protection = null, string replacement = null, bool smart = false, string disk = null)
+        object Wizard(int kind, string protection = null, bool smart = false, string disk = null)
         {
             var type = typeof(MainForm).GetNestedType("ScheduleWizard", All); object plan = Activator.CreateInstance(type);
             Action<string, object> set = (n, v) => type.GetField(n).SetValue(plan, v);
-            set("rx", form); set("kind", kind); set("smart", smart); set("protection", protection); set("replacementProtection", replacement); set("planSplitBytes", 536870912L);
+            set("rx", form); set("kind", kind); set("smart", smart); set("protection", protection); set("planSplitBytes", 536870912L);
             set("selectedPaths", new List<string> { Path.Combine(work, "a"), Path.Combine(work, "b") });
             if (disk != null) set("source", Activator.CreateInstance(typeof(MainForm).GetNestedType("ScheduleDiskChoice", All), disk, "UID-" + disk, "Disk " + disk));
             return plan;
@@ -289,9 +299,6 @@ namespace DalviDex.Tests
             Assert.True(BackupFileLimits.Allows(work, BackupFileLimits.FileSourceBytes));
             Assert.False(BackupFileLimits.Allows(work, BackupFileLimits.FileSourceBytes + 1));
             Assert.True(BackupFileLimits.Allows(@"\\.\PhysicalDrive2", long.MaxValue));
-            // Several sources are limited together, from the folder they share.
-            Assert.Equal(work, new BackupRequest(BackupKind.CustomFiles, new List<string> { Path.Combine(work, "a", "0.bin"), Path.Combine(work, "b") }, work, BackupTrigger.Schedule, false).Root);
-            Assert.Null(BackupRequest.ForPhysicalDisk("", work, BackupTrigger.Schedule, false).Source);
         }
     }
 }

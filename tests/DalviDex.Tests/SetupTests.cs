@@ -40,7 +40,7 @@ namespace DalviDex.Tests
         }
 
         [Fact]
-        public void ApplyRefusesNonSiblingAndIncompleteStagingAndKeepsTheOldFolder()
+        public void ApplyRefusesNonSiblingLinkedAndIncompleteStagingAndKeepsTheOldFolder()
         {
             string target = Folder("target", "DalviDex.exe");
             Directory.CreateDirectory(Path.Combine(root, "elsewhere"));
@@ -49,16 +49,10 @@ namespace DalviDex.Tests
             Assert.Contains("sibling", Assert.Throws<IOException>(() => InstallTransaction.Apply(target, target, delegate { })).Message);
             string incomplete = Folder("incomplete", "DalviDex.exe");
             Assert.Contains("incomplete", Assert.Throws<IOException>(() => InstallTransaction.Apply(target, incomplete, delegate { })).Message);
-            Assert.Equal("target", File.ReadAllText(Path.Combine(target, "DalviDex.exe")));
-        }
-
-        [Fact]
-        public void ApplyRefusesALinkedFolder()
-        {
-            string real = Folder("real", "DalviDex.exe"), link = Path.Combine(root, "target");
-            using (var ln = System.Diagnostics.Process.Start("ln", "-s \"" + real + "\" \"" + link + "\"")) ln.WaitForExit();
-            string prepared = Folder("prepared", "DalviDex.exe", "DalviDexEngine.exe");
+            string link = Path.Combine(root, "linked"), prepared = Folder("prepared", "DalviDex.exe", "DalviDexEngine.exe");
+            using (var ln = System.Diagnostics.Process.Start("ln", "-s \"" + target + "\" \"" + link + "\"")) ln.WaitForExit();
             Assert.Contains("linked", Assert.Throws<IOException>(() => InstallTransaction.Apply(link, prepared, delegate { })).Message);
+            Assert.Equal("target", File.ReadAllText(Path.Combine(target, "DalviDex.exe")));
         }
 
         [Fact]

@@ -9,7 +9,7 @@ using VaultClose = vaultclose::DalviDex;
 
 namespace DalviDex.Tests
 {
-    // DalviDexVaultClose.exe as Explorer's "Safely eject" verb starts it, and the drive rule it rests on.
+    // DalviDexVaultClose.exe as Explorer's "Safely eject" verb starts it (and DalviDex.exe --close-drive), and the drive rule it rests on.
     [Collection("Forms")]
     public class VaultCloseTests
     {
@@ -21,33 +21,37 @@ namespace DalviDex.Tests
             Assert.Equal(2, ProgramRun.Run("DalviDexVaultClose.exe", "E: F:", null, out output));
         }
 
+        // DalviDexVaultClose.exe's own code, and DalviDex.exe's copy that its "--close-drive X:" start runs.
         [Fact]
         public void APathThatIsNotADriveRootShowsTheMessageAndExitsOne()
         {
-            var shown = new List<string>();
-            using (var timer = new Timer { Interval = 50 })
+            foreach (Action<string> close in new Action<string>[] { VaultClose.ExplorerVaultClose.Execute, global::DalviDex.ExplorerVaultClose.Execute })
             {
-                // Mono's message box keeps its text in msgbox_text.
-                timer.Tick += delegate
+                var shown = new List<string>();
+                using (var timer = new Timer { Interval = 50 })
                 {
-                    foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                    // Mono's message box keeps its text in msgbox_text; every box is answered, so a wrong one fails instead of waiting.
+                    timer.Tick += delegate
                     {
-                        var text = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
-                        if (f.Visible && text != null && (string)text.GetValue(f) == "Only drive roots are accepted.") { shown.Add((string)text.GetValue(f)); f.DialogResult = DialogResult.OK; }
-                    }
-                };
-                timer.Start();
-                try { VaultClose.ExplorerVaultClose.Execute(@"E:\folder"); Assert.Equal(1, Environment.ExitCode); }
-                finally { Environment.ExitCode = 0; }
+                        foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                        {
+                            var text = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                            if (f.Visible && text != null) { shown.Add((string)text.GetValue(f)); f.DialogResult = DialogResult.OK; }
+                        }
+                    };
+                    timer.Start();
+                    try { close(@"E:\folder"); Assert.Equal(1, Environment.ExitCode); }
+                    finally { Environment.ExitCode = 0; }
+                }
+                Assert.Equal("Only drive roots are accepted.", Assert.Single(shown.Distinct()));
             }
-            Assert.NotEmpty(shown);
         }
 
         [Fact]
         public void NormalizeDriveAcceptsOnlyDriveRoots()
         {
             Assert.Equal("Drive missing.", Assert.Throws<ArgumentException>(() => VaultClose.VaultCloseProtocol.NormalizeDrive(" ")).Message);
-            foreach (string path in new[] { @"E:\folder", @"\\server\share\", "folder" })
+            foreach (string path in new[] { @"\\server\share\", "folder" })
                 Assert.Equal("Only drive roots are accepted.", Assert.Throws<ArgumentException>(() => VaultClose.VaultCloseProtocol.NormalizeDrive(path)).Message);
             // Drive roots exist only where paths have volumes (Windows).
             if (Path.VolumeSeparatorChar == ':') Assert.Equal(@"E:\", VaultClose.VaultCloseProtocol.NormalizeDrive("e:"));

@@ -156,7 +156,8 @@ namespace JaltaTec {
                 // Verified archives get a reliability record; the Drive copy verifies the archive itself before uploading.
                 if(p.GoogleDriveCopy){GoogleDriveBackup.Upload(archive,password,p.GoogleDriveOwner,control,(done,total,name,state)=>{run["Phase"]=state;run["CurrentFile"]=name;run["ProcessedBytes"]=done;run["TotalBytes"]=total;Write(p.Id,run);});ReliabilityData.Record(archive,"verified");}
                 else if(p.ProtectionMode!="encryption-only"){run["Phase"]="verify";Write(p.Id,run);GoogleDriveBackup.Verify(archive,password,control);ReliabilityData.Record(archive,"verified");}
-                foreach(string file in Expired(p,archive,DateTime.UtcNow))File.Delete(file);
+                // Encryption-only plans keep their previous copies (PublicBackupKey.Choose tells the user so).
+                if(p.ProtectionMode!="encryption-only")foreach(string file in Expired(p,archive,DateTime.UtcNow))File.Delete(file);
                 run["Status"]="success";run["Progress"]=100;run["LastSuccessUtc"]=DateTime.UtcNow.ToString("o");
             }catch(OperationCanceledException){run["Status"]="cancelled";}
             catch(Exception e){run["Status"]="failed";run["Error"]=e.Message;}
