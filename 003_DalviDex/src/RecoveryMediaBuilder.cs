@@ -557,7 +557,7 @@ namespace DalviDex
 
                 string payload = Path.Combine(workspace, "media", "DalviDex");
                 Directory.CreateDirectory(payload);
-                foreach (string file in new[] { "DalviDexRecovery.exe", "DalviDexEngine.exe", "DalviDex.ico" })
+                foreach (string file in new[] { "DalviDexRecovery.exe", "DalviDex.exe", "DalviDexEngine.exe", "DalviDex.ico" })
                 {
                     string source = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file);
                     if (!File.Exists(source)) throw new FileNotFoundException(file + " kurulum klasöründe bulunamadı.", source);
