@@ -10,6 +10,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using DalviDex;
 using Xunit;
+using static DalviDex.Tests.FormTesting;
 
 namespace DalviDex.Tests;
 
@@ -69,18 +70,12 @@ public class GoogleDriveTests : IDisposable {
         timer.Tick += delegate { foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) if (f.Visible && !(f is MainForm)) act(f); };
         timer.Start(); try { run(); } finally { timer.Dispose(); }
     }
-    static IEnumerable<Control> All(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x))); }
-    static string Texts(Form f) { var box = f.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic); return (box != null ? box.GetValue(f) + "|" : "") + string.Join("|", All(f).Select(x => x.Text)); }
-    static object Call(object target, string name, params object[] args) {
-        try { return target.GetType().GetMethod(name, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(target, args); } catch (System.Reflection.TargetInvocationException e) { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(e.InnerException).Throw(); throw; }
-    }
-
     [Fact]
     public void SettingsDialogConnectsInTheBrowserShowsTheAccountAndDisconnects() {
         owner = DriveStore.Owner; string url = null, redirect = null; GoogleDriveClient.OpenBrowser = u => url = u; var seen = new List<string>();
         var form = new MainForm(false, null);
         Answer(f => {
-            string texts = Texts(f); Button button(string text) { return All(f).OfType<Button>().First(b => b.Text == text); }
+            string texts = Texts(f); Button button(string text) { return Descendants(f).OfType<Button>().First(b => b.Text == text); }
             if (seen.Count == 0 || seen[seen.Count - 1] != texts) seen.Add(texts);
             if (texts.Contains("Not connected.") && url == null) button("Connect Google Drive").PerformClick();
             else if (texts.Contains("Browser approval is open") && redirect == null) { redirect = Regex.Match(url, "redirect_uri=([^&]+)").Groups[1].Value; Task.Run(() => new WebClient().DownloadString(Uri.UnescapeDataString(redirect) + "?state=" + Regex.Match(url, "state=([^&]+)").Groups[1].Value + "&code=C1")); }

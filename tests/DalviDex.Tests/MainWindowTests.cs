@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using DalviDex;
 using Xunit;
+using static DalviDex.Tests.FormTesting;
 
 namespace DalviDex.Tests
 {
@@ -15,7 +16,6 @@ namespace DalviDex.Tests
     // (DalviDexEngine.exe beside DalviDex.exe). Modal dialogs are answered by the Dialogs timer.
     public class MainWindowTests : IDisposable
     {
-        const BindingFlags All = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
         readonly string work = Path.Combine(Path.GetTempPath(), "dalvidex-main-" + Guid.NewGuid().ToString("N"));
         readonly MainForm form;
         readonly Dialogs dialogs;
@@ -38,23 +38,7 @@ namespace DalviDex.Tests
             try { Directory.Delete(work, true); } catch { }
         }
 
-        static object Call(object target, string name, params object[] args)
-        {
-            var method = target.GetType().GetMethods(All).First(m => m.Name == name && m.GetParameters().Length == args.Length);
-            try { return method.Invoke(target, args); } catch (TargetInvocationException e) { throw e.InnerException; }
-        }
-        static T Get<T>(object target, string name)
-        {
-            var field = target.GetType().GetField(name, All);
-            return (T)(field != null ? field.GetValue(target) : target.GetType().GetProperty(name, All).GetValue(target));
-        }
         static void Set(object target, string name, object value) { target.GetType().GetField(name, All).SetValue(target, value); }
-        static void Pump(Func<bool> until, int seconds = 60)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!until() && clock.Elapsed.TotalSeconds < seconds) { Application.DoEvents(); Thread.Sleep(10); }
-            Assert.True(until(), "timed out");
-        }
         string Status { get { return Get<Label>(form, "status").Text; } }
         // Runs an engine command through MainForm.Run and waits until the window is idle again.
         string Run(string arguments, string input)
@@ -81,7 +65,6 @@ namespace DalviDex.Tests
             return archive;
         }
         static byte[] Bytes(int length) { var data = new byte[length]; new Random(7).NextBytes(data); return data; }
-        static IEnumerable<Control> Descendants(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x))); }
 
         [Fact]
         public void Window_OpensOnDashboard_AndEveryPageBuildsInEnglishAndTurkish()
@@ -391,11 +374,6 @@ namespace DalviDex.Tests
                     }
                 };
                 timer.Start();
-            }
-            static string Texts(Control c)
-            {
-                var box = c.GetType().GetField("msgbox_text", All);
-                return (box != null ? box.GetValue(c) + "|" : "") + string.Join("|", c.Controls.Cast<Control>().Select(x => x.Text + Texts(x)));
             }
             public void Dispose() { timer.Stop(); timer.Dispose(); }
         }

@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using DalviDex;
 using Xunit;
+using static DalviDex.Tests.FormTesting;
 
 namespace DalviDex.Tests
 {
@@ -108,7 +109,8 @@ namespace DalviDex.Tests
             {
                 Assert.Same(cleanup, cleanup.Add(process.Id));
                 Assert.True(Directory.Exists(folder));
-                Assert.Null(TempCleanup.AfterProcesses(new[] { process.Id }));
+                // Other folders of this user may still wait in the list; this one must be gone.
+                TempCleanup.AfterProcesses(new[] { process.Id });
             }
             Assert.False(Directory.Exists(folder));
         }
@@ -164,7 +166,6 @@ namespace DalviDex.Tests
             Assert.False(RebootProtectionPolicy.EditionSupported("Professional"));
         }
 
-        const BindingFlags All = BindingFlags.Instance | BindingFlags.NonPublic;
         // Runs act on a main window; every dialog it opens goes to answer, which closes it.
         void OnForm(Action<MainForm> act, Action<Form> answer)
         {
@@ -186,11 +187,6 @@ namespace DalviDex.Tests
                 ((System.Windows.Forms.Timer)form.GetType().GetField("operationTimer", All).GetValue(form)).Dispose();
             }
         }
-        static object Call(object target, string name, params object[] args)
-        {
-            try { return target.GetType().GetMethod(name, All).Invoke(target, args); } catch (TargetInvocationException e) { throw e.InnerException; }
-        }
-
         [Fact]
         public void RestartProtectionDialogShowsAnUnsupportedEditionWithNothingToChange()
         {

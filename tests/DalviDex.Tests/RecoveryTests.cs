@@ -9,6 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using DalviDexRecovery;
 using Xunit;
+using static DalviDex.Tests.FormTesting;
 
 namespace DalviDex.Tests
 {
@@ -17,7 +18,6 @@ namespace DalviDex.Tests
     [Collection("Forms")]
     public class RecoveryTests : IDisposable
     {
-        const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
         readonly string work = Path.Combine(Path.GetTempPath(), "dalvidex-recovery-" + Guid.NewGuid().ToString("N"));
         readonly string disks;
         readonly List<string> seen = new List<string>();
@@ -59,18 +59,6 @@ namespace DalviDex.Tests
         {
             File.WriteAllBytes(Path.Combine(disks, "disk" + number + ".img"), Enumerable.Range(0, 2 << 20).Select(i => (byte)(i * number % 251)).ToArray());
             File.WriteAllText(Path.Combine(disks, "disk" + number + ".json"), "{\"Number\":" + number + ",\"FriendlyName\":\"Disk " + number + "\",\"SerialNumber\":\"S" + number + "\",\"UniqueId\":\"U" + number + "\",\"MediaType\":\"" + media + "\",\"BusType\":\"" + bus + "\"" + flags + ",\"Volumes\":[]}");
-        }
-        static string Texts(Control c)
-        {
-            var box = c.GetType().GetField("msgbox_text", All);
-            return (box != null ? box.GetValue(c) + "|" : "") + string.Join("|", c.Controls.Cast<Control>().Select(x => x.Text + Texts(x)));
-        }
-        static IEnumerable<Control> Descendants(Control c) { return c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(Descendants(x))); }
-        static void Pump(Func<bool> until, int seconds = 60)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!until() && clock.Elapsed.TotalSeconds < seconds) { Application.DoEvents(); Thread.Sleep(10); }
-            Assert.True(until(), "timed out");
         }
         T Field<T>(string name) { return (T)typeof(RecoveryForm).GetField(name, All).GetValue(form); }
         ListView DiskList { get { return Field<ListView>("disks"); } }

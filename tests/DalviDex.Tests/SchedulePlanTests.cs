@@ -10,6 +10,7 @@ using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
+using static DalviDex.Tests.FormTesting;
 using Agent = agent::JaltaTec.Program;
 using Plan = agent::JaltaTec.Plan;
 using Store = agent::JaltaTec.Store;
@@ -24,7 +25,6 @@ namespace DalviDex.Tests
     [Collection("Plans folder")]
     public class SchedulePlanTests : IDisposable
     {
-        const BindingFlags All = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
         static SchedulePlanTests() { Environment.SetEnvironmentVariable("PATH", AppDomain.CurrentDomain.BaseDirectory + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH")); }
         // One main window for all these tests, as in the program: a closed window's timers would go on ticking.
         static MainForm shared;
@@ -56,21 +56,6 @@ namespace DalviDex.Tests
         }
 
         static void Press(Form f, params string[] texts) { var b = f.Controls.OfType<Button>().FirstOrDefault(x => texts.Contains(x.Text)); if (b != null) b.PerformClick(); else f.Close(); }
-        static string Texts(Control c) { var box = c.GetType().GetField("msgbox_text", All); return (box != null ? box.GetValue(c) + "|" : "") + string.Join("|", c.Controls.Cast<Control>().Select(x => x.Text + Texts(x))); }
-        static object Call(object target, string name, params object[] args)
-        {
-            var type = target as Type ?? target.GetType();
-            try { return type.GetMethods(All).First(m => m.Name == name && m.GetParameters().Length == args.Length).Invoke(target is Type ? null : target, args); }
-            catch (TargetInvocationException e) { throw e.InnerException; }
-        }
-        static T Get<T>(object target, string name) { var f = target.GetType().GetField(name, All); return (T)(f != null ? f.GetValue(target) : target.GetType().GetProperty(name, All).GetValue(target)); }
-        static void Pump(Func<bool> until, int seconds)
-        {
-            var clock = Stopwatch.StartNew();
-            while (!until() && clock.Elapsed.TotalSeconds < seconds) { Application.DoEvents(); Thread.Sleep(20); }
-            Assert.True(until(), "timed out");
-        }
-
         // A plan saved by the agent's own store, with a run record when a status is given.
         Plan Saved(string kind, string status = null, bool paused = false, string sourceType = null, string error = "")
         {
@@ -91,8 +76,7 @@ namespace DalviDex.Tests
         ListView List { get { return Get<ListView>(form, "scheduleList"); } }
         string[] Row(string id) { var item = List.Items.Cast<ListViewItem>().FirstOrDefault(i => i.Text == id); return item == null ? null : item.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text).ToArray(); }
         void Select(string id) { foreach (ListViewItem item in List.Items) item.Selected = item.Text == id; }
-        static IEnumerable<Control> Walk(Control c) { yield return c; foreach (Control x in c.Controls) foreach (var y in Walk(x)) yield return y; }
-        void Click(string text) { typeof(Button).GetMethod("OnClick", All).Invoke(Walk(form).OfType<Button>().First(b => b.Text == text), new object[] { EventArgs.Empty }); Application.DoEvents(); }
+        void Click(string text) { typeof(Button).GetMethod("OnClick", All).Invoke(Descendants(form).OfType<Button>().First(b => b.Text == text), new object[] { EventArgs.Empty }); Application.DoEvents(); }
         void Page(string name) { Call(form, "ShowPage", name); }
         static string Local(string utc) { return DateTime.Parse(utc, null, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss"); }
 
@@ -169,11 +153,11 @@ namespace DalviDex.Tests
         public void SmartBackupCardFollowsThePausedStateOfTheSmartPlans()
         {
             Plan plan = Saved("files", paused: true, sourceType: "smart-user");
-            Func<string> title = () => { Page("Smart Backup"); return Walk(form).OfType<Label>().First(l => l.Text.StartsWith("SMART BACKUP")).Text; };
+            Func<string> title = () => { Page("Smart Backup"); return Descendants(form).OfType<Label>().First(l => l.Text.StartsWith("SMART BACKUP")).Text; };
             Assert.Equal("SMART BACKUP IS PAUSED", title());
             plan.Paused = false; Store.Save(plan);
             Assert.Equal("SMART BACKUP IS ACTIVE", title());
-            Assert.Contains(Walk(form).OfType<Button>(), b => b.Text == "Manage Smart Backup");
+            Assert.Contains(Descendants(form).OfType<Button>(), b => b.Text == "Manage Smart Backup");
         }
 
         [Fact]
@@ -184,7 +168,7 @@ namespace DalviDex.Tests
             var rows = new Dictionary<string, ListViewItem>();
             answer = f =>
             {
-                var lists = Walk(f).OfType<ListView>().ToList();
+                var lists = Descendants(f).OfType<ListView>().ToList();
                 foreach (ListViewItem item in lists[0].Items) rows[item.Text] = item;
                 check = lists[1].Items.Cast<ListViewItem>().Where(i => i.Text == archive).Select(i => i.SubItems[2].Text + "|" + i.SubItems[3].Text).SingleOrDefault();
                 f.Close();
