@@ -29,7 +29,7 @@
 //                                                  which then open with the SDXOPEN2:/SDXKEY1: form of its key file)
 //   ArchiveWriter.Create(path, magic, credential, CompressionLevel) -> .Payload (BinaryWriter); Dispose() finishes the file
 //   ArchiveReader.Open(path, credential)        -> .Magic, .Payload (BinaryReader), VerifyEnd() checks every remaining record
-//   Storage.Commit(tempPath, outPath, splitBytes) / Storage.OpenRead(path) / Storage.Resolve(path) / Storage.Delete(path)
+//   Storage.Commit(tempPath, outPath, splitBytes) / Storage.OpenRead(path) / Storage.Resolve(path)
 //   FileArchive: Write* helpers and Read(reader, entry => Stream or null) -> list of ArchiveEntry (Path,IsFolder,Size,
 //                Sha256,CreatedUtc,ModifiedUtc,AccessedUtc,Attributes)
 //   Vault.Create(path, credential, capacity) / Vault.Open(path, credential): Items (relative '/' path -> VaultItem, case-
@@ -294,12 +294,6 @@ namespace DalviDexEngine {
             path = Resolve(path);
             var parts = Parts(path);
             return parts == null ? (Stream)File.OpenRead(path) : new ConcatStream(parts, ReportParts);
-        }
-        // Removes an archive and, for a split index, its parts.
-        public static void Delete(string path) {
-            if (!File.Exists(path)) return;
-            try { foreach (var p in Parts(path) ?? new List<string>()) File.Delete(p); } catch (InvalidDataException) { }
-            File.Delete(path);
         }
         // When set (by the engine), reading a split set prints DALVIDEX_PART_PROGRESS={"done","total","part","parts","elapsed",
         // "rate","phase":"part-verify"} on stderr as each part is finished (protocols.md §1.6).

@@ -67,7 +67,7 @@ namespace DalviDexEngine {
         internal static void Zero(Stream to, long count, Progress progress) { Copy(new ZeroStream(), to, count, progress); }
         sealed class ZeroStream : MemoryStream { public override int Read(byte[] b, int o, int c) { Array.Clear(b, o, c); return c; } }
 
-        static void NotSystem(Disk d) { if (d.IsSystem || d.IsBoot) throw new InvalidOperationException("Disk " + d.Number + " is the system disk."); }
+        internal static void NotSystem(Disk d) { if (d.IsSystem || d.IsBoot) throw new InvalidOperationException("Disk " + d.Number + " is the system disk."); }
 
         // clone --take-offline --source a --target b [--verify]; stdin "KOPYALA DISK a HEDEF b".
         public static int Clone(string[] args) {

@@ -96,7 +96,7 @@ namespace DalviDexEngine {
             string credential = Program.ReadCredential();
             Program.Confirm(Program.ReadLine(), "SIL DISK " + n);
             Disk d = Devices.Get(n);
-            if (d.IsSystem || d.IsBoot) throw new InvalidOperationException("Disk " + n + " is the running system disk.");
+            Devices.NotSystem(d);
             var info = WriteBack(Archive(args), credential, d.Image, 0, d.Size, i => null, () => d.SetOffline(true));
             d.Volumes = info.Kind == "disk" ? info.Volumes.Select(v => new VolumeInfo { Drive = "", Offset = v.Offset, Size = v.Size }).ToList() : new System.Collections.Generic.List<VolumeInfo>();
             d.Save();

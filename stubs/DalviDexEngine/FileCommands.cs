@@ -74,9 +74,9 @@ namespace DalviDexEngine {
             using (var a = ArchiveReader.Open(archive, credential)) {
                 if (a.Magic != FileArchive.Magic) throw new InvalidDataException("Not a file archive.");
                 FileArchive.ReadMeta(a.Payload);
-                var p = new Progress(phase, archive, new FileInfo(Storage.Resolve(archive)).Length);
+                long size = new FileInfo(Storage.Resolve(archive)).Length; var p = new Progress(phase, archive, size);
                 var list = FileArchive.Read(a.Payload, target, null);
-                a.VerifyEnd(); p.Add(new FileInfo(Storage.Resolve(archive)).Length);
+                a.VerifyEnd(); p.Add(size);
                 return list;
             }
         }

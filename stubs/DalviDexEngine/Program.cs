@@ -10,7 +10,7 @@ using System.Text;
 namespace DalviDexEngine {
     public static class Program {
         internal static long SplitBytes;
-        internal static bool DesktopConfirm, PasswordStdin;
+        internal static bool PasswordStdin;
 
         static int Main(string[] argv) {
             Console.OutputEncoding = new UTF8Encoding(false); Storage.ReportParts = true;
@@ -19,7 +19,7 @@ namespace DalviDexEngine {
                 string flag = args[0]; args.RemoveAt(0);
                 if (flag == "--split-bytes") { SplitBytes = long.Parse(args[0]); args.RemoveAt(0); }
                 else if (flag == "--control-file") { OperationControlFile.Path = args[0]; args.RemoveAt(0); }
-                else if (flag == "--desktop-confirm") DesktopConfirm = true;
+                else if (flag == "--desktop-confirm") { } // confirmation phrases are always read from standard input here
                 else if (flag == "--password-stdin") PasswordStdin = true;
                 else return Fail("Unknown option " + flag);
             }

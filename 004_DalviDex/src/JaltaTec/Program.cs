@@ -91,8 +91,7 @@ namespace JaltaTec {
         /// be the one the window chose.
         /// </summary>
         static void Disk(Plan p){
-            var text=new StringBuilder();Engine("list","",null,line=>text.AppendLine(line));
-            var disk=((object[])new JavaScriptSerializer().DeserializeObject(text.ToString())).Cast<Dictionary<string,object>>().FirstOrDefault(d=>Convert.ToString(d["Number"],CultureInfo.InvariantCulture)==p.Disk.ToString(CultureInfo.InvariantCulture));
+            var disk=((object[])new JavaScriptSerializer().DeserializeObject(CommandRunner.InvokeSafe(null,"list","",null))).Cast<Dictionary<string,object>>().FirstOrDefault(d=>Convert.ToString(d["Number"],CultureInfo.InvariantCulture)==p.Disk.ToString(CultureInfo.InvariantCulture));
             if(disk==null||(disk.ContainsKey("UniqueId")?Convert.ToString(disk["UniqueId"]):"")!=(p.DiskUniqueId??""))throw new InvalidOperationException(T("Select a source disk.","Kaynak disk seçin."));
             p.DiskName=Convert.ToString(disk["FriendlyName"]);p.DiskSerial=Convert.ToString(disk["SerialNumber"]);p.DiskSize=Convert.ToInt64(disk["Size"]);
         }
@@ -177,7 +176,7 @@ namespace JaltaTec {
         }
         static void Engine(string arguments,string input,string control,Action<string> line){
             var psi=new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"DalviDexEngine.exe"),arguments){UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=Encoding.UTF8,StandardErrorEncoding=Encoding.UTF8};
-            if(control!=null)psi.EnvironmentVariables["DALVIDEX_CONTROL_FILE"]=control;
+            psi.EnvironmentVariables["DALVIDEX_CONTROL_FILE"]=control;
             using(var process=Process.Start(psi)){
                 var error=process.StandardError.ReadToEndAsync();process.StandardInput.Write(input);process.StandardInput.Close();
                 string text;while((text=process.StandardOutput.ReadLine())!=null)line(text);process.WaitForExit();
