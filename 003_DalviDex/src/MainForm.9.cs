@@ -292,7 +292,7 @@ namespace DalviDex
                     // layout that sha256sum reads; on failure CompleteDatabaseBackup gets a null
                     // path.
                     Run("--password-stdin file-backup --out " + Quote(save.FileName) + " " + string.Join(" ", picker.FileNames.Select(Quote).ToArray()), password + "\r\n",
-                        result => { File.WriteAllText(save.FileName + ".sha256", result + "  " + Path.GetFileName(save.FileName) + Environment.NewLine); CompleteDatabaseBackup(save.FileName, picker.FileNames, stopped); }, () => CompleteDatabaseBackup(null, picker.FileNames, stopped));
+                        result => { File.WriteAllText(save.FileName + ".sha256", result.Trim() + "  " + Path.GetFileName(save.FileName) + Environment.NewLine); CompleteDatabaseBackup(save.FileName, picker.FileNames, stopped); }, () => CompleteDatabaseBackup(null, picker.FileNames, stopped));
                 }
             }
         }

@@ -14,7 +14,7 @@ namespace DalviDex.Tests
 {
     // The main window's jobs, driven through MainForm's own members with the engine stand-in
     // (DalviDexEngine.exe beside DalviDex.exe). Modal dialogs are answered by the Dialogs timer.
-    public class MainWindowTests : IDisposable
+    public partial class MainWindowTests : IDisposable
     {
         readonly string work = Path.Combine(Path.GetTempPath(), "dalvidex-main-" + Guid.NewGuid().ToString("N"));
         readonly MainForm form;
@@ -49,12 +49,13 @@ namespace DalviDex.Tests
             Application.DoEvents();
             return result;
         }
-        string Disk(byte[] image)
+        // A stand-in disk N of DALVIDEX_STANDIN_DISKS; volumes is its JSON "Volumes" array.
+        string Disk(byte[] image, int number = 1, string media = "HDD", bool system = false, string volumes = "[]")
         {
             string folder = Path.Combine(work, "disks"); Directory.CreateDirectory(folder);
-            File.WriteAllBytes(Path.Combine(folder, "disk1.img"), image);
-            File.WriteAllText(Path.Combine(folder, "disk1.json"), "{\"Number\":1,\"FriendlyName\":\"Test HDD\",\"SerialNumber\":\"S1\",\"UniqueId\":\"UID-1\",\"MediaType\":\"HDD\",\"BusType\":\"SATA\",\"IsBoot\":false,\"IsSystem\":false,\"IsOffline\":false,\"Volumes\":[]}");
-            return Path.Combine(folder, "disk1.img");
+            File.WriteAllBytes(Path.Combine(folder, "disk" + number + ".img"), image);
+            File.WriteAllText(Path.Combine(folder, "disk" + number + ".json"), "{\"Number\":" + number + ",\"FriendlyName\":\"Test " + media + "\",\"SerialNumber\":\"S" + number + "\",\"UniqueId\":\"UID-" + number + "\",\"MediaType\":\"" + media + "\",\"BusType\":\"SATA\",\"IsBoot\":false,\"IsSystem\":" + (system ? "true" : "false") + ",\"IsOffline\":false,\"Volumes\":" + volumes + "}");
+            return Path.Combine(folder, "disk" + number + ".img");
         }
         string DiskArchive(byte[] image, string password)
         {
@@ -154,7 +155,7 @@ namespace DalviDex.Tests
             int shown = -1;
             dialogs.Handle = f =>
             {
-                if (f is KeyPasswordDialog) { f.Controls.OfType<TextBox>().First(t => t.UseSystemPasswordChar).Text = "pw-4"; f.Controls.OfType<Button>().First(b => b.Text == "Unlock").PerformClick(); return true; }
+                if (Password(f, "pw-4")) return true;
                 if (f.Text.StartsWith("DalviDex Archive Explorer")) { shown = f.Controls.OfType<ListView>().Single().Items.Count; f.Close(); return true; }
                 return false;
             };
@@ -170,8 +171,7 @@ namespace DalviDex.Tests
             dialogs.Handle = f =>
             {
                 if (f.Text.StartsWith("DalviDex Disk Image")) { f.BeginInvoke(new Action(f.Controls.OfType<Button>().First(b => b.Text == "Verify").PerformClick)); return true; }
-                if (f is KeyPasswordDialog) { f.Controls.OfType<TextBox>().First(t => t.UseSystemPasswordChar).Text = "pw-8"; f.Controls.OfType<Button>().First(b => b.Text == "Unlock").PerformClick(); return true; }
-                return false;
+                return Password(f, "pw-8");
             };
             form.AcceptInstance(archive, false);
             Pump(() => dialogs.Seen.Any(d => d.Contains("Disk image verified.")));
@@ -187,13 +187,7 @@ namespace DalviDex.Tests
             File.WriteAllText(vault, "vault");
             foreach (string archive in new[] { backup, vault })
             {
-                dialogs.Handle = f =>
-                {
-                    var name = Descendants(f).OfType<ComboBox>().FirstOrDefault(c => c.DropDownStyle == ComboBoxStyle.DropDown);
-                    if (name != null) { name.Text = archive; Descendants(f).OfType<Button>().First(b => b.Text.Trim('&') == "Open").PerformClick(); return true; }
-                    if (f is KeyPasswordDialog) { f.Controls.OfType<TextBox>().First(t => t.UseSystemPasswordChar).Text = "pw-9"; f.Controls.OfType<Button>().First(b => b.Text == "Unlock").PerformClick(); return true; }
-                    return false;
-                };
+                dialogs.Handle = f => FileDialog(f, archive) || Password(f, "pw-9");
                 Call(form, "RecoveryReadiness", null, EventArgs.Empty);
                 Pump(() => !Get<bool>(form, "busy"));
             }
