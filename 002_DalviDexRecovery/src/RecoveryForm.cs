@@ -200,7 +200,7 @@ namespace DalviDexRecovery
             if (save.ShowDialog(this) != DialogResult.OK)return;
             string pass = Ask("Archive password", "Enter the archive password:", true);
             if (pass == null)return;
-            // The engine reads the password and this confirmation phrase from stdin, one per line.
+            // The engine reads this confirmation phrase, then the password, from stdin, one per line.
             string phrase="DISK "+disk;
             if(MessageBox.Show(this,"Source disk "+disk+" will be imaged in full. Source data will not be modified.\n\nDo you want to continue?","Confirm disk backup",MessageBoxButtons.OKCancel,MessageBoxIcon.Information,MessageBoxDefaultButton.Button2)!=DialogResult.OK)return;
             // Quotes in the path are backslash-escaped to keep it one argument. With

@@ -22,7 +22,8 @@ namespace DalviDex {
         /// </summary>
         internal static string NormalizeDrive(string path) {
             if(string.IsNullOrWhiteSpace(path)) throw new ArgumentException("Drive missing.");
-            string full = Path.GetFullPath(path); string root = Path.GetPathRoot(full);
+            // A bare "d:" means the root, not the working folder that drive has.
+            string full = Path.GetFullPath(path.Length == 2 && path[1] == ':' ? path + "\\" : path); string root = Path.GetPathRoot(full);
             if(root.Length != 3 || root[1] != ':' || root[2] != '\\' || !char.IsLetter(root[0])
                 || !string.Equals(full.TrimEnd('\\'), root.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
                 throw new ArgumentException("Only drive roots are accepted.");
@@ -84,9 +85,10 @@ namespace DalviDex {
         } catch (Exception) {
                 } finally {
                     try { pipe.Dispose(); } catch { }
-                } if(!stopped) { try { pipe=Create(); } catch { return; } }
+                } if(!stopped) { try { NamedPipeServerStream next=Create(); lock(thread) { if(stopped) next.Dispose(); else pipe=next; } } catch { return; } }
         } }
-        public void Dispose() { stopped=true; try { pipe.Dispose(); } catch { }
+        // The lock makes a pipe created by Serve either visible here or disposed there.
+        public void Dispose() { lock(thread) stopped=true; try { pipe.Dispose(); } catch { }
             // Join is skipped when Dispose runs on the serving thread, for example from the
             // completed callback, which would otherwise deadlock.
             if(!ReferenceEquals(Thread.CurrentThread,thread)) thread.Join(3500); }

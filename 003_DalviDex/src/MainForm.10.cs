@@ -39,14 +39,14 @@ namespace DalviDex
                     CreateNoWindow = true,
                     RedirectStandardError = true
                 });
-                // EnableRaisingEvents must be set for Exited to fire. The handler then collects
-                // stderr once the node dies.
+                // EnableRaisingEvents must be set for Exited to fire. Stderr is drained while the
+                // node runs, so a full pipe buffer cannot block it; the handler adds it once the
+                // node dies.
+                var stderr = privatePeer.StandardError.ReadToEndAsync();
                 privatePeer.EnableRaisingEvents = true;
                 privatePeer.Exited += (exitSender, exitArgs) =>
                 {
-                    // Stderr is read only after exit. A node that writes a lot of stderr while
-                    // running may block once the pipe buffer fills.
-                    var log = privatePeer.StandardError.ReadToEnd();
+                    var log = stderr.Result;
                     if (!string.IsNullOrWhiteSpace(log)) Add(log);
                 };
                 SetState("Private node started · TCP 48731 · Windows network permission may be required",

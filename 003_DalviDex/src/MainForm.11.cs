@@ -184,10 +184,11 @@ namespace DalviDex
                     if (kind.SelectedIndex == 1 && !cloud) folder.Text = BackupDirectory();
                     idle.Enabled = kind.SelectedIndex >= 1; if (!idle.Enabled) idle.Checked = false;
                     pathRow.Visible = kind.SelectedIndex != 0; source.Visible = kind.SelectedIndex == 0;
-                    // Both candidates are placed in the same cell, so whichever one is visible
-                    // fills the Source row after a type change.
-                    grid.SetCellPosition(pathRow, new TableLayoutPanelCellPosition(1, 2));
-                    grid.SetCellPosition(source, new TableLayoutPanelCellPosition(1, 2));
+                    // Both candidates are placed in the same cell (the one the grid was not built
+                    // with is added here), so whichever one is visible fills the Source row after a
+                    // type change.
+                    grid.Controls.Add(pathRow, 1, 2);
+                    grid.Controls.Add(source, 1, 2);
                     if (kind.SelectedIndex == 1 && !editing && pathsText.Text.Length == 0) refreshPaths();
                 };
                 var note = new Label { Text = cloud
@@ -224,6 +225,7 @@ namespace DalviDex
                         planSplitBytes = mode.SelectedIndex == 0 ? 0 : FallbackFileSplitter.DefaultBytes;
                         advanced.Text = planSplitBytes > 0 ? T("Advanced · ", "Gelişmiş · ") + SplitLabel(planSplitBytes) : T("Advanced options", "Gelişmiş seçenekler");
                     }
+                    ask.Dispose(); ask.Font.Dispose();
                 };
                 dialog.Controls.Add(advanced);
                 var save = new Button { Text = T("Save plan", "Planı kaydet"), Location = new Point(448, 614), Size = new Size(145, 36), BackColor = accent, ForeColor = Color.White, FlatStyle = FlatStyle.Flat };
@@ -492,7 +494,8 @@ namespace DalviDex
                     string line = raw.Trim();
                     if (!line.StartsWith("DRIVE=", StringComparison.OrdinalIgnoreCase)) continue;
                     line = line.Substring(6);
-                    drive = line.Split(',')[0];
+                    // The script prints bare letters; the root gets its colon and backslash here.
+                    drive = line.Split(',')[0] + @":\";
                     break;
                 }
                 if (drive.Length > 0) { WindowsSafeLocation.Secure(drive); BackupRoot.SecurePath = drive + (drive.EndsWith(@"\") ? "" : @"\") + "DalviDex-Secure\\"; }
@@ -569,6 +572,7 @@ namespace DalviDex
             public string Drive;
             public string Archive;
             public bool Writable;
+            public System.Threading.Tasks.Task<string> Acknowledgment;
 
             public override string ToString()
             {

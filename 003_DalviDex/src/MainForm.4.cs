@@ -106,19 +106,19 @@ namespace DalviDex
           { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
           // Stdout is read fully before stderr, so a script that wrote heavily to stderr could
           // block here. Both streams are small for this query.
-          var p = Process.Start(psi); string output = p.StandardOutput.ReadToEnd(); string error = p.StandardError.ReadToEnd(); p.WaitForExit();
+          using (var p = Process.Start(psi)) { string output = p.StandardOutput.ReadToEnd(); string error = p.StandardError.ReadToEnd(); p.WaitForExit();
           if (p.ExitCode != 0) throw new Exception(error);
           // Splitting on both CR and LF with RemoveEmptyEntries turns CRLF output into one name
           // per line. Empty output gives an empty array, not a single blank entry.
-          return output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+          return output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries); }
       }
       private string[] AllSqlServices()
       {
           var psi = new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -Command \"[Console]::OutputEncoding=[Text.Encoding]::UTF8; @(Get-Service | Where-Object { $_.Name -like 'MSSQL*' -or $_.Name -like 'SQLAgent*' } | Select-Object -ExpandProperty Name) -join [Environment]::NewLine\"")
           { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
-          var p = Process.Start(psi); string output = p.StandardOutput.ReadToEnd(); string error = p.StandardError.ReadToEnd(); p.WaitForExit();
+          using (var p = Process.Start(psi)) { string output = p.StandardOutput.ReadToEnd(); string error = p.StandardError.ReadToEnd(); p.WaitForExit();
           if (p.ExitCode != 0) throw new Exception(error);
-          return output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+          return output.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries); }
       }
       private void SetServices(IEnumerable<string> services, bool start)
       {
@@ -131,8 +131,8 @@ namespace DalviDex
               { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, StandardErrorEncoding = Encoding.UTF8 };
               // Stderr is read to the end before WaitForExit. Waiting first could deadlock once
               // the redirected pipe buffer fills.
-              var p = Process.Start(psi); string error = p.StandardError.ReadToEnd(); p.WaitForExit();
-              if (p.ExitCode != 0) throw new Exception(service + ": " + error.Trim());
+              using (var p = Process.Start(psi)) { string error = p.StandardError.ReadToEnd(); p.WaitForExit();
+              if (p.ExitCode != 0) throw new Exception(service + ": " + error.Trim()); }
           }
       }
       private string[] PrepareDatabaseBackup(IEnumerable<string> paths)
@@ -143,10 +143,11 @@ namespace DalviDex
           string[] services = RunningSqlServices();
           string message = services.Length == 0 ? "Database files were found, but no running SQL Server service was detected." : "Database files were found. DalviDex must temporarily stop these services for a consistent file copy:\n\n" + string.Join("\n", services) + "\n\nThey will be restarted even if the backup fails.";
           if (MessageBox.Show(this, message + "\n\nContinue?", "Database-aware backup", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.OK) return null;
-          // Services are stopped only after the user confirms. If a stop fails partway,
-          // SetServices throws and the services listed before it stay stopped, because the caller
-          // only restarts through Run's callback.
-          if (services.Length > 0) SetServices(services, false);
+          // Services are stopped only after the user confirms, agents (SQLAgent*, listed after
+          // the MSSQL* engines they depend on) first. If a stop fails partway, the services are
+          // started again and the failure is shown; the backup does not run.
+          try { if (services.Length > 0) SetServices(System.Linq.Enumerable.Reverse(services), false); }
+          catch (Exception ex) { try { RestartServices(services); } catch { } MessageBox.Show(this, ex.Message, "Database-aware backup", MessageBoxButtons.OK, MessageBoxIcon.Error); return null; }
           return services;
       }
       private void RestartServices(IEnumerable<string> services) { SetServices(services, true); }
@@ -295,8 +296,8 @@ namespace DalviDex
           // Set-Disk is run with -ErrorAction Stop so a failure shows as a nonzero exit code. The
           // stderr text, if any, becomes the exception message.
           var psi = new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -Command \"Set-Disk -Number " + disk + " -IsOffline $" + (offline ? "true" : "false") + " -ErrorAction Stop\"") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true };
-          var p = Process.Start(psi); string err = p.StandardError.ReadToEnd(); p.WaitForExit();
-          if (p.ExitCode != 0) throw new Exception(string.IsNullOrWhiteSpace(err) ? "The disk state could not be changed." : err.Trim());
+          using (var p = Process.Start(psi)) { string err = p.StandardError.ReadToEnd(); p.WaitForExit();
+          if (p.ExitCode != 0) throw new Exception(string.IsNullOrWhiteSpace(err) ? "The disk state could not be changed." : err.Trim()); }
       }
       private void RunSsdSanitize(int disk, string bus, bool restoreOnline)
       {
@@ -327,8 +328,8 @@ namespace DalviDex
           worker.DoWork += delegate(object sender, System.ComponentModel.DoWorkEventArgs e)
           {
               var psi = new ProcessStartInfo(agent, "list") { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8, StandardErrorEncoding = Encoding.UTF8 };
-              var p = Process.Start(psi); string output = p.StandardOutput.ReadToEnd(); string error = p.StandardError.ReadToEnd(); p.WaitForExit();
-              if (p.ExitCode != 0) throw new Exception(error.Trim()); e.Result = output;
+              using (var p = Process.Start(psi)) { string output = p.StandardOutput.ReadToEnd(); string error = p.StandardError.ReadToEnd(); p.WaitForExit();
+              if (p.ExitCode != 0) throw new Exception(error.Trim()); e.Result = output; }
           };
           worker.RunWorkerCompleted += delegate(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
           {

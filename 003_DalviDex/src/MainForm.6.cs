@@ -133,17 +133,18 @@ namespace DalviDex {
                         waiting.Show(this);
                         var watcher = new System.ComponentModel.BackgroundWorker();
                         watcher.DoWork += delegate {
-                            // The first report always uses progress code 800, and the handler
-                            // below keys on that value. If the deny step throws, the same code is
-                            // reported with a zero payload, so the wait for the helper still goes
+                            // Progress code 800 shows the blocking step while it runs; a second
+                            // report, once it is done, shows its result. If the deny step throws,
+                            // only the first report stands, and the wait for the helper still goes
                             // ahead.
-                            try { watcher.ReportProgress(800, DenyFileVaultArchiveReads(archive)); } catch { watcher.ReportProgress(800, 0); }
+                            watcher.ReportProgress(800);
+                            try { watcher.ReportProgress(100, DenyFileVaultArchiveReads(archive)); } catch { }
                             // The watcher checks up to 36 times with a 20-second sleep between
                             // checks, so it waits about 12 minutes (36 × 20 s) before it asks the
                             // helper to unmount on its own. It stops early if the helper exits or
                             // reports that it is closing.
                             for (int i = 0; i < 36; i++) {
-                                try { if (helper.HasExited || (!string.IsNullOrEmpty(helper.StandardOutput.Peek().ToString()) && helper.StandardOutput.ReadLine() == "DALVIDEX_MOUNT_CLOSING")) return; }
+                                try { if (helper.HasExited || (helper.StandardOutput.Peek() >= 0 && helper.StandardOutput.ReadLine() == "DALVIDEX_MOUNT_CLOSING")) return; }
                                 catch { return; }
                                 System.Threading.Thread.Sleep(20000);
                             }
@@ -184,8 +185,11 @@ namespace DalviDex {
                     mount.Input.WriteLine("unmount");
                     mount.Input.Flush();
                     if (mount.Writable) {
-                        var acknowledgment = mount.Process.StandardOutput.ReadLineAsync();
-                        if (!acknowledgment.Wait(5000) || acknowledgment.Result != "DALVIDEX_MOUNT_CLOSING") { MessageBox.Show(this, T("The vault is still in use. Finish copying and close documents opened from this drive, then lock it again.", "Kasa hâlâ kullanılıyor. Kopyalamayı bitirin ve bu sürücüden açılan belgeleri kapatın; ardından yeniden kilitleyin."), "DalviDex", MessageBoxButtons.OK, MessageBoxIcon.Information); return false; }
+                        // A read left pending by an earlier timed-out attempt is awaited again,
+                        // since a second read cannot start while it runs.
+                        var acknowledgment = mount.Acknowledgment ?? mount.Process.StandardOutput.ReadLineAsync();
+                        mount.Acknowledgment = acknowledgment.Wait(5000) ? null : acknowledgment;
+                        if (mount.Acknowledgment != null || acknowledgment.Result != "DALVIDEX_MOUNT_CLOSING") { MessageBox.Show(this, T("The vault is still in use. Finish copying and close documents opened from this drive, then lock it again.", "Kasa hâlâ kullanılıyor. Kopyalamayı bitirin ve bu sürücüden açılan belgeleri kapatın; ardından yeniden kilitleyin."), "DalviDex", MessageBoxButtons.OK, MessageBoxIcon.Information); return false; }
                     }
                     if (!mount.Process.WaitForExit(6000)) {
                         if (mount.Writable) return false;

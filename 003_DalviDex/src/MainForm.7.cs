@@ -196,7 +196,8 @@ namespace DalviDex
                     grid.Visible = false;
                     note.Text = healthNote;
                     refreshHealth.Enabled = false;
-                    // Volumes added by earlier loads are not cleared before this call.
+                    // Volumes added by the earlier load are cleared, so the list is read anew.
+                    volumes.Items.Clear();
                     load();
                 };
                 load = delegate
@@ -219,7 +220,7 @@ namespace DalviDex
                             // Blank entries and the volume holding the Windows system directory
                             // are left out, so chkdsk is never offered for the running Windows
                             // volume.
-                            foreach (string volume in HealthList(d["Volumes"])) if (!string.IsNullOrEmpty(volume) && volume != System.IO.Path.GetPathRoot(Environment.SystemDirectory)) volumes.Items.Add(volume);
+                            foreach (string volume in HealthList(d["Volumes"])) if (!string.IsNullOrEmpty(volume) && volume != System.IO.Path.GetPathRoot(Environment.SystemDirectory).TrimEnd('\\')) volumes.Items.Add(volume);
                             if (volumes.Items.Count > 0) volumes.SelectedIndex = 0;
                             // Check, repair and the volume list are enabled only when at least one
                             // eligible volume exists.
@@ -253,10 +254,10 @@ namespace DalviDex
                             psi.UseShellExecute = false; psi.CreateNoWindow = true; psi.RedirectStandardOutput = true; psi.RedirectStandardError = true;
                             // Standard output is read fully before standard error and then the
                             // process is waited on. Both streams are redirected.
-                            var process = Process.Start(psi); string text = process.StandardOutput.ReadToEnd() + Environment.NewLine + process.StandardError.ReadToEnd(); process.WaitForExit();
-                            // Controls become enabled again only for exit codes 0 and 3, so any
-                            // other code leaves the dialog's actions disabled.
-                            BeginInvoke(new Action(delegate { output.Text = text; scan.Enabled = repair.Enabled = refreshHealth.Enabled = volumes.Enabled = process.ExitCode == 0 || process.ExitCode == 3; }));
+                            string text; using (var process = Process.Start(psi)) { text = process.StandardOutput.ReadToEnd() + Environment.NewLine + process.StandardError.ReadToEnd(); process.WaitForExit(); }
+                            // The dialog's actions are enabled again whatever the exit code; the
+                            // output shows chkdsk's own result.
+                            BeginInvoke(new Action(delegate { output.Text = text; scan.Enabled = repair.Enabled = refreshHealth.Enabled = volumes.Enabled = true; }));
                         }
                         catch (Exception ex) { BeginInvoke(new Action(delegate { output.Text = ex.Message; scan.Enabled = repair.Enabled = refreshHealth.Enabled = volumes.Enabled = true; })); }
                     });

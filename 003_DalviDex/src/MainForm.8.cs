@@ -152,9 +152,10 @@ internal sealed partial class MainForm : Form {
         // scrollbar and padding, with a floor of 560. For example, a 900-pixel body gives
         // 874-pixel blocks, and a 500-pixel body still gives 560.
         body.SizeChanged += delegate { foreach (Control child in body.Controls) child.Width = Math.Max(560, body.ClientSize.Width - 26); };
-        // A new Font is created for every navigation button on every page switch. Bold marks the
-        // current page, and the accent colour highlights it.
-        foreach (var item in navigation) { bool selected = item.Key==name; item.Value.BackColor=selected?accent:railColor; item.Value.ForeColor=selected?Color.White:Color.FromArgb(202,215,228); item.Value.Font=new Font("Segoe UI",9.5F,selected?FontStyle.Bold:FontStyle.Regular); }
+        // A new Font is created for every navigation button on every page switch, and the one it
+        // replaces is disposed unless it is the rail's own. Bold marks the current page, and the
+        // accent colour highlights it.
+        foreach (var item in navigation) { bool selected = item.Key==name; item.Value.BackColor=selected?accent:railColor; item.Value.ForeColor=selected?Color.White:Color.FromArgb(202,215,228); Font replaced=item.Value.Font; item.Value.Font=new Font("Segoe UI",9.5F,selected?FontStyle.Bold:FontStyle.Regular); if (!ReferenceEquals(replaced,item.Value.Parent.Font)) replaced.Dispose(); }
         // Any name not matched here, including "Tools", builds the Tools page.
         if (name=="Dashboard") BuildDashboard();
         else if (name=="Disk Image") BuildDiskImage();

@@ -127,11 +127,14 @@ namespace DalviDex
             {
                 if (toggle.Checked)
                 {
-                    // Nothing in the shown populate callbacks adds to this list, so these removals
-                    // only matter for controls added here elsewhere.
-                    foreach (Control control in added) Controls.Remove(control);
+                    // What populate adds to the page body is kept in the list, so a later switch
+                    // off removes it again.
+                    foreach (Control control in added) body.Controls.Remove(control);
                     added.Clear();
+                    int before = body.Controls.Count;
                     populate();
+                    for (int i = before; i < body.Controls.Count; i++) added.Add(body.Controls[i]);
+                    activity.Visible = true;
                     PerformLayout();
                 }
                 else
@@ -143,7 +146,7 @@ namespace DalviDex
                     // pixel, so no border of a removed card is left on screen.
                     Rectangle area = body.ClientRectangle;
                     foreach (Control control in added) area = Rectangle.Union(area, Rectangle.Inflate(control.Bounds, 1, 1));
-                    foreach (Control control in added) Controls.Remove(control);
+                    foreach (Control control in added) body.Controls.Remove(control);
                     added.Clear();
                     body.PerformLayout();
                     // Invalidating with children true repaints the union area across child

@@ -275,10 +275,10 @@ internal sealed partial class MainForm : Form {
             roots.Add(T("Archived Windows error reports","Arşivlenmiş Windows hata raporları"),System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),"Microsoft","Windows","WER","ReportArchive"));
             List<TempCandidate> inventory=null;System.Threading.CancellationTokenSource cancellation=null;
             bool working=false,closeRequested=false;
-            // Runs on the UI thread when a scan or move ends. It re-enables controls only while
-            // the main form is not busy, and performs a close that was deferred while work was
-            // running.
-            Action finish=()=>{working=false;scan.Enabled=!busy;clean.Enabled=!busy&&files.Items.Cast<ListViewItem>().Any(item=>item.Checked);stop.Enabled=false;if(closeRequested&&!window.IsDisposed)window.Close();};
+            // Runs on the UI thread when a scan or move ends. It re-enables the file list, the
+            // buttons only while the main form is not busy, and performs a close that was deferred
+            // while work was running.
+            Action finish=()=>{working=false;files.Enabled=true;scan.Enabled=!busy;clean.Enabled=!busy&&files.Items.Cast<ListViewItem>().Any(item=>item.Checked);stop.Enabled=false;if(closeRequested&&!window.IsDisposed)window.Close();};
             stop.Click+=delegate{if(cancellation!=null)cancellation.Cancel();};
             window.FormClosing+=delegate(object closeSender,FormClosingEventArgs closeArgs){
                 // A close during work is refused and turned into a cancellation. finish() then

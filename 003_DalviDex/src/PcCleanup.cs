@@ -71,8 +71,8 @@ namespace DalviDex {
             // and deletion apply to the same file.
             using(var handle=CreateFile(file.Path,0x00010000|0x00000080,0,IntPtr.Zero,3,0x00200000,IntPtr.Zero)){
                 if(handle.IsInvalid)return false; FileInfoNative info;
-                const uint protectedAttrs=0x00001000|0x00000400|0x00000010;
-                // Files marked as system, read-only or reparse point, and files with more than one
+                const uint protectedAttrs=0x00001000|0x00000400|0x00000010|0x00000004|0x00000001;
+                // Files marked as system, read-only, offline, directory or reparse point, and files with more than one
                 // hard link, are refused because deleting a name would not free the data or could
                 // affect another path.
                 if(!GetFileInformationByHandle(handle,out info)||(info.Attributes&protectedAttrs)!=0||info.Links>1)return false;
@@ -107,12 +107,12 @@ namespace DalviDex {
         }
         internal static string QuarantineRoot{get{return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"DalviDex","Quarantine");}}
         /// <summary>
-        /// False for excluded types, unsafe paths, offline files and links, more than one hard link, and
+        /// False for excluded types, unsafe paths, offline, system and read-only files and links, more than one hard link, and
         /// files whose size or write time differ from the scan or that are no longer over seven days old.
         /// </summary>
         internal static bool Unchanged(TempCandidate file){
             if(Excluded(file.Path)||!SafePath(file.Path,file.Root))return false;var info=new FileInfo(file.Path);
-            if(!info.Exists||(info.Attributes&(FileAttributes.Offline|FileAttributes.ReparsePoint))!=0)return false;
+            if(!info.Exists||(info.Attributes&(FileAttributes.Offline|FileAttributes.ReparsePoint|FileAttributes.System|FileAttributes.ReadOnly))!=0)return false;
             return info.Length==file.Bytes&&info.LastWriteTimeUtc==file.Modified&&file.Modified<DateTime.UtcNow.AddDays(-7)&&Links(file.Path)==1;
         }
         /// <summary>

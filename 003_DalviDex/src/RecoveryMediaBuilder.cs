@@ -177,7 +177,7 @@ namespace DalviDex
             ProcessStartInfo info = new ProcessStartInfo("powershell.exe", "-NoProfile -NonInteractive -EncodedCommand " + encoded);
             info.UseShellExecute = false; info.CreateNoWindow = true; info.RedirectStandardOutput = true; info.RedirectStandardError = true;
             info.StandardOutputEncoding = Encoding.UTF8; info.StandardErrorEncoding = Encoding.UTF8;
-            Process process = Process.Start(info);
+            using (Process process = Process.Start(info)) {
             // Read both pipes concurrently so that PowerShell cannot deadlock
             // while waiting for either pipe to drain.
             var outputTask = process.StandardOutput.ReadToEndAsync();
@@ -193,7 +193,7 @@ namespace DalviDex
             // A non-zero exit, including a throw under the 'Stop' preference, is raised with
             // stderr, or with stdout when stderr is empty.
             if (process.ExitCode != 0) throw new Exception(string.IsNullOrWhiteSpace(error) ? output : error);
-            return output.Trim();
+            return output.Trim(); }
         }
 
         private static string Q(string value)
@@ -207,7 +207,7 @@ namespace DalviDex
             info.UseShellExecute = false; info.CreateNoWindow = true;
             info.RedirectStandardOutput = true; info.RedirectStandardError = true;
             info.StandardOutputEncoding = Encoding.UTF8; info.StandardErrorEncoding = Encoding.UTF8;
-            Process process = Process.Start(info);
+            using (Process process = Process.Start(info)) {
             // Standard output and error must be drained while the tool runs;
             // otherwise verbose DISM output can fill the pipe buffer and
             // leave the tool deadlocked.
@@ -221,7 +221,7 @@ namespace DalviDex
             }
             string output = outputTask.Result, error = errorTask.Result;
             if (process.ExitCode != 0) throw new Exception(Path.GetFileName(file) + " başarısız oldu:\n" + (string.IsNullOrWhiteSpace(error) ? output : error));
-            return output;
+            return output; }
         }
 
         private static void CopyRecoveryMedia(string source, string destination)
@@ -234,7 +234,7 @@ namespace DalviDex
             info.RedirectStandardError = true;
             info.StandardOutputEncoding = Encoding.UTF8;
             info.StandardErrorEncoding = Encoding.UTF8;
-            Process process = Process.Start(info);
+            using (Process process = Process.Start(info)) {
             var outputTask = process.StandardOutput.ReadToEndAsync();
             var errorTask = process.StandardError.ReadToEndAsync();
             if (!process.WaitForExit(1800000))
@@ -245,7 +245,7 @@ namespace DalviDex
             string output = outputTask.Result, error = errorTask.Result;
             // Robocopy exit codes below 8 mean success, possibly with extra or mismatched files; 8
             // and above mean at least one copy failed.
-            if (process.ExitCode >= 8) throw new Exception("Kurtarma dosyaları USB belleğe kopyalanamadı:\n" + (string.IsNullOrWhiteSpace(error) ? output : error));
+            if (process.ExitCode >= 8) throw new Exception("Kurtarma dosyaları USB belleğe kopyalanamadı:\n" + (string.IsNullOrWhiteSpace(error) ? output : error)); }
         }
 
         private static string Sha256(string path)
@@ -593,8 +593,8 @@ namespace DalviDex
 
                 SetStage("3/4 · USB bölümleniyor ve FAT32 olarak biçimlendiriliyor…");
                 if (string.IsNullOrWhiteSpace(usb.UniqueId)) throw new InvalidOperationException("USB kimliği okunamadı. Listeyi yenileyin.");
-                // UniqueId is checked for blank just above, but Serial is not, so a null serial
-                // throws here.
+                // UniqueId is checked for blank just above. A disk without a serial number lists
+                // it as null, stored here as empty text, so the script compares it as [string].
                 string expectedUnique = usb.UniqueId.Replace("'", "''"), expectedSerial = usb.Serial.Replace("'", "''");
                 // Before wiping, the disk at this number is re-read and must still match the
                 // unique id, serial and size captured when the list was loaded, and must still be
@@ -605,7 +605,7 @@ namespace DalviDex
                 // unallocated, so a 32 GB stick gets a 16 GB FAT32 partition and an 8 GB stick
                 // gets about 7.94 GB. The partition is marked active on an MBR disk, and the last
                 // output line is the assigned drive letter.
-                string drive = PowerShell("$d=Get-Disk -Number " + usb.Number + "; if($d.UniqueId -ne '" + expectedUnique + "' -or $d.SerialNumber -ne '" + expectedSerial + "' -or $d.Size -ne " + usb.Size + "){throw 'USB identity changed; refresh the device list.'}; if($d.BusType -ne 'USB' -or $d.IsBoot -or $d.IsSystem){throw 'Selected disk is no longer an eligible USB device.'}; if($d.Size -lt 4GB){throw 'A USB drive of at least 4 GB is required.'}; if($d.IsOffline){Set-Disk -Number $d.Number -IsOffline $false}; if($d.IsReadOnly){Set-Disk -Number $d.Number -IsReadOnly $false}; Clear-Disk -Number $d.Number -RemoveData -RemoveOEM -Confirm:$false; $d=Get-Disk -Number $d.Number; if($d.PartitionStyle -eq 'RAW'){Initialize-Disk -Number $d.Number -PartitionStyle MBR | Out-Null} elseif($d.PartitionStyle -eq 'GPT'){Set-Disk -Number $d.Number -PartitionStyle MBR}; $usable=[Math]::Min([Int64](16GB),[Int64]($d.Size-64MB)); $p=New-Partition -DiskNumber $d.Number -Size $usable -AssignDriveLetter; Format-Volume -Partition $p -FileSystem FAT32 -NewFileSystemLabel 'DalviDex Recovery' -Confirm:$false -Force | Out-Null; Set-Partition -DiskNumber $d.Number -PartitionNumber $p.PartitionNumber -IsActive $true; ($p|Get-Volume).DriveLetter");
+                string drive = PowerShell("$d=Get-Disk -Number " + usb.Number + "; if($d.UniqueId -ne '" + expectedUnique + "' -or [string]$d.SerialNumber -ne '" + expectedSerial + "' -or $d.Size -ne " + usb.Size + "){throw 'USB identity changed; refresh the device list.'}; if($d.BusType -ne 'USB' -or $d.IsBoot -or $d.IsSystem){throw 'Selected disk is no longer an eligible USB device.'}; if($d.Size -lt 4GB){throw 'A USB drive of at least 4 GB is required.'}; if($d.IsOffline){Set-Disk -Number $d.Number -IsOffline $false}; if($d.IsReadOnly){Set-Disk -Number $d.Number -IsReadOnly $false}; Clear-Disk -Number $d.Number -RemoveData -RemoveOEM -Confirm:$false; $d=Get-Disk -Number $d.Number; if($d.PartitionStyle -eq 'RAW'){Initialize-Disk -Number $d.Number -PartitionStyle MBR | Out-Null} elseif($d.PartitionStyle -eq 'GPT'){Set-Disk -Number $d.Number -PartitionStyle MBR}; $usable=[Math]::Min([Int64](16GB),[Int64]($d.Size-64MB)); $p=New-Partition -DiskNumber $d.Number -Size $usable -AssignDriveLetter; Format-Volume -Partition $p -FileSystem FAT32 -NewFileSystemLabel 'DalviDex Recovery' -Confirm:$false -Force | Out-Null; Set-Partition -DiskNumber $d.Number -PartitionNumber $p.PartitionNumber -IsActive $true; ($p|Get-Volume).DriveLetter");
                 if (string.IsNullOrWhiteSpace(drive)) throw new Exception("USB sürücü harfi alınamadı.");
                 SetStage("4/4 · Önyükleme dosyaları USB belleğe yazılıyor…");
                 string driveLetter = drive.Trim().TrimEnd(':');

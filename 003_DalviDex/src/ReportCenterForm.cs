@@ -46,7 +46,9 @@ namespace DalviDex
             preview.Font = new Font("Consolas", 9F);
             split.Panel1.Controls.Add(reports);
             split.Panel2.Controls.Add(preview);
-            var bottom = new Panel { Dock = DockStyle.Bottom, Height = 52 };
+            // The bar starts at the form's width, so the right-anchored close button keeps its
+            // 12-pixel margin when the docked bar follows the form.
+            var bottom = new Panel { Dock = DockStyle.Bottom, Height = 52, Width = ClientSize.Width };
             var send = new Button { Text = "Seçili raporu gönder", Location = new Point(12, 10), Size = new Size(165, 32) };
             var export = new Button { Text = "Dışarı aktar…", Location = new Point(186, 10), Size = new Size(120, 32) };
             var delete = new Button { Text = "Sil", Location = new Point(315, 10), Size = new Size(75, 32) };

@@ -22,6 +22,6 @@ namespace DalviDex {
         /// Later launches pass their archive and tray flag to the running window instead of opening
         /// a second one.
         /// </summary>
-        protected override void OnStartupNextInstance(StartupNextInstanceEventArgs e){base.OnStartupNextInstance(e);e.BringToForeground=false;((MainForm)MainForm).AcceptInstance(Archive(e.CommandLine),e.CommandLine.Contains("--tray"));}
+        protected override void OnStartupNextInstance(StartupNextInstanceEventArgs e){e.BringToForeground=false;base.OnStartupNextInstance(e);((MainForm)MainForm).AcceptInstance(Archive(e.CommandLine),e.CommandLine.Contains("--tray"));}
     }
 }

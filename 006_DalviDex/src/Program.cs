@@ -153,8 +153,9 @@ namespace DalviDex
                 if (!stopped)
                 {
                     // If the pipe cannot be recreated, the thread ends quietly and the drive can
-                    // no longer be closed this way.
-                    try { pipe = Create(); }
+                    // no longer be closed this way. A Dispose that came meanwhile gets the new
+                    // pipe disposed here, under the lock it takes.
+                    try { NamedPipeServerStream next = Create(); lock (thread) { if (stopped) next.Dispose(); else pipe = next; } }
                     catch { return; }
                 }
             }
@@ -162,7 +163,7 @@ namespace DalviDex
 
         public void Dispose()
         {
-            stopped = true;
+            lock (thread) stopped = true;
             try { pipe.Dispose(); } catch { }
             // The join is skipped when Dispose runs on the serving thread, for example from inside
             // the completed callback, because joining itself would deadlock.

@@ -346,6 +346,47 @@ namespace DalviDex.Tests
             Assert.Empty(dialogs.Seen);
         }
 
+        [Fact]
+        public void ToolsPage_LogToggle_ShowsTheActivityLogOnceEachTimeItIsChecked()
+        {
+            Call(form, "ShowPage", "Tools");
+            var body = Get<FlowLayoutPanel>(form, "body");
+            var toggle = Descendants(body).OfType<CheckBox>().Single();
+            int blocks = body.Controls.Count;
+            for (int round = 0; round < 2; round++)
+            {
+                toggle.Checked = true;
+                Assert.Equal(blocks + 1, body.Controls.Count);
+                Assert.True(Get<TextBox>(form, "activity").Visible);
+                toggle.Checked = false;
+                Assert.Equal(blocks, body.Controls.Count);
+            }
+        }
+
+        [Fact]
+        public void LockVault_ASecondTryAfterATimeoutWaitsForTheSameAcknowledgment()
+        {
+            // A vault helper that is still busy at the first "unmount" and acknowledges the second.
+            var helper = Process.Start(new ProcessStartInfo("/bin/sh", "-c \"read a; read b; echo DALVIDEX_MOUNT_CLOSING\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+            var mount = Activator.CreateInstance(typeof(MainForm).GetNestedType("MountedArchive", All), true);
+            Set(mount, "Process", helper); Set(mount, "Input", helper.StandardInput); Set(mount, "Writable", true); Set(mount, "Drive", "V:\\"); Set(mount, "Archive", "v.dkv");
+            Assert.False((bool)Call(form, "CloseMount", mount));
+            Assert.Contains("The vault is still in use.", Assert.Single(dialogs.Seen));
+            Assert.True((bool)Call(form, "CloseMount", mount));
+            Assert.Single(dialogs.Seen);
+        }
+
+        [Fact]
+        public void ReportCenter_CloseButtonKeepsItsMarginInTheDockedBar()
+        {
+            using (var center = new ReportCenterForm())
+            {
+                center.Show(); center.Width += 120; Application.DoEvents();
+                var close = Descendants(center).OfType<Button>().Single(b => b.Text == "Kapat");
+                Assert.Equal(close.Parent.ClientSize.Width - 12, close.Right);
+            }
+        }
+
         // Answers every window other than the main form once: Handle may act on it (a click that
         // opens another modal window goes through BeginInvoke, as the timer does not tick inside
         // its own handler), otherwise it is closed with OK. Seen records each window's texts.

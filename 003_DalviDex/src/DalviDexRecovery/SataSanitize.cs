@@ -11,7 +11,7 @@ namespace DalviDexRecovery
     internal static class SataSanitize
     {
         const uint GenericReadWrite = 0xC0000000, OpenExisting = 3, IoctlAtaPassThrough = 0x0004D02C;
-        const ushort AtaFlagsDrdyRequired = 1;
+        const ushort AtaFlagsDrdyRequired = 1, AtaFlags48BitCommand = 8;
         static readonly IntPtr InvalidHandle = new IntPtr(-1);
 
         /// <summary>
@@ -62,13 +62,19 @@ namespace DalviDexRecovery
                 // Length is measured at run time rather than fixed, so it matches the process
                 // bitness.
                 cmd.Length = (ushort)Marshal.SizeOf(typeof(AtaPassThroughEx));
-                cmd.AtaFlags = AtaFlagsDrdyRequired;
+                // SANITIZE DEVICE is a 48-bit command: PreviousTaskFile carries the high bytes.
+                cmd.AtaFlags = AtaFlagsDrdyRequired | AtaFlags48BitCommand;
                 cmd.TimeOutValue = 3600; // firmware BLOCK ERASE may take longer than 60 seconds
                 // Both task files get 8 bytes to match SizeConst. The command has no data phase,
                 // so DataTransferLength and DataBufferOffset stay zero.
                 cmd.PreviousTaskFile = new byte[8];
                 cmd.CurrentTaskFile = new byte[8];
-                cmd.CurrentTaskFile[0] = (byte)(cryptoErase ? 0x03 : 0x01); // feature: Crypto or Block erase
+                cmd.CurrentTaskFile[0] = (byte)(cryptoErase ? 0x11 : 0x12); // feature: CRYPTO SCRAMBLE EXT or BLOCK ERASE EXT
+                // The LBA field must carry the sub-command's signature key, low bytes in
+                // CurrentTaskFile[2..4] and high bytes in PreviousTaskFile[2..4]: 4372797074h
+                // ("Crypt") or 426B4572h ("BkEr").
+                byte[] key = cryptoErase ? new byte[] { 0x74, 0x70, 0x79, 0x72, 0x43, 0 } : new byte[] { 0x72, 0x45, 0x6B, 0x42, 0, 0 };
+                for (int i = 0; i < 3; i++) { cmd.CurrentTaskFile[2 + i] = key[i]; cmd.PreviousTaskFile[2 + i] = key[3 + i]; }
                 cmd.CurrentTaskFile[6] = 0xB4; // ATA SANITIZE DEVICE
                 int returned;
                 // cmd is passed by ref as both input and output, so the returned task file lands

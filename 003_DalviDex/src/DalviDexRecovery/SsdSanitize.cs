@@ -15,7 +15,7 @@ namespace DalviDexRecovery
 
     internal static class SsdSanitize
     {
-        const uint GenericReadWrite = 0xC0000000, OpenExisting = 3, IoctlStorageProtocolCommand = 0x002D13C0;
+        const uint GenericReadWrite = 0xC0000000, OpenExisting = 3, IoctlStorageProtocolCommand = 0x002DD3C0;
         const int HeaderSize = 80;
         const int NvmeCommandSize = 64;
 

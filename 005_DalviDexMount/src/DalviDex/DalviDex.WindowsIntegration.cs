@@ -30,12 +30,12 @@ namespace DalviDex {
  /// client that sends nothing within 3 s is dropped. Only "CLOSING" stops the loop and fires the
  /// completion callback.
  /// </summary>
- private void Serve(){ while(!stopped) { try { NamedPipeServerStream current=pipe; current.WaitForConnection(); using(StreamReader reader=new StreamReader(current, new UTF8Encoding(false))) using(StreamWriter writer=new StreamWriter(current, new UTF8Encoding(false)) { AutoFlush=true }){ var read=reader.ReadLineAsync(); if(!read.Wait(3000)) continue; string result=read.Result=="close" ? close() : "INVALID"; writer.WriteLine(result); writer.Flush(); if(result=="CLOSING" && completed!=null) { stopped=true; completed(); } } } catch(Exception) { if(stopped) break; } finally { try { pipe.Dispose(); } catch {} } if(!stopped) { try { pipe=Create(); } catch { break; } } } }
+ private void Serve(){ while(!stopped) { try { NamedPipeServerStream current=pipe; current.WaitForConnection(); using(StreamReader reader=new StreamReader(current, new UTF8Encoding(false))) using(StreamWriter writer=new StreamWriter(current, new UTF8Encoding(false)) { AutoFlush=true }){ var read=reader.ReadLineAsync(); if(!read.Wait(3000)) continue; string result=read.Result=="close" ? close() : "INVALID"; writer.WriteLine(result); writer.Flush(); if(result=="CLOSING" && completed!=null) { stopped=true; completed(); } } } catch(Exception) { if(stopped) break; } finally { try { pipe.Dispose(); } catch {} } if(!stopped) { try { NamedPipeServerStream next=Create(); lock(thread) { if(stopped) next.Dispose(); else pipe=next; } } catch { break; } } } }
  /// <summary>
- /// Disposing the pipe unblocks WaitForConnection. The join is skipped when Dispose runs on the
- /// serving thread itself.
+ /// Disposing the pipe unblocks WaitForConnection. The lock makes a pipe created by Serve either
+ /// visible here or disposed there. The join is skipped when Dispose runs on the serving thread itself.
  /// </summary>
- public void Dispose(){ stopped=true; try{ pipe.Dispose(); }catch{} if(!ReferenceEquals(Thread.CurrentThread, thread)) thread.Join(3500); } }
+ public void Dispose(){ lock(thread) stopped=true; try{ pipe.Dispose(); }catch{} if(!ReferenceEquals(Thread.CurrentThread, thread)) thread.Join(3500); } }
  /// <summary>
  /// The menu key is per drive letter. The session token lets Dispose avoid deleting a key that
  /// another mount has since rewritten.
