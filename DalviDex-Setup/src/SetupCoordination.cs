@@ -8,7 +8,7 @@ using System.Windows.Forms;
 internal static class SetupCoordination
 {
     [DllImport("cfgmgr32.dll", EntryPoint = "CMP_WaitNoPendingInstallEvents", SetLastError = true)]
-    private static extern uint PendingDevices(uint timeout);
+    private static extern uint WaitNoPendingInstallEvents(uint timeout);
 
     /// <summary>
     /// Reports busy only when the mutex exists and cannot be taken at once; a missing mutex means
@@ -50,7 +50,7 @@ internal static class SetupCoordination
             // 258 is WAIT_TIMEOUT, meaning device installs are still pending after the zero-length
             // wait.
             const uint PendingOperation = 258;
-            uint status = PendingDevices(ImmediateCheck);
+            uint status = WaitNoPendingInstallEvents(ImmediateCheck);
             if (status == PendingOperation)
                 return "driver";
             // Any other nonzero status is treated as unknown so setup never proceeds on an unclear
