@@ -269,12 +269,12 @@ namespace DalviDexRecovery
         /// Returns the disk number holding the drive of the given path, or -1 on any failure.
         /// Callers treat -1 as "cannot protect that disk" and stop.
         /// </summary>
-        private int ArchiveDiskNumber(string archive)
+        private int DiskNumberOf(string path)
         {
             try
             {
                 // Keeps only the "X:" drive part; a UNC or relative path fails here and yields -1.
-                string root = Path.GetPathRoot(archive).Substring(0,2);
+                string root = Path.GetPathRoot(path).Substring(0,2);
                 IDictionary d = (IDictionary)new JavaScriptSerializer().DeserializeObject(RunTool(Engine, "volume-info --drive " + root));
                 return Convert.ToInt32(d["disk_number"]);
             }
@@ -314,8 +314,8 @@ namespace DalviDexRecovery
             using(OpenFileDialog open=new OpenFileDialog{AutoUpgradeEnabled=false,Filter="DalviDex system archive|*.dk2"}) { if(open.ShowDialog(this)!=DialogResult.OK)return; archive=open.FileName; }
             // This guard refuses the disk holding the archive before any password is asked; the
             // worker checks again right before DiskPart runs.
-            if(ArchiveDiskNumber(archive)<0) { MessageBox.Show(this,"The disk containing the archive could not be verified. No target was changed.","Bare-metal recovery",MessageBoxButtons.OK,MessageBoxIcon.Error); return; }
-            if(ArchiveDiskNumber(archive).ToString()==disk) { MessageBox.Show(this,"The selected target contains the backup archive. Choose another disk.","Bare-metal recovery",MessageBoxButtons.OK,MessageBoxIcon.Warning); return; }
+            if(DiskNumberOf(archive)<0) { MessageBox.Show(this,"The disk containing the archive could not be verified. No target was changed.","Bare-metal recovery",MessageBoxButtons.OK,MessageBoxIcon.Error); return; }
+            if(DiskNumberOf(archive).ToString()==disk) { MessageBox.Show(this,"The selected target contains the backup archive. Choose another disk.","Bare-metal recovery",MessageBoxButtons.OK,MessageBoxIcon.Warning); return; }
             string pass=Ask("Archive password","Enter the archive password:",true);if(pass==null)return;
             Run("--password-stdin inspect \""+archive.Replace("\"","\\\"")+"\"",pass+"\r\n",delegate(string json)
             {
@@ -349,10 +349,10 @@ namespace DalviDexRecovery
                 // Identity is re-read on the worker because the disk number could now point to a
                 // different disk than the one that was listed.
                 IDictionary d=ReadDisk(disk); if(DiskIdentity(d)!=expected||Convert.ToBoolean(d["IsBoot"])||Convert.ToBoolean(d["IsSystem"]))throw new IOException("Target disk changed; restore was cancelled.");
-                int archiveDisk=ArchiveDiskNumber(archive); if(archiveDisk<0||archiveDisk.ToString()==disk)throw new IOException("The backup source disk could not be protected; restore was cancelled.");
+                int archiveDisk=DiskNumberOf(archive); if(archiveDisk<0||archiveDisk.ToString()==disk)throw new IOException("The backup source disk could not be protected; restore was cancelled.");
                 // X: is the WinPE RAM drive. When the engine runs from elsewhere, the medium it
                 // runs from must be identifiable and must not be the target.
-                string engineRoot=Path.GetPathRoot(Engine); if(!engineRoot.StartsWith("X:",StringComparison.OrdinalIgnoreCase)){ int engineDisk=ArchiveDiskNumber(Engine); if(engineDisk<0||engineDisk.ToString()==disk)throw new IOException("The recovery media cannot be erased."); }
+                if(!Path.GetPathRoot(Engine).StartsWith("X:",StringComparison.OrdinalIgnoreCase)){ int engineDisk=DiskNumberOf(Engine); if(engineDisk<0||engineDisk.ToString()==disk)throw new IOException("The recovery media cannot be erased."); }
                 // The letters are taken from separate candidate sets so the Windows and EFI
                 // volumes never get the same letter.
                 string win=FreeLetter("WVUT"), efi=FreeLetter("SRQP");
@@ -361,7 +361,7 @@ namespace DalviDexRecovery
                 // A disk that is offline must be brought online first or clean fails. Leaving out
                 // the size on the last partition makes it fill the rest of the disk.
                 string body="select disk "+disk+"\r\n"+(Convert.ToBoolean(d["IsOffline"])?"online disk\r\n":"")+"clean\r\nconvert gpt\r\ncreate partition efi size=260\r\nformat quick fs=fat32 label=SYSTEM\r\nassign letter="+efi[0]+"\r\ncreate partition msr size=16\r\ncreate partition primary\r\nformat quick fs=ntfs label=Windows\r\nassign letter="+win[0]+"\r\nexit\r\n";
-                File.WriteAllText(script,body,System.Text.Encoding.ASCII);
+                File.WriteAllText(script,body,Encoding.ASCII);
                 // The temporary script is deleted even when DiskPart fails; a failed delete is
                 // ignored.
                 try{RunTool("diskpart.exe","/s \""+script+"\"");}finally{try{File.Delete(script);}catch{}}
@@ -414,11 +414,10 @@ namespace DalviDexRecovery
             IDictionary disk=ReadDisk(number);
             if(DiskIdentity(disk)!=expected)throw new IOException("Disk kimliği değişti; listeyi yenileyin. Hiçbir disk değiştirilmedi.\nDisk identity changed; refresh the list.");
             if(Convert.ToBoolean(disk["IsBoot"])||Convert.ToBoolean(disk["IsSystem"]))throw new IOException("Kurtarma ortamının diski hedef seçilemez.\nThe recovery environment disk cannot be the target.");
-            int archiveDisk=ArchiveDiskNumber(archive);
+            int archiveDisk=DiskNumberOf(archive);
             if(archiveDisk<0)throw new IOException("Yedeğin bulunduğu disk doğrulanamadı. Hiçbir disk değiştirilmedi.\nThe disk holding the archive could not be verified.");
             if(archiveDisk.ToString()==number)throw new IOException("Seçilen hedef diskte yedek arşivi var. Başka bir disk seçin.\nThe selected target contains the backup archive.");
-            string engineRoot=Path.GetPathRoot(Engine);
-            if(!engineRoot.StartsWith("X:",StringComparison.OrdinalIgnoreCase)){int engineDisk=ArchiveDiskNumber(Engine);if(engineDisk<0||engineDisk.ToString()==number)throw new IOException("Kurtarma USB'si hedef seçilemez.\nThe recovery USB cannot be the target.");}
+            if(!Path.GetPathRoot(Engine).StartsWith("X:",StringComparison.OrdinalIgnoreCase)){int engineDisk=DiskNumberOf(Engine);if(engineDisk<0||engineDisk.ToString()==number)throw new IOException("Kurtarma USB'si hedef seçilemez.\nThe recovery USB cannot be the target.");}
             // Only an online disk is switched offline; a disk that is already offline is left
             // alone.
             if(!Convert.ToBoolean(disk["IsOffline"]))ExecuteDiskScript("select disk "+int.Parse(number)+"\r\noffline disk\r\nexit\r\n");
@@ -483,7 +482,7 @@ namespace DalviDexRecovery
 
         private string RecreatePlainVolume(string drive)
         {
-            string result=ReadPowerShell(RecreateVolumeScript(drive[0])).Trim();
+            string result=RunPowerShell(RecreateVolumeScript(drive[0])).Trim();
             // Any output other than a single "X:" letter means the script did not return the EFI
             // volume.
             if(result.Length!=2||!char.IsLetter(result[0])||result[1]!=':')throw new IOException("EFI bölümü bulunamadı. / The EFI system partition was not found: "+result);
@@ -572,8 +571,7 @@ namespace DalviDexRecovery
         {
             if(!SsdSanitize.IsWinPE)throw new IOException("SSD silme yalnızca kurtarma ortamında yapılabilir.");
             IDictionary disk=ReadDisk(number);ValidateEraseDisk(disk,expected,bus);
-            string engineRoot=Path.GetPathRoot(Engine);
-            if(!engineRoot.StartsWith("X:",StringComparison.OrdinalIgnoreCase)){int engineDisk=ArchiveDiskNumber(Engine);if(engineDisk<0||engineDisk.ToString()==number)throw new IOException("Kurtarma USB'si veya doğrulanamayan disk silinemez.");}
+            if(!Path.GetPathRoot(Engine).StartsWith("X:",StringComparison.OrdinalIgnoreCase)){int engineDisk=DiskNumberOf(Engine);if(engineDisk<0||engineDisk.ToString()==number)throw new IOException("Kurtarma USB'si veya doğrulanamayan disk silinemez.");}
             if(!Convert.ToBoolean(disk["IsOffline"]))
             {
                 string script=Path.Combine(Path.GetTempPath(),"dalvidex-offline-"+Guid.NewGuid().ToString("N")+".txt");
@@ -588,13 +586,13 @@ namespace DalviDexRecovery
 
         private void AddDiskTools()
         {
-            Button one=new Button{Text="Disk araçları",Location=new Point(725,315),Size=new Size(92,34)};
+            Button diskTools=new Button{Text="Disk araçları",Location=new Point(725,315),Size=new Size(92,34)};
             // The tools are refused while refresh is disabled, which means an operation is
             // running.
-            one.Click+=delegate{if(!refresh.Enabled)return;OpenDiskTools();};
-            Controls.Add(one);
+            diskTools.Click+=delegate{if(!refresh.Enabled)return;OpenDiskTools();};
+            Controls.Add(diskTools);
         }
-        private string ReadPowerShell(string script)
+        private string RunPowerShell(string script)
         {
             // Sets stop-on-error so any failing cmdlet gives a non-zero exit and RunTool throws.
             // The script is sent as Base64 UTF-16LE to avoid quoting problems on the command line.
@@ -612,7 +610,7 @@ namespace DalviDexRecovery
                 throw new IOException("Disk kimliği doğrulanamadı veya disk kullanımda; işlem yapılmadı.");
             if(!Path.GetPathRoot(Engine).StartsWith("X:",StringComparison.OrdinalIgnoreCase))
             {
-                int engineDisk=ArchiveDiskNumber(Engine);
+                int engineDisk=DiskNumberOf(Engine);
                 if(engineDisk<0||engineDisk.ToString()==number)throw new IOException("Kurtarma USB'si değiştirilemez.");
             }
         }
@@ -700,7 +698,7 @@ namespace DalviDexRecovery
                         // The dialog closes its actions if the disk's identity changed since the
                         // main list was read.
                         IDictionary disk=ReadDisk(number);if(DiskIdentity(disk)!=expected)throw new IOException("Disk kimliği değişti; pencereyi yeniden açın.");
-                        string json=ReadPowerShell("$d=Get-Disk -Number "+int.Parse(number)+";$p=@(Get-Partition -DiskNumber $d.Number -ErrorAction SilentlyContinue | ForEach-Object {$v=$_|Get-Volume -ErrorAction SilentlyContinue;[pscustomobject]@{Number=$_.PartitionNumber;Letter=[string]$_.DriveLetter;Size=$_.Size;Type=[string]$_.Type;FileSystem=[string]$v.FileSystem;FileSystemSize=$v.Size}});[pscustomobject]@{Disk=$d.Number;Model=[string]$d.FriendlyName;PhysicalSize=$d.Size;Offline=$d.IsOffline;Unallocated=$d.LargestFreeExtent;Partitions=$p}|ConvertTo-Json -Depth 5 -Compress");
+                        string json=RunPowerShell("$d=Get-Disk -Number "+int.Parse(number)+";$p=@(Get-Partition -DiskNumber $d.Number -ErrorAction SilentlyContinue | ForEach-Object {$v=$_|Get-Volume -ErrorAction SilentlyContinue;[pscustomobject]@{Number=$_.PartitionNumber;Letter=[string]$_.DriveLetter;Size=$_.Size;Type=[string]$_.Type;FileSystem=[string]$v.FileSystem;FileSystemSize=$v.Size}});[pscustomobject]@{Disk=$d.Number;Model=[string]$d.FriendlyName;PhysicalSize=$d.Size;Offline=$d.IsOffline;Unallocated=$d.LargestFreeExtent;Partitions=$p}|ConvertTo-Json -Depth 5 -Compress");
                         e.Result=new JavaScriptSerializer().DeserializeObject(json);
                     };
                     worker.RunWorkerCompleted+=delegate(object o,System.ComponentModel.RunWorkerCompletedEventArgs e)
@@ -735,7 +733,7 @@ namespace DalviDexRecovery
                             SetDiskOnlineVerified(number,expected);
                             // The partition is grown to its largest supported size only when that
                             // is larger than now; the filesystem is extended next.
-                            ReadPowerShell("$p=Get-Partition -DiskNumber "+int.Parse(number)+" -PartitionNumber "+partition+";$v=$p|Get-Volume;if($v.FileSystem -ne 'NTFS'){throw 'Yalnızca NTFS bölüm genişletilebilir.'};$s=Get-PartitionSupportedSize -DiskNumber $p.DiskNumber -PartitionNumber $p.PartitionNumber;if($s.SizeMax -gt $p.Size){Resize-Partition -DiskNumber $p.DiskNumber -PartitionNumber $p.PartitionNumber -Size $s.SizeMax}");
+                            RunPowerShell("$p=Get-Partition -DiskNumber "+int.Parse(number)+" -PartitionNumber "+partition+";$v=$p|Get-Volume;if($v.FileSystem -ne 'NTFS'){throw 'Yalnızca NTFS bölüm genişletilebilir.'};$s=Get-PartitionSupportedSize -DiskNumber $p.DiskNumber -PartitionNumber $p.PartitionNumber;if($s.SizeMax -gt $p.Size){Resize-Partition -DiskNumber $p.DiskNumber -PartitionNumber $p.PartitionNumber -Size $s.SizeMax}");
                             ExecuteDiskScript(DiskToolScript(int.Parse(number),"extend-filesystem",partition));
                         }
                         else
@@ -744,8 +742,8 @@ namespace DalviDexRecovery
                             ExecuteDiskScript(DiskToolScript(int.Parse(number),action,partition));
                             // Afterwards the script confirms there is exactly one NTFS GPT
                             // partition within 16 MB of the disk size, and throws otherwise.
-                            if(action=="prepare")ReadPowerShell("$d=Get-Disk -Number "+int.Parse(number)+";$p=@(Get-Partition -DiskNumber $d.Number);if($d.PartitionStyle -ne 'GPT' -or $p.Count -ne 1 -or $p[0].Size -lt ($d.Size-16MB)){throw 'Tam kapasite bölüm hazırlığı doğrulanamadı.'};$v=$p[0]|Get-Volume;if($v.FileSystem -ne 'NTFS'){throw 'NTFS biçimlendirme doğrulanamadı.'}");
-                            if(action=="delete")ReadPowerShell("$p=@(Get-Partition -DiskNumber "+int.Parse(number)+" | Where-Object PartitionNumber -eq "+partition+");if($p.Count -ne 0){throw 'Bölüm silinemedi.'}");
+                            if(action=="prepare")RunPowerShell("$d=Get-Disk -Number "+int.Parse(number)+";$p=@(Get-Partition -DiskNumber $d.Number);if($d.PartitionStyle -ne 'GPT' -or $p.Count -ne 1 -or $p[0].Size -lt ($d.Size-16MB)){throw 'Tam kapasite bölüm hazırlığı doğrulanamadı.'};$v=$p[0]|Get-Volume;if($v.FileSystem -ne 'NTFS'){throw 'NTFS biçimlendirme doğrulanamadı.'}");
+                            if(action=="delete")RunPowerShell("$p=@(Get-Partition -DiskNumber "+int.Parse(number)+" | Where-Object PartitionNumber -eq "+partition+");if($p.Count -ne 0){throw 'Bölüm silinemedi.'}");
                         }
                     };
                     worker.RunWorkerCompleted+=delegate(object o,System.ComponentModel.RunWorkerCompletedEventArgs e)
