@@ -39,7 +39,7 @@ namespace DalviDex {
         static string Trim(string path) { return (path ?? "").Trim().TrimEnd('\\', '/'); }
         public static bool IsAll(string path) { return Users != null && Trim(path).Equals(Users.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase); }
         /// <summary>A profile folder directly under the users folder, or a bare user name that has one.</summary>
-        public static bool IsNameOnly(string path) {
+        public static bool IsProfile(string path) {
             string value = Trim(path); if (value.Length == 0 || Users == null) return false;
             if (value.IndexOfAny(new[] { '\\', '/', ':' }) < 0) return Directory.Exists(Path.Combine(Users, value));
             return string.Equals(Path.GetDirectoryName(value), Users.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase);

@@ -26,7 +26,7 @@ namespace DalviDex
 {
     internal static class UpdateGate
     {
-        private const string Current = "1.0.46";
+        private const string Current = ProductRelease.Version;
         private const string OfficialUrl = "https://updates.example/stable/update.json.sig";
 
         private static string T(string en, string tr)
@@ -196,14 +196,14 @@ namespace DalviDex
                 Exception failure = null;
                 using (TimedClient client = new TimedClient())
                 {
-                    cancel.Click += delegate { client.CancelAsync(); cancel.Enabled = false; text.Text = UpdateGate.T("Cancelling…", "İptal ediliyor…"); };
+                    cancel.Click += delegate { client.CancelAsync(); cancel.Enabled = false; text.Text = T("Cancelling…", "İptal ediliyor…"); };
                     // The dialog cannot close until the completion event has fired. Otherwise the
                     // client would be disposed while the asynchronous download is still writing
                     // the file.
                     form.FormClosing += delegate(object sender, FormClosingEventArgs e) { if (!finished) { e.Cancel = true; client.CancelAsync(); } };
                     // The percentage is clamped to the bar's 0–100 range, because assigning an
                     // out-of-range Value throws.
-                    client.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs e) { bar.Value = Math.Max(0, Math.Min(100, e.ProgressPercentage)); text.Text = UpdateGate.T("Downloading update: ", "Güncelleme indiriliyor: ") + e.ProgressPercentage + "%"; };
+                    client.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs e) { bar.Value = Math.Max(0, Math.Min(100, e.ProgressPercentage)); text.Text = T("Downloading update: ", "Güncelleme indiriliyor: ") + e.ProgressPercentage + "%"; };
                     // WebClient raises this on the thread that started the download, here the UI
                     // thread, so the form can be closed directly. finished is set first so that
                     // FormClosing lets the close through.
@@ -263,7 +263,7 @@ namespace DalviDex
                 if (new Version(item["version"]) > new Version(Current))
                 {
                     try { OfferWhenIdle(owner, item); }
-                    catch (Exception ex) { MessageBox.Show(owner, ex.Message, UpdateGate.T("DalviDex Update", "DalviDex Güncelleme"), MessageBoxButtons.OK, MessageBoxIcon.Error); }
+                    catch (Exception ex) { MessageBox.Show(owner, ex.Message, T("DalviDex Update", "DalviDex Güncelleme"), MessageBoxButtons.OK, MessageBoxIcon.Error); }
                 }
             };
             worker.RunWorkerAsync();
@@ -287,12 +287,12 @@ namespace DalviDex
                     Dictionary<string, string> item = (Dictionary<string, string>)e.Result;
                     if (new Version(item["version"]) <= new Version(Current))
                     {
-                        MessageBox.Show(owner, UpdateGate.T("DalviDex is up to date (", "DalviDex güncel (") + Current + ").", "DalviDex");
+                        MessageBox.Show(owner, T("DalviDex is up to date (", "DalviDex güncel (") + Current + ").", "DalviDex");
                         return;
                     }
                     DownloadAndLaunch(owner, item);
                 }
-                catch (Exception ex) { MessageBox.Show(owner, ex.Message, UpdateGate.T("Update check", "Güncelleme kontrolü"), MessageBoxButtons.OK, MessageBoxIcon.Error); }
+                catch (Exception ex) { MessageBox.Show(owner, ex.Message, T("Update check", "Güncelleme kontrolü"), MessageBoxButtons.OK, MessageBoxIcon.Error); }
             };
             worker.RunWorkerAsync();
         }
@@ -336,14 +336,14 @@ namespace DalviDex
             catch { box.Text = Diagnostics.Sanitize(error == null ? "" : error.ToString()); }
 
             Button folder = new Button { Text = "Raporları aç", Location = new Point(22, 417), Size = new Size(120, 32) };
-            folder.Click += delegate { DalviDex.Diagnostics.OpenFolder(); };
+            folder.Click += delegate { Diagnostics.OpenFolder(); };
             Button center = new Button { Text = "Rapor merkezini aç", Location = new Point(150, 417), Size = new Size(150, 32) };
             center.Click += delegate { using (ReportCenterForm form = new ReportCenterForm()) { DialogDesign.Show(form, this); } };
             Button close = new Button { Text = "Kapat", DialogResult = DialogResult.OK, Location = new Point(602, 417), Size = new Size(90, 32) };
-            CheckBox automatic = new CheckBox { Text = UiLanguage.Turkish ? "Bu ve sonraki hataların güvenli tanılama bilgilerini otomatik gönder" : "Automatically send safe diagnostics for this and future errors", Checked = DalviDex.Diagnostics.AutomaticEnabled, Location = new Point(22, 112), Size = new Size(670, 30) };
+            CheckBox automatic = new CheckBox { Text = UiLanguage.Turkish ? "Bu ve sonraki hataların güvenli tanılama bilgilerini otomatik gönder" : "Automatically send safe diagnostics for this and future errors", Checked = Diagnostics.AutomaticEnabled, Location = new Point(22, 112), Size = new Size(670, 30) };
             // Turning this on also queues the current report, so "this and future errors" covers
             // the error being shown.
-            automatic.CheckedChanged += delegate { DalviDex.Diagnostics.AutomaticEnabled = automatic.Checked; if (automatic.Checked) DalviDex.Diagnostics.QueueAutomatic(path); };
+            automatic.CheckedChanged += delegate { Diagnostics.AutomaticEnabled = automatic.Checked; if (automatic.Checked) Diagnostics.QueueAutomatic(path); };
             // The box is moved down to make room for the checkbox placed at y=112.
             box.Location = new Point(22, 150); box.Height = 253;
             info.Text = UiLanguage.Turkish ? "Rapor yerelde saklanır. İzin verirseniz hata kategorisi, sayısal hata kodları, Windows ve uygulama sürümü gönderilir. Ham hata mesajı, dosya yolları, içerikler ve parolalar gönderilmez. Otomatik göndermeyi rapor merkezinden kapatabilirsiniz." : "Reports stay local unless you allow sending safe error categories, numeric codes, Windows and app versions. Raw messages, paths, file contents and passwords are not sent. Disable automatic reporting in the report center.";

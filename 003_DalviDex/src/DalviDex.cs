@@ -255,7 +255,7 @@ namespace DalviDex {
         internal static void Apply(Form f) {
             f.BackColor = Color.FromArgb(247,249,251); f.ShowInTaskbar=false;
             // The maximize box is kept only for sizable forms.
-            f.MinimizeBox=false;if(!(f.FormBorderStyle==FormBorderStyle.Sizable))f.MaximizeBox=false;
+            f.MinimizeBox=false;if(f.FormBorderStyle!=FormBorderStyle.Sizable)f.MaximizeBox=false;
             try { f.Icon=new Icon(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"DalviDex.ico")); } catch { }
             Walk(f,f);
         }

@@ -470,8 +470,7 @@ namespace DalviDex
                 {
                     // The IID passed in selects the IShellItem interface that the out parameter is
                     // marshalled as.
-                    Guid itemId = typeof(IShellItem).GUID;
-                    SHCreateItemFromParsingName(initialPath, IntPtr.Zero, itemId, out initial);
+                    SHCreateItemFromParsingName(initialPath, IntPtr.Zero, typeof(IShellItem).GUID, out initial);
                     dialog.SetFolder(initial);
                 }
 
@@ -488,10 +487,9 @@ namespace DalviDex
                 // GetResult is read only after a successful Show, because before that there is no
                 // selection to return.
                 dialog.GetResult(out picked);
-                var accepted = ItemPath(picked);
                 // The commit label is passed along so the resolver can recognise and strip the
                 // preset Name text.
-                return ResolveFolderSelection(accepted, commitLabel);
+                return ResolveFolderSelection(ItemPath(picked), commitLabel);
             }
             finally
             {

@@ -16,7 +16,6 @@ namespace DalviDex
 {
     internal static class Diagnostics
     {
-        private const string ProductVersion = "1.0.46";
         private const string DefaultEndpoint = "https://reports.telemetry.example/v1/reports";
         private static readonly string AutoRoot = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
@@ -117,7 +116,7 @@ namespace DalviDex
                 state = parts[0];
                 DateTime parsed;
                 if (parts.Length > 1 && DateTime.TryParse(parts[1], null,
-                    System.Globalization.DateTimeStyles.RoundtripKind, out parsed))
+                    DateTimeStyles.RoundtripKind, out parsed))
                     when = parsed.ToLocalTime().ToString("g");
             }
             catch { }
@@ -166,7 +165,7 @@ namespace DalviDex
             data["report_id"] = id;
             data["created_utc"] = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
             data["application"] = "DalviDex";
-            data["application_version"] = ProductVersion;
+            data["application_version"] = ProductRelease.Version;
             data["area"] = SafeToken(area, 80);
             data["error_type"] = error == null ? "Unknown" : SafeToken(error.GetType().FullName, 160);
             data["code"] = ErrorCode(error);
@@ -234,8 +233,7 @@ namespace DalviDex
         {
             try
             {
-                ComputerInfo computer = new ComputerInfo();
-                double gib = computer.TotalPhysicalMemory / 1073741824.0;
+                double gib = new ComputerInfo().TotalPhysicalMemory / 1073741824.0;
                 // Memory is rounded up to a bucket: 6 GiB gives 8, anything over 64 gives 128, and
                 // 0 means the size could not be read.
                 if (gib <= 4) return 4; if (gib <= 8) return 8; if (gib <= 16) return 16;
@@ -263,7 +261,7 @@ namespace DalviDex
         {
             // Sanitizing comes before the cut, so a placeholder is never built from a half-cut
             // path. Line breaks become spaces so the token stays on one line.
-            value = (Sanitize(value ?? "")).Replace("\r", " ").Replace("\n", " ");
+            value = Sanitize(value ?? "").Replace("\r", " ").Replace("\n", " ");
             return value.Length <= limit ? value : value.Substring(0, limit);
         }
         /// <summary>
@@ -277,8 +275,7 @@ namespace DalviDex
             if (String.IsNullOrEmpty(value)) return "";
             string result = WindowsPath.Replace(value, "[PATH]");
             result = Email.Replace(result, "[EMAIL]");
-            string[] identities = new string[] { Environment.UserName, Environment.MachineName };
-            foreach (string identity in identities)
+            foreach (string identity in new[] { Environment.UserName, Environment.MachineName })
                 if (!String.IsNullOrWhiteSpace(identity))
                     result = Regex.Replace(result, @"(?<![\p{L}\p{N}_])" + Regex.Escape(identity) + @"(?![\p{L}\p{N}_])", "[REDACTED]", RegexOptions.IgnoreCase);
             // Output is capped at 12000 characters. A cut string gets a "[TRUNCATED]" line so it

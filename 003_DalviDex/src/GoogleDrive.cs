@@ -23,7 +23,7 @@ namespace DalviDex {
             using (Cancellation.Register(() => r.Abort())) {
                 // Redirects are not followed, so a 3xx comes back with its Location header for the
                 // caller, and the token is never forwarded automatically.
-                r.Method = method; r.Timeout = 120000; r.ReadWriteTimeout = 120000; r.AllowAutoRedirect = false; r.UserAgent = "DalviDex/1.0.46";
+                r.Method = method; r.Timeout = 120000; r.ReadWriteTimeout = 120000; r.AllowAutoRedirect = false; r.UserAgent = "DalviDex/" + ProductRelease.Version;
                 if (!string.IsNullOrEmpty(token)) r.Headers["Authorization"] = "Bearer " + token;
                 if (headers != null) foreach (var h in headers) if (h.Key == "Content-Type") r.ContentType = h.Value; else r.Headers[h.Key] = h.Value;
                 if (data != null) { r.ContentLength = data.Length; using (Stream s = r.GetRequestStream()) s.Write(data, 0, data.Length); }

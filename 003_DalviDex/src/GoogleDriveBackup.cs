@@ -34,11 +34,11 @@ namespace DalviDex {
                 if(stream.Length>64L<<20) throw new InvalidDataException("Split index is too large.");
                 string json; using(var reader=new StreamReader(stream,Encoding.UTF8)) json=reader.ReadToEnd();
                 var s=new JavaScriptSerializer{MaxJsonLength=64<<20};
-                var index=s.Deserialize<Dictionary<string,object>>(json); string n=Convert.ToString(index["id"]);
-                string an=Path.GetFileName(archive);
+                var index=s.Deserialize<Dictionary<string,object>>(json); string id=Convert.ToString(index["id"]);
+                string baseName=Path.GetFileName(archive);
                 // The index must name this exact file, carry a 32-hex-digit lowercase id and be
                 // version 1. Names from another archive are rejected.
-                if(Convert.ToString(index["base"])!=an || !Regex.IsMatch(n,"^[a-f0-9]{32}$") ||
+                if(Convert.ToString(index["base"])!=baseName || !Regex.IsMatch(id,"^[a-f0-9]{32}$") ||
                     Convert.ToInt32(index["version"])!=1) throw new InvalidDataException("Invalid split index.");
                 long total=0; int i=0;
                 foreach(object x in (IEnumerable)index["parts"]) {
@@ -47,9 +47,9 @@ namespace DalviDex {
                     // Part names must match a fixed pattern, e.g. "a.dkf.<id>.part000001", or the
                     // ".dp" form built from the name without its extension. This blocks path
                     // segments inside the index from pointing outside the archive folder.
-                    string expected=an+"."+n+".part"+i.ToString("D6");
-                    string obsfucated=Path.GetFileNameWithoutExtension(an)+"."+n+".part"+i.ToString("D6")+".dp";
-                    if(name!=expected && name!=obsfucated) throw new InvalidDataException("Unsafe split member.");
+                    string expected=baseName+"."+id+".part"+i.ToString("D6");
+                    string dpName=Path.GetFileNameWithoutExtension(baseName)+"."+id+".part"+i.ToString("D6")+".dp";
+                    if(name!=expected && name!=dpName) throw new InvalidDataException("Unsafe split member.");
                     string path=Path.Combine(Path.GetDirectoryName(archive),name); long size=Convert.ToInt64(p["size"]);
                     // Each part must exist with exactly the recorded positive size. A missing file
                     // makes FileInfo.Length throw, which also rejects the set.
@@ -87,12 +87,12 @@ namespace DalviDex {
         /// password goes through stdin, not the command line.
         /// </summary>
         internal static void Verify(string archive, string password, string control) {
-            var now=new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"DalviDexEngine.exe"),
+            var info=new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"DalviDexEngine.exe"),
                 "--password-stdin "+VerificationCommand(archive)+" "+WindowsCommandLine.Quote(archive)){UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardErrorEncoding=Encoding.UTF8};
-            if(OperationControl.Valid(control)) now.EnvironmentVariables["DALVIDEX_CONTROL_FILE"]=control;
+            if(OperationControl.Valid(control)) info.EnvironmentVariables["DALVIDEX_CONTROL_FILE"]=control;
             // Stdout is drained and stderr read asynchronously so the engine cannot block on a
             // full pipe while we wait for it to exit.
-            using(var process=Process.Start(now)){Task output=Task.Run(() => process.StandardOutput.BaseStream.CopyTo(Stream.Null));
+            using(var process=Process.Start(info)){Task output=Task.Run(() => process.StandardOutput.BaseStream.CopyTo(Stream.Null));
                 Task<string> error=process.StandardError.ReadToEndAsync(); process.StandardInput.WriteLine(password);
             process.StandardInput.Close(); process.WaitForExit(); output.Wait();
             // Exit code 130 means the engine stopped because of a cancel request.

@@ -33,7 +33,7 @@ namespace DalviDex {
         internal static Func<IDriveTransport> Transport = () => new DriveHttp { Cancellation = Stopping };
         sealed class Pending { public TcpListener Listener; public string Redirect, State, Verifier, Id, Secret; public volatile bool Cancelled; }
         static readonly Dictionary<string, Pending> pending = new Dictionary<string, Pending>();
-        static readonly Dictionary<string, string> Form = new Dictionary<string, string> { { "Content-Type", "application/x-www-form-urlencoded" } };
+        static readonly Dictionary<string, string> FormHeaders = new Dictionary<string, string> { { "Content-Type", "application/x-www-form-urlencoded" } };
         readonly string owner; readonly IDriveTransport http; string access; DateTime accessUntil;
 
         public GoogleDriveClient(string owner) { this.owner = owner; http = Transport(); }
@@ -49,7 +49,7 @@ namespace DalviDex {
             var client = ClientIdentity();
             var listener = new TcpListener(IPAddress.Loopback, 0); listener.Start();
             var p = new Pending { Listener = listener, Redirect = "http://" + IPAddress.Loopback + ":" + ((IPEndPoint)listener.LocalEndpoint).Port + "/", State = Random(16), Verifier = Random(32), Id = client[0], Secret = client[1] };
-            string challenge; using (var sha = SHA256.Create()) challenge = Url(sha.ComputeHash(Encoding.ASCII.GetBytes(p.Verifier)));
+            string challenge; using (var sha = SHA256.Create()) challenge = Base64Url(sha.ComputeHash(Encoding.ASCII.GetBytes(p.Verifier)));
             // prompt=consent makes Google issue a refresh token again when the account was connected before.
             string url = "https://accounts.google.com/o/oauth2/v2/auth?response_type=code&access_type=offline&prompt=consent&client_id=" + E(p.Id) + "&redirect_uri=" + E(p.Redirect) + "&scope=" + E(Scope) + "&state=" + p.State + "&code_challenge=" + challenge + "&code_challenge_method=S256";
             try { OpenBrowser(url); } catch { listener.Stop(); throw; }
@@ -82,7 +82,7 @@ namespace DalviDex {
         /// </summary>
         public void Disconnect() {
             var t = Load(); File.Delete(StoreFile); if (t == null) return;
-            try { http.Send("POST", "https://oauth2.googleapis.com/revoke", null, Encoding.ASCII.GetBytes("token=" + E(Value(t, "refresh_token"))), Form); } catch (IOException) { }
+            try { http.Send("POST", "https://oauth2.googleapis.com/revoke", null, Encoding.ASCII.GetBytes("token=" + E(Value(t, "refresh_token"))), FormHeaders); } catch (IOException) { }
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace DalviDex {
             return access;
         }
 
-        DriveReply Grant(string form) { return http.Send("POST", TokenUrl, null, Encoding.ASCII.GetBytes(form), Form); }
+        DriveReply Grant(string form) { return http.Send("POST", TokenUrl, null, Encoding.ASCII.GetBytes(form), FormHeaders); }
         static Dictionary<string, object> Granted(DriveReply r) {
             if (r.Code == 200) return Parse(r.Text);
             string error = ""; try { error = Value(Parse(r.Text), "error"); } catch (ArgumentException) { }
@@ -229,8 +229,8 @@ namespace DalviDex {
         static Dictionary<string, object> Parse(string json) { return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(json) ?? new Dictionary<string, object>(); }
         static string Value(Dictionary<string, object> d, string key) { object v; return d.TryGetValue(key, out v) && v != null ? Convert.ToString(v, System.Globalization.CultureInfo.InvariantCulture) : ""; }
         static string E(string value) { return Uri.EscapeDataString(value ?? ""); }
-        static string Url(byte[] bytes) { return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
-        static string Random(int size) { var b = new byte[size]; using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(b); return Url(b); }
+        static string Base64Url(byte[] bytes) { return Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_'); }
+        static string Random(int size) { var b = new byte[size]; using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(b); return Base64Url(b); }
         static int Fill(Stream s, byte[] buffer, int count) {
             int done = 0; while (done < count) { int n = s.Read(buffer, done, count - done); if (n == 0) throw new EndOfStreamException("A backup member became shorter during the upload."); done += n; }
             return done;

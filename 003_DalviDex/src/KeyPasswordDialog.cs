@@ -30,7 +30,7 @@ namespace DalviDex {
             path.Enabled = false;
             // The path box and both key buttons follow the checkbox; the hidden Create button is
             // enabled too, but stays invisible outside confirm mode.
-            key.CheckedChanged += delegate { bool enabled; path.Enabled = select.Enabled = create.Enabled = enabled = key.Checked; };
+            key.CheckedChanged += delegate { path.Enabled = select.Enabled = create.Enabled = key.Checked; };
             select.Click += delegate {
                 using (OpenFileDialog d = new OpenFileDialog { AutoUpgradeEnabled = false, Filter = "DalviDex key|*.sdxkey|All files|*.*", Title = T("Select your original key file", "Asıl anahtar dosyanızı seçin") }) if (d.ShowDialog(this) == DialogResult.OK) path.Text = d.FileName;
             };

@@ -72,9 +72,9 @@ namespace DalviDex
             using (var archive = new OpenFileDialog())
             {
                 archive.Filter = "Encrypted archive|*.dkf;*.dk2";
-                using (var response = new OpenFileDialog())
+                using (var invitation = new OpenFileDialog())
                 {
-                    response.Filter = "Peer invitation|*.dkpeer";
+                    invitation.Filter = "Peer invitation|*.dkpeer";
                     using (var receipt = new SaveFileDialog())
                     {
                         receipt.Filter = "P2P recovery receipt|*.dkreceipt";
@@ -83,15 +83,15 @@ namespace DalviDex
                         // The dialogs run in sequence, and cancelling any one of them aborts the
                         // whole send before anything is launched.
                         if (archive.ShowDialog(this) != DialogResult.OK ||
-                            response.ShowDialog(this) != DialogResult.OK ||
+                            invitation.ShowDialog(this) != DialogResult.OK ||
                             receipt.ShowDialog(this) != DialogResult.OK) return;
                         string args = "peer-send " + Quote(archive.FileName) + " --invite " +
-                                      Quote(response.FileName) + " --receipt " + Quote(receipt.FileName);
+                                      Quote(invitation.FileName) + " --receipt " + Quote(receipt.FileName);
                         Run(args, null,
-                            (System.Action<string>)(s =>
+                            s =>
                                 MessageBox.Show(this,
                                     "Chunks were uploaded and read back successfully. Keep the receipt and archive password safe.")
-                            ), null);
+                            , null);
                     }
                 }
             }
@@ -102,9 +102,9 @@ namespace DalviDex
             using (var receiptDialog = new OpenFileDialog())
             {
                 receiptDialog.Filter = "P2P receipt|*.dkreceipt";
-                using (var response = new OpenFileDialog())
+                using (var invitation = new OpenFileDialog())
                 {
-                    response.Filter = "Device invitation|*.dkpeer";
+                    invitation.Filter = "Device invitation|*.dkpeer";
                     using (var download = new SaveFileDialog())
                     {
                         download.Filter = "Encrypted vault|*.dkf|Disk image|*.dk2";
@@ -112,14 +112,14 @@ namespace DalviDex
                         // As with send, every one of the three files must be chosen before
                         // peer-get runs.
                         if (receiptDialog.ShowDialog(this) != DialogResult.OK ||
-                            response.ShowDialog(this) != DialogResult.OK ||
+                            invitation.ShowDialog(this) != DialogResult.OK ||
                             download.ShowDialog(this) != DialogResult.OK) return;
                         string args = "peer-get " + Quote(receiptDialog.FileName) + " --invite " +
-                                      Quote(response.FileName) + " --out " + Quote(download.FileName);
+                                      Quote(invitation.FileName) + " --out " + Quote(download.FileName);
                         Run(args, null,
-                            (System.Action<string>)(s =>
+                            s =>
                                 MessageBox.Show(this,
-                                    "The encrypted archive was recovered. Open it from Restore.")), null);
+                                    "The encrypted archive was recovered. Open it from Restore."), null);
                     }
                 }
             }
@@ -138,9 +138,9 @@ namespace DalviDex
                     string args = "network-get " + Quote(receipt.FileName) + " --out " +
                                   Quote(dialog.FileName);
                     Run(args, null,
-                        (System.Action<string>)(s =>
+                        s =>
                             MessageBox.Show(this,
-                                "The archive was verified and recovered. Open it from Restore.")), null);
+                                "The archive was verified and recovered. Open it from Restore."), null);
                 }
             }
         }
@@ -237,11 +237,11 @@ namespace DalviDex
                 }, false);
             // These buttons are declared before assignment so the selection handler below can
             // capture all of them, even those created later.
-            Button @remove = null;
+            Button remove = null;
             Button pause = null;
             Button run = null;
             Button result = null;
-            @remove = ActionButton(T("Cancel selected plan", "Seçili planı iptal et"),
+            remove = ActionButton(T("Cancel selected plan", "Seçili planı iptal et"),
                 (object sender, EventArgs e) =>
                 {
                     if (scheduleList.SelectedItems.Count == 0) return;

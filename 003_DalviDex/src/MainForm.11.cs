@@ -87,7 +87,7 @@ namespace DalviDex
                     if (selected == null) return;
                     // Selecting the machine's users folder, or a bare user name, counts as a
                     // profile selection even in Disk mode.
-                    bool nowSmart = MachineUsersFolder.IsAll(selected) || MachineUsersFolder.IsNameOnly(selected);
+                    bool nowSmart = MachineUsersFolder.IsAll(selected) || MachineUsersFolder.IsProfile(selected);
                     BackupGuard.Check(selected, "Selection", true);
                     // In Disk mode, picking a directory or a profile selection moves the type to
                     // index 2, because the disk dropdown cannot hold a path.
@@ -209,20 +209,20 @@ namespace DalviDex
                 advanced.Click += delegate {
                     Form ask = new Form { Text = T("Advanced options", "Gelişmiş Seçenekler"), Icon = this.Icon, StartPosition = FormStartPosition.CenterParent, ClientSize = new Size(500, 154), Font = new Font("Segoe UI", 10F), BackColor = Color.White, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
                     Label label = new Label { Text = T("Backup split", "Yedekleri bölme"), Location = new Point(20, 20), Size = new Size(170, 28) };
-                    var mode = new ComboBox { Location = new Point(198, 18), Size = new Size(270, 30), DropDownStyle = ComboBoxStyle.DropDownList };
-                    mode.Items.AddRange(new object[] { T("Do not split", "Bölme"), T("Automatic (internet path)", "Otomatik (internet yolu)") });
+                    var splitMode = new ComboBox { Location = new Point(198, 18), Size = new Size(270, 30), DropDownStyle = ComboBoxStyle.DropDownList };
+                    splitMode.Items.AddRange(new object[] { T("Do not split", "Bölme"), T("Automatic (internet path)", "Otomatik (internet yolu)") });
                     // 134217728 bytes is 128 MiB. A stored split at or above that counts as
                     // Automatic, and anything smaller shows as "Do not split".
-                    mode.SelectedIndex = planSplitBytes >= 134217728 ? 1 : 0;
-                    Label note2 = new Label { Text = T("Automatic uses 512 MB parts for an internet-backed path. The maximum size is selected before encryption for each archive.", "Otomatik, internet destekli yollarda 512 MB parçalama kullanır. Üst sınır her arşiv için şifrelemeden önce seçilir."), Location = new Point(20, 64), Size = new Size(460, 42), ForeColor = muted };
+                    splitMode.SelectedIndex = planSplitBytes >= 134217728 ? 1 : 0;
+                    Label splitNote = new Label { Text = T("Automatic uses 512 MB parts for an internet-backed path. The maximum size is selected before encryption for each archive.", "Otomatik, internet destekli yollarda 512 MB parçalama kullanır. Üst sınır her arşiv için şifrelemeden önce seçilir."), Location = new Point(20, 64), Size = new Size(460, 42), ForeColor = muted };
                     Button done = new Button { Text = T("Save", "Kaydet"), DialogResult = DialogResult.OK, Location = new Point(298, 112), Size = new Size(84, 32) };
                     Button dismiss = new Button { Text = T("Cancel", "Vazgeç"), DialogResult = DialogResult.Cancel, Location = new Point(394, 112), Size = new Size(84, 32) };
-                    ask.Controls.AddRange(new Control[] { label, mode, note2, done, dismiss }); ask.AcceptButton = done; ask.CancelButton = dismiss;
+                    ask.Controls.AddRange(new Control[] { label, splitMode, splitNote, done, dismiss }); ask.AcceptButton = done; ask.CancelButton = dismiss;
                     if (ask.ShowDialog(dialog) == DialogResult.OK)
                     {
                         // Automatic always stores FallbackFileSplitter.DefaultBytes. A custom
                         // stored size is replaced when the user saves here.
-                        planSplitBytes = mode.SelectedIndex == 0 ? 0 : FallbackFileSplitter.DefaultBytes;
+                        planSplitBytes = splitMode.SelectedIndex == 0 ? 0 : FallbackFileSplitter.DefaultBytes;
                         advanced.Text = planSplitBytes > 0 ? T("Advanced · ", "Gelişmiş · ") + SplitLabel(planSplitBytes) : T("Advanced options", "Gelişmiş seçenekler");
                     }
                     ask.Dispose(); ask.Font.Dispose();
@@ -253,7 +253,7 @@ namespace DalviDex
                     dialog.Controls.Add(protection);
                 }
                 save.Click += delegate {
-                    var plan = new ScheduleWizard { rx = this, f = dialog, editing = editing, cloud = cloud, smart = smart, kind = kind.SelectedIndex, source = source.SelectedItem as ScheduleDiskChoice, selectedPaths = selectedPaths, googleCopy = googleCopy.Checked, replacementProtection = replacementProtection == null ? null : replacementProtection[0] };
+                    var plan = new ScheduleWizard { form = this, dialog = dialog, editing = editing, cloud = cloud, smart = smart, kind = kind.SelectedIndex, source = source.SelectedItem as ScheduleDiskChoice, selectedPaths = selectedPaths, googleCopy = googleCopy.Checked, replacementProtection = replacementProtection == null ? null : replacementProtection[0] };
                     if (!plan.Check(name.Text, folder.Text)) return;
                     // A destination that does not exist must first pass the space check. Existing
                     // folders skip it.
@@ -281,15 +281,14 @@ namespace DalviDex
                         // An unsupported extension is reclassified as ".json" when a companion
                         // JSON file is found, and becomes empty otherwise.
                         if (!SqlActiveBackup.Supports(fileExtension)) fileExtension = SqlActiveBackup.FindCompanionJson(request.Source).Length > 0 ? ".json" : "";
-                        bool safeDatabaseFile = IsDatabaseFile(request.Source);
-                        if (SqlActiveBackup.Supports(fileExtension) || fileExtension == ".json" && safeDatabaseFile)
+                        bool databaseFile = IsDatabaseFile(request.Source);
+                        if (SqlActiveBackup.Supports(fileExtension) || fileExtension == ".json" && databaseFile)
                         {
                             Form chooser = new Form { Text = T("Database backup method", "Veritabanı yedek yöntemi"), Icon = Icon, StartPosition = FormStartPosition.CenterParent, ClientSize = new Size(560, 180), Font = new Font("Segoe UI", 10F), BackColor = Color.White, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false };
                             Label info = new Label { Text = T("Selected database file:", "Seçilen veritabanı dosyası:") + "\r\n" + request.Source, Location = new Point(20, 16), Size = new Size(515, 42) };
                             RadioButton cold = new RadioButton { Text = T("Consistent file mode (recommended)", "Tutarlı dosya modu (önerilir)"), Location = new Point(20, 64), Size = new Size(230, 34) };
                             RadioButton safe = new RadioButton { Text = T("Normal file copy (SQL services stop)", "Normal dosya kopyası (SQL hizmetleri durur)"), Location = new Point(270, 64), Size = new Size(265, 34) };
-                            // Both culture branches give the same default window text.
-                            TextBox windows = new TextBox { Text = System.Globalization.CultureInfo.CurrentCulture.Name.StartsWith("tr", StringComparison.OrdinalIgnoreCase) ? "01:00-05:00" : "01:00-05:00", Location = new Point(20, 120), Size = new Size(120, 28) };
+                            TextBox windowText = new TextBox { Text = "01:00-05:00", Location = new Point(20, 120), Size = new Size(120, 28) };
                             CheckBox windowOption = new CheckBox { Text = T("Permit this database only between", "Bu veritabanını yalnızca şu aralıkta al:"), Location = new Point(148, 116), Size = new Size(392, 28) };
                             string safeHint = fileExtension == ".json" ? T("This is a Firebird metadata file. Closing Firebird is recommended for a consistent full-database backup.", "Bu dosya Firebird üst verisidir. Tam ve tutarlı yedek için Firebird'ün kapatılması önerilir.") : T("Use this only if you do not want to use Microsoft SQL Server. Require SQL Server writes to stop for a full-database snapshot during the selected window.", "Yalnızca Microsoft SQL Server kullanılmıyorsa önerilir. Seçili aralıkta tam veritabanı anlık görüntüsü için SQL'e yazmayı durdurur.");
                             Label detail = new Label { Text = T("Consistent file mode uses VSS and automatically adds its active log folder. DalviDex reads the database shadow, so it does not create a second database or separate database files.", "Tutarlı dosya modu Gölge Kopyayı ve etkin log klasörünü ekler. DalviDex veritabanı gölgesinden okuduğu için ikinci veritabanı veya ayrı dosya oluşturmaz."), Location = new Point(20, 148), Size = new Size(515, 22), ForeColor = muted };
@@ -298,14 +297,14 @@ namespace DalviDex
                             safe.Click += (s, ev) => { safeDetail.Visible = true; windowOption.Text = T("Permit normal file copy only between", "Normal dosya kopyasını yalnızca şu aralıkta yap:"); detail.Text = T("Selected files are copied when the database is not locked. An edge window during copying is rejected; use consistent mode for a guaranteed point-in-time archive.", "Kilit yoksa seçili dosyalar kopyalanır. Kopya sırasında aralık sınırı geçilirse iptal edilir; garanti anlık görüntü için tutarlı modu seçin."); };
                             Button ok = new Button { Text = T("Start scheduled backup", "Zamanlanan yedeği başlat"), Location = new Point(260, 138), Size = new Size(190, 28), DialogResult = DialogResult.OK };
                             Button no = new Button { Text = T("Cancel", "Vazgeç"), Location = new Point(463, 138), Size = new Size(77, 28), DialogResult = DialogResult.Cancel };
-                            chooser.Controls.AddRange(new Control[] { info, cold, safe, detail, safeDetail, windowOption, windows, ok, no });
+                            chooser.Controls.AddRange(new Control[] { info, cold, safe, detail, safeDetail, windowOption, windowText, ok, no });
                             chooser.AcceptButton = ok; chooser.CancelButton = no;
                             // Consistent mode is preselected. The Click handlers only run on user
                             // clicks, so the initial detail texts stay as built.
                             cold.Checked = true;
                             if (chooser.ShowDialog(this) != DialogResult.OK) return;
                             bool logAware = cold.Checked;
-                            string activeWindow = windowOption.Checked ? windows.Text : "";
+                            string activeWindow = windowOption.Checked ? windowText.Text : "";
                             bool safeDatabaseMethod = safe.Checked;
                             // Without log-aware mode and with no window set, the user must confirm
                             // before continuing. Answering No cancels the save.
@@ -321,11 +320,11 @@ namespace DalviDex
                         }
                     }
                     string candidate = request.Source;
-                    if (LfSkySafeApplication(candidate)) { MessageBox.Show(this, T("DalviDex cannot schedule its own program files. Schedule only your data files or folders.", "DalviDex kendi uygulama dosyalarını zamanlayamaz. Yalnızca verilerinizi ya da klasörlerinizi seçin."), Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
+                    if (IsOwnProgramPath(candidate)) { MessageBox.Show(this, T("DalviDex cannot schedule its own program files. Schedule only your data files or folders.", "DalviDex kendi uygulama dosyalarını zamanlayamaz. Yalnızca verilerinizi ya da klasörlerinizi seçin."), Text, MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
                     // Returns true when the source conflicts with an existing schedule. When
                     // editing, the plan's own id is passed so the plan does not conflict with
                     // itself.
-                    if (LfSkySafeScheduled(candidate, this, id: editing ? id : null)) return;
+                    if (IsAlreadyScheduled(candidate, this, id: editing ? id : null)) return;
                     {
                         string limitSource = request.Root ?? request.Source;
                         long limit = BackupFileLimits.MaximumBytesForSource(limitSource);
@@ -472,8 +471,8 @@ namespace DalviDex
             else if (rawPartitions > 0) MessageBox.Show(this, T("The disk contains a RAW or unreadable volume. Do not format it if data recovery may be required.", "Diskte RAW veya okunamayan bir bölüm var. Veri kurtarma gerekiyorsa biçimlendirmeyin."), T("RAW volume found", "RAW bölüm bulundu"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             else
             {
-                string renameScript = "$d=Get-Disk -Number "+disk+";if($d.IsOffline){Set-Disk -Number "+disk+" -IsOffline $false};if($d.IsReadOnly){Set-Disk -Number "+disk+" -IsReadOnly $false};$letters=@();Get-Partition -DiskNumber "+disk+"|Where-Object{!$_.DriveLetter-and($_.Type-eq'Basic'-or$_.Type-eq'IFS')}|ForEach-Object{$v=$_|Get-Volume -ErrorAction SilentlyContinue;if($v-and$v.FileSystem-and$v.FileSystem-ne'RAW'){Add-PartitionAccessPath -DiskNumber "+disk+" -PartitionNumber $_.PartitionNumber -AssignDriveLetter;$letters+=(Get-Partition -DiskNumber "+disk+" -PartitionNumber $_.PartitionNumber).DriveLetter}};Update-HostStorageCache;if($letters.Count){'DRIVE='+($letters-join',')}else{'NOCHANGE'}";
-                RunStorageTask(renameScript, T("Disk denetlendi", "Disk denetlendi"));
+                string assignLettersScript = "$d=Get-Disk -Number "+disk+";if($d.IsOffline){Set-Disk -Number "+disk+" -IsOffline $false};if($d.IsReadOnly){Set-Disk -Number "+disk+" -IsReadOnly $false};$letters=@();Get-Partition -DiskNumber "+disk+"|Where-Object{!$_.DriveLetter-and($_.Type-eq'Basic'-or$_.Type-eq'IFS')}|ForEach-Object{$v=$_|Get-Volume -ErrorAction SilentlyContinue;if($v-and$v.FileSystem-and$v.FileSystem-ne'RAW'){Add-PartitionAccessPath -DiskNumber "+disk+" -PartitionNumber $_.PartitionNumber -AssignDriveLetter;$letters+=(Get-Partition -DiskNumber "+disk+" -PartitionNumber $_.PartitionNumber).DriveLetter}};Update-HostStorageCache;if($letters.Count){'DRIVE='+($letters-join',')}else{'NOCHANGE'}";
+                RunStorageTask(assignLettersScript, T("Disk denetlendi", "Disk denetlendi"));
             }
         }
 

@@ -48,7 +48,7 @@ namespace DalviDex {
             }
         }
         private sealed class PresetDialogScope {
-            public Form f;
+            public Form window;
         }
         private sealed class PresetDialogHandlers {
             public PresetDialogScope scope; public ListView list; public System.Threading.CancellationTokenSource estimateCancel; public System.Threading.CancellationToken estimateToken;
@@ -56,7 +56,7 @@ namespace DalviDex {
             public void AcceptSelection(object sender, System.EventArgs e) {
                 // Folders picked more than once are kept once, compared without regard to case as
                 // Windows paths are.
-                if(list.CheckedItems.Count==0){MessageBox.Show(scope.f,form.T("Select at least one folder.","En az bir klasör seçin."));return;}form.smartPresetPaths=list.CheckedItems.Cast<ListViewItem>().Select(x=>(string)x.Tag).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();scope.f.DialogResult=DialogResult.OK;
+                if(list.CheckedItems.Count==0){MessageBox.Show(scope.window,form.T("Select at least one folder.","En az bir klasör seçin."));return;}form.smartPresetPaths=list.CheckedItems.Cast<ListViewItem>().Select(x=>(string)x.Tag).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();scope.window.DialogResult=DialogResult.OK;
             }
             public void CancelEstimate(object sender, FormClosingEventArgs e) {
                 // Closing can happen after the estimate has finished and disposed its token
@@ -82,18 +82,18 @@ namespace DalviDex {
                     // ObjectDisposedException if the dialog closes after this point. A null result
                     // means the walk was cancelled, and a closed dialog or missing handle means
                     // the list items can no longer be updated.
-                    estimateCancel.Dispose();if(scope.f.IsDisposed || !scope.f.IsHandleCreated || ev.Error!=null||ev.Result==null)return;var values=(Dictionary<string,long>)ev.Result;foreach(ListViewItem item in list.Items){long raw=values[(string)item.Tag];item.SubItems[2].Text=(raw<0?form.T("At least ","En az "):"")+CleanupSize(raw<0?-raw-1:raw);}
+                    estimateCancel.Dispose();if(scope.window.IsDisposed || !scope.window.IsHandleCreated || ev.Error!=null||ev.Result==null)return;var values=(Dictionary<string,long>)ev.Result;foreach(ListViewItem item in list.Items){long raw=values[(string)item.Tag];item.SubItems[2].Text=(raw<0?form.T("At least ","En az "):"")+CleanupSize(raw<0?-raw-1:raw);}
                 };
                 w.RunWorkerAsync();
             }
         }
         private sealed class CleanupDialogScope {
-            public Form f;
+            public Form window;
             public void OpenInstalledApps(object sender, System.EventArgs e) {
-                try{Process.Start(new ProcessStartInfo("ms-settings:appsfeatures"){UseShellExecute=true});}catch(Exception ex){MessageBox.Show(f,ex.Message);}
+                try{Process.Start(new ProcessStartInfo("ms-settings:appsfeatures"){UseShellExecute=true});}catch(Exception ex){MessageBox.Show(window,ex.Message);}
             }
             public void OpenDiskCleanup(object sender, System.EventArgs e) {
-                try{Process.Start(new ProcessStartInfo("cleanmgr.exe"){UseShellExecute=true});}catch(Exception ex){MessageBox.Show(f,ex.Message);}
+                try{Process.Start(new ProcessStartInfo("cleanmgr.exe"){UseShellExecute=true});}catch(Exception ex){MessageBox.Show(window,ex.Message);}
             }
         }
         private sealed class CleanupDialogHandlers {
@@ -105,7 +105,7 @@ namespace DalviDex {
             /// Clean stays disabled after a cleanup because the inventory is cleared then. The user
             /// has to scan again before deleting more.
             /// </summary>
-            public void Finish() { working=false; form.SetBusy(false); scan.Enabled=true; stop.Enabled=false; clean.Enabled=inventory!=null&&inventory.Count>0; if(cancellation!=null){cancellation.Dispose();cancellation=null;} if(closeRequested)scope.f.Close(); }
+            public void Finish() { working=false; form.SetBusy(false); scan.Enabled=true; stop.Enabled=false; clean.Enabled=inventory!=null&&inventory.Count>0; if(cancellation!=null){cancellation.Dispose();cancellation=null;} if(closeRequested)scope.window.Close(); }
             public void Stop(object sender, System.EventArgs e) { if(cancellation!=null)cancellation.Cancel(); }
             /// <summary>
             /// A close during a scan or cleanup is turned into a cancel request. Finish closes the
@@ -114,13 +114,13 @@ namespace DalviDex {
             /// </summary>
             public void Closing(object s, System.Windows.Forms.FormClosingEventArgs ev) { if(working){closeRequested=true;cancellation.Cancel();ev.Cancel=true;} }
             public void Scan(object sender, System.EventArgs e) {
-                inventory=null;files.Items.Clear();working=true;form.SetBusy(true);scan.Enabled=clean.Enabled=false;stop.Enabled=true;cancellation=new CancellationTokenSource();var token=cancellation.Token;state.Text=form.T("Scanning temporary folders…","Geçici klasörler taranıyor…");var w=new BackgroundWorker();w.DoWork+=delegate(object s,DoWorkEventArgs ev){ev.Result=PcCleanup.InventoryAvailableLimits(roots,token);};w.RunWorkerCompleted+=delegate(object s,RunWorkerCompletedEventArgs result){if(result.Error==null){inventory=(List<TempCandidate>)result.Result;foreach(IGrouping<string,TempCandidate> g in inventory.GroupBy(x=>x.Kind)){ListViewItem category=new ListViewItem(new[]{g.Key,CleanupSize(g.Sum(x=>x.Bytes)),g.Count().ToString()});category.Tag=g.ToList();files.Items.Add(category);}state.Text=form.T("Scan finished. Select categories to clean.","Tarama bitti. Temizlenecek kategorileri seçin.");}else state.Text=result.Error is OperationCanceledException?form.T("Scan stopped.","Tarama durduruldu."):form.T("Scan failed: ","Tarama tamamlanamadı: ")+result.Error.Message;finish();};w.RunWorkerAsync();
+                inventory=null;files.Items.Clear();working=true;form.SetBusy(true);scan.Enabled=clean.Enabled=false;stop.Enabled=true;cancellation=new CancellationTokenSource();var token=cancellation.Token;state.Text=form.T("Scanning temporary folders…","Geçici klasörler taranıyor…");var w=new BackgroundWorker();w.DoWork+=delegate(object s,DoWorkEventArgs ev){ev.Result=PcCleanup.Scan(roots,token);};w.RunWorkerCompleted+=delegate(object s,RunWorkerCompletedEventArgs result){if(result.Error==null){inventory=(List<TempCandidate>)result.Result;foreach(IGrouping<string,TempCandidate> g in inventory.GroupBy(x=>x.Kind)){ListViewItem category=new ListViewItem(new[]{g.Key,CleanupSize(g.Sum(x=>x.Bytes)),g.Count().ToString()});category.Tag=g.ToList();files.Items.Add(category);}state.Text=form.T("Scan finished. Select categories to clean.","Tarama bitti. Temizlenecek kategorileri seçin.");}else state.Text=result.Error is OperationCanceledException?form.T("Scan stopped.","Tarama durduruldu."):form.T("Scan failed: ","Tarama tamamlanamadı: ")+result.Error.Message;finish();};w.RunWorkerAsync();
             }
             public void Clean(object sender, System.EventArgs e) {
                 // No is the default button, so pressing Enter does not confirm a permanent delete.
                 // A stop request ends the loop between files, so the counts report only what was
                 // done before it.
-                List<TempCandidate> selected=files.CheckedItems.Cast<ListViewItem>().SelectMany(x=>(List<TempCandidate>)x.Tag).ToList();if(selected.Count==0){MessageBox.Show(scope.f,form.T("Select a category first.","Önce bir kategori seçin."));return;}if(MessageBox.Show(scope.f,form.T("Permanently delete the selected temporary files? They will not go to the Recycle Bin. Potential space: ","Seçilen geçici dosyalar kalıcı silinsin mi? Geri Dönüşüm Kutusu'na taşınmazlar. Olası alan: ")+CleanupSize(selected.Sum(x=>x.Bytes)),"DalviDex",MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return;working=true;form.SetBusy(true);scan.Enabled=clean.Enabled=false;stop.Enabled=true;cancellation=new CancellationTokenSource();var token=cancellation.Token;var w=new BackgroundWorker();w.DoWork+=delegate(object s,DoWorkEventArgs ev){long freed=0;int deleted=0,skipped=0;foreach(TempCandidate item in selected){if(token.IsCancellationRequested)break;if(PcCleanup.DeleteScanned(item)){freed+=item.Bytes;deleted++;}else skipped++;}ev.Result=new long[]{freed,deleted,skipped};};w.RunWorkerCompleted+=delegate(object s,RunWorkerCompletedEventArgs result){inventory=null;files.Items.Clear();if(result.Error==null){long[]r=(long[])result.Result;state.Text=form.T("Completed/stopped. Deleted: ","Tamamlandı/durduruldu. Silinen: ")+r[1]+form.T("; skipped: ","; atlanan: ")+r[2]+form.T("; file bytes removed: ","; silinen dosya boyutu: ")+CleanupSize(r[0])+form.T(". Scan again for remaining files.",". Kalan dosyalar için yeniden tarayın.");}else state.Text=form.T("Cleanup failed: ","Temizlik tamamlanamadı: ")+result.Error.Message;finish();};w.RunWorkerAsync();
+                List<TempCandidate> selected=files.CheckedItems.Cast<ListViewItem>().SelectMany(x=>(List<TempCandidate>)x.Tag).ToList();if(selected.Count==0){MessageBox.Show(scope.window,form.T("Select a category first.","Önce bir kategori seçin."));return;}if(MessageBox.Show(scope.window,form.T("Permanently delete the selected temporary files? They will not go to the Recycle Bin. Potential space: ","Seçilen geçici dosyalar kalıcı silinsin mi? Geri Dönüşüm Kutusu'na taşınmazlar. Olası alan: ")+CleanupSize(selected.Sum(x=>x.Bytes)),"DalviDex",MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return;working=true;form.SetBusy(true);scan.Enabled=clean.Enabled=false;stop.Enabled=true;cancellation=new CancellationTokenSource();var token=cancellation.Token;var w=new BackgroundWorker();w.DoWork+=delegate(object s,DoWorkEventArgs ev){long freed=0;int deleted=0,skipped=0;foreach(TempCandidate item in selected){if(token.IsCancellationRequested)break;if(PcCleanup.DeleteScanned(item)){freed+=item.Bytes;deleted++;}else skipped++;}ev.Result=new long[]{freed,deleted,skipped};};w.RunWorkerCompleted+=delegate(object s,RunWorkerCompletedEventArgs result){inventory=null;files.Items.Clear();if(result.Error==null){long[]r=(long[])result.Result;state.Text=form.T("Completed/stopped. Deleted: ","Tamamlandı/durduruldu. Silinen: ")+r[1]+form.T("; skipped: ","; atlanan: ")+r[2]+form.T("; file bytes removed: ","; silinen dosya boyutu: ")+CleanupSize(r[0])+form.T(". Scan again for remaining files.",". Kalan dosyalar için yeniden tarayın.");}else state.Text=form.T("Cleanup failed: ","Temizlik tamamlanamadı: ")+result.Error.Message;finish();};w.RunWorkerAsync();
             }
         }
         private sealed class SampleRecoveryTest {
@@ -153,17 +153,17 @@ namespace DalviDex {
             /// returning a cut-off list. The date shown is the archive file's last write time, not
             /// the date of the matching entry.
             /// </summary>
-            public void Search(object s, DoWorkEventArgs ev){ var result=new List<object[]>(); foreach(string ap in archives){ foreach(Dictionary<string,object> e in form.Catalog(ap,password,control)) { if(MainForm.PlanValue(e,"kind")=="file" && MainForm.PlanValue(e,"path").IndexOf(query,StringComparison.OrdinalIgnoreCase)>=0) { if(result.Count>=10000) throw new InvalidOperationException(form.T("Too many matches; narrow the search.","Çok fazla sonuç; aramayı daraltın.")); result.Add(new object[]{ap,MainForm.PlanValue(e,"path"),MainForm.PlanValue(e,"size"),File.GetLastWriteTime(ap).ToString("yyyy-MM-dd HH:mm")});} } } ev.Result=result; }
+            public void Search(object s, DoWorkEventArgs ev){ var result=new List<object[]>(); foreach(string ap in archives){ foreach(Dictionary<string,object> e in form.Catalog(ap,password,control)) { if(MainForm.PlanValue(e,"kind")=="file" && MainForm.PlanValue(e,"path").IndexOf(query,StringComparison.OrdinalIgnoreCase)>=0) { if(result.Count>=ReliabilityData.MatchLimit) throw new InvalidOperationException(form.T("Too many matches; narrow the search.","Çok fazla sonuç; aramayı daraltın.")); result.Add(new object[]{ap,MainForm.PlanValue(e,"path"),MainForm.PlanValue(e,"size"),File.GetLastWriteTime(ap).ToString("yyyy-MM-dd HH:mm")});} } } ev.Result=result; }
             public void ShowResults(object s, RunWorkerCompletedEventArgs result){ form.EndOperationControl(); form.SetBusy(false); form.progress.Style=ProgressBarStyle.Continuous; if(result.Error!=null){MessageBox.Show(form,result.Error.Message,"DalviDex",MessageBoxButtons.OK,MessageBoxIcon.Warning); return;}
                 using(Form r=new Form()) { r.Text=form.T("Files found in backups","Yedeklerde bulunan dosyalar"); r.Icon=form.Icon; r.Size=new Size(950,540); r.StartPosition=FormStartPosition.CenterParent;
                     ListView list=new ListView{Dock=DockStyle.Fill,View=View.Details,FullRowSelect=true,MultiSelect=false}; foreach(string c in new[]{form.T("File","Dosya"),form.T("Backup date","Yedek tarihi"),form.T("Bytes","Bayt"),form.T("Archive","Arşiv")}) list.Columns.Add(c,c==form.T("File","Dosya")?380:170);
                     foreach(var m in (List<object[]>)result.Result) { var item=new ListViewItem(new[]{(string)m[1],(string)m[3],(string)m[2],Path.GetFileName((string)m[0])}); item.Tag=m; list.Items.Add(item); }
                     Button choose=new Button{Text=form.T("Extract selected file","Seçili dosyayı çıkar"),Dock=DockStyle.Bottom,Height=46};
-                    choose.Click+=delegate{ if(list.SelectedItems.Count==0)return; object[] m=(object[])list.SelectedItems[0].Tag; string live=(string)m[0], path=(string)m[1];
+                    choose.Click+=delegate{ if(list.SelectedItems.Count==0)return; object[] m=(object[])list.SelectedItems[0].Tag; string archive=(string)m[0], path=(string)m[1];
                         // Extracts into a new folder made by UniqueRestoreFolder, so nothing
                         // already at the chosen destination is overwritten. The password is passed
                         // on standard input instead of the command line.
-                        string o=ModernFolderPicker.Show(r,form.T("Choose extraction destination","Çıkarma hedefini seçin"),Environment.GetFolderPath(Environment.SpecialFolder.Personal)); if(o==null)return; string target=form.UniqueRestoreFolder(o,live); r.Close(); form.Run("--password-stdin file-extract "+form.Quote(live)+" --folder "+form.Quote(target)+" --path "+form.Quote(path),password+"\r\n",new Action<string>(delegate{ Process.Start(new ProcessStartInfo{UseShellExecute=true,FileName=target});}),null);
+                        string o=ModernFolderPicker.Show(r,form.T("Choose extraction destination","Çıkarma hedefini seçin"),Environment.GetFolderPath(Environment.SpecialFolder.Personal)); if(o==null)return; string target=form.UniqueRestoreFolder(o,archive); r.Close(); form.Run("--password-stdin file-extract "+form.Quote(archive)+" --folder "+form.Quote(target)+" --path "+form.Quote(path),password+"\r\n",new Action<string>(delegate{ Process.Start(new ProcessStartInfo{UseShellExecute=true,FileName=target});}),null);
                     };
                     r.Controls.Add(list); r.Controls.Add(choose); DialogDesign.Show(r,form); }
             }
@@ -185,11 +185,11 @@ namespace DalviDex {
         }
         private sealed class UploadPrompt {
             public UploadRequest request;
-            public Form f;
+            public Form window;
             public void Upload(object sender, EventArgs e) {
                 // The prompt closes before the upload starts, so it is not left open while the
                 // upload runs.
-                f.Close();
+                window.Close();
                 request.form.UploadGoogleDrive(request.sender, request.e);
             }
         }

@@ -54,13 +54,13 @@ namespace DalviDex
         private bool IsDatabaseFile(string path) { string extension = Path.GetExtension(path ?? ""); return DatabaseExtensions.Contains(extension) || new[] { ".fdb", ".gdb", ".ibd", ".myd", ".frm" }.Contains(extension, StringComparer.OrdinalIgnoreCase); }
 
         /// <summary>True when the path lies in DalviDex's own program folder.</summary>
-        private bool LfSkySafeApplication(string path) { return BackupGuard.Within(path, AppDomain.CurrentDomain.BaseDirectory) || BackupGuard.Within(path, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "DalviDex")); }
+        private bool IsOwnProgramPath(string path) { return BackupGuard.Within(path, AppDomain.CurrentDomain.BaseDirectory) || BackupGuard.Within(path, Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "DalviDex")); }
 
         /// <summary>
         /// True, after a message, when another saved plan (not id) already backs up this source: its
         /// folder, one of its paths, or its disk as \\.\PhysicalDriveN.
         /// </summary>
-        private bool LfSkySafeScheduled(string path, IWin32Window owner, string id = null)
+        private bool IsAlreadyScheduled(string path, IWin32Window owner, string id = null)
         {
             if (!Directory.Exists(PlansRoot)) return false;
             foreach (string file in Directory.GetFiles(PlansRoot, "*.json"))
@@ -163,7 +163,7 @@ namespace DalviDex
         /// </summary>
         private sealed class ScheduleWizard
         {
-            public MainForm rx; public Form f; public bool editing, cloud, smart, googleCopy; public int kind;
+            public MainForm form; public Form dialog; public bool editing, cloud, smart, googleCopy; public int kind;
             public ScheduleDiskChoice source; public List<string> selectedPaths = new List<string>();
             public string protection, replacementProtection, stopServices = ""; public long planSplitBytes;
 
@@ -174,15 +174,15 @@ namespace DalviDex
             {
                 try
                 {
-                    if(string.IsNullOrWhiteSpace(name)||name.IndexOfAny(Path.GetInvalidFileNameChars())>=0)throw new Exception(rx.T("Enter a valid plan name.","Geçerli bir plan adı girin."));
-                    if(string.IsNullOrWhiteSpace(folder)||!Path.IsPathRooted(folder))throw new Exception(rx.T("Choose a destination folder.","Hedef klasör seçin."));
-                    if(kind==0&&(source==null||string.IsNullOrEmpty(source.Number)))throw new Exception(rx.T("Select a source disk.","Kaynak disk seçin."));
-                    if(kind!=0&&selectedPaths.Count==0)throw new Exception(rx.T("Select files or a folder.","Dosya veya klasör seçin."));
+                    if(string.IsNullOrWhiteSpace(name)||name.IndexOfAny(Path.GetInvalidFileNameChars())>=0)throw new Exception(form.T("Enter a valid plan name.","Geçerli bir plan adı girin."));
+                    if(string.IsNullOrWhiteSpace(folder)||!Path.IsPathRooted(folder))throw new Exception(form.T("Choose a destination folder.","Hedef klasör seçin."));
+                    if(kind==0&&(source==null||string.IsNullOrEmpty(source.Number)))throw new Exception(form.T("Select a source disk.","Kaynak disk seçin."));
+                    if(kind!=0&&selectedPaths.Count==0)throw new Exception(form.T("Select files or a folder.","Dosya veya klasör seçin."));
                     // New plans must not overwrite an existing plan file of the same trimmed name.
-                    if(!editing&&File.Exists(Path.Combine(rx.PlansRoot,name.Trim()+".json")))throw new Exception(rx.T("This plan name already exists.","Bu plan adı zaten kullanılıyor."));
+                    if(!editing&&File.Exists(Path.Combine(form.PlansRoot,name.Trim()+".json")))throw new Exception(form.T("This plan name already exists.","Bu plan adı zaten kullanılıyor."));
                     return true;
                 }
-                catch(Exception ex){MessageBox.Show(f,ex.Message,rx.T("Backup plan","Yedekleme planı"),MessageBoxButtons.OK,MessageBoxIcon.Error);return false;}
+                catch(Exception ex){MessageBox.Show(dialog,ex.Message,form.T("Backup plan","Yedekleme planı"),MessageBoxButtons.OK,MessageBoxIcon.Error);return false;}
             }
 
             /// <summary>
@@ -193,42 +193,42 @@ namespace DalviDex
             {
                 try
                 {
-                    if(googleCopy && !new GoogleDriveClient(DriveStore.Owner).Connected)throw new Exception(rx.T("Connect Google Drive from Cloud Sources before enabling this option.","Bu seçeneği açmadan önce Bulut Kaynakları bölümünden Google Drive hesabınızı bağlayın."));
+                    if(googleCopy && !new GoogleDriveClient(DriveStore.Owner).Connected)throw new Exception(form.T("Connect Google Drive from Cloud Sources before enabling this option.","Bu seçeneği açmadan önce Bulut Kaynakları bölümünden Google Drive hesabınızı bağlayın."));
                     // A replacement key only applies when editing; an SDXLOCK2 key is refused together
                     // with the Google Drive copy, matching the rule for new plans.
-                    if(editing && replacementProtection!=null && replacementProtection.StartsWith("SDXLOCK2:",StringComparison.Ordinal)&&googleCopy)throw new Exception(rx.T("Turn off Google Drive copy for encryption-only protection.","Kilitleme anahtarı için Google Drive kopyasını kapatın."));
+                    if(editing && replacementProtection!=null && replacementProtection.StartsWith("SDXLOCK2:",StringComparison.Ordinal)&&googleCopy)throw new Exception(form.T("Turn off Google Drive copy for encryption-only protection.","Kilitleme anahtarı için Google Drive kopyasını kapatın."));
                     // Cancelling the key dialog returns without saving.
-                    if(!editing){var key=PublicBackupKey.Choose(f);if(key==null)return false;if(key.StartsWith("SDXLOCK2:",StringComparison.Ordinal)&&googleCopy)throw new Exception(rx.T("Encryption-only plans do not support cloud upload yet. Turn off this option.","Kilitleme anahtarlı plan henüz buluta yüklemeyi desteklemiyor. Bu seçeneği kapatın."));protection=key;}
+                    if(!editing){var key=PublicBackupKey.Choose(dialog);if(key==null)return false;if(key.StartsWith("SDXLOCK2:",StringComparison.Ordinal)&&googleCopy)throw new Exception(form.T("Encryption-only plans do not support cloud upload yet. Turn off this option.","Kilitleme anahtarlı plan henüz buluta yüklemeyi desteklemiyor. Bu seçeneği kapatın."));protection=key;}
                     // Disk plans need an explicit Yes; the default button is No.
-                    if(kind==0){if(MessageBox.Show(f,rx.T("Source: ","Kaynak: ")+source+"\n\n"+rx.T("Backup destination: ","Yedeğin kaydedileceği hedef: ")+folder+"\n\n"+rx.T("The source disk will be temporarily unavailable during the backup. Save this plan?","Yedek alınırken kaynak disk geçici olarak erişime kapanacak. Plan kaydedilsin mi?"),rx.T("Confirm source and destination","Kaynak ve hedefi doğrulayın"),MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return false;}
+                    if(kind==0){if(MessageBox.Show(dialog,form.T("Source: ","Kaynak: ")+source+"\n\n"+form.T("Backup destination: ","Yedeğin kaydedileceği hedef: ")+folder+"\n\n"+form.T("The source disk will be temporarily unavailable during the backup. Save this plan?","Yedek alınırken kaynak disk geçici olarak erişime kapanacak. Plan kaydedilsin mi?"),form.T("Confirm source and destination","Kaynak ve hedefi doğrulayın"),MessageBoxButtons.YesNo,MessageBoxIcon.Question,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return false;}
                     // Declining the SQL Server prompt cancels the save rather than saving without
                     // stopping services.
-                    else if(rx.ContainsDatabaseFiles(selectedPaths)){string[] names=rx.AllSqlServices();if(MessageBox.Show(f,rx.T("Database files were found. Allow DalviDex to stop these SQL Server services during this scheduled backup and restart them afterward?","Veritabanı dosyaları bulundu. DalviDex bu plan çalışırken aşağıdaki SQL Server hizmetlerini durdurup işlem sonunda yeniden başlatsın mı?")+"\n\n"+string.Join("\n",names),rx.T("Database backup approval","Veritabanı yedekleme onayı"),MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return false;stopServices=string.Join(",",names);}
+                    else if(form.ContainsDatabaseFiles(selectedPaths)){string[] names=form.AllSqlServices();if(MessageBox.Show(dialog,form.T("Database files were found. Allow DalviDex to stop these SQL Server services during this scheduled backup and restart them afterward?","Veritabanı dosyaları bulundu. DalviDex bu plan çalışırken aşağıdaki SQL Server hizmetlerini durdurup işlem sonunda yeniden başlatsın mı?")+"\n\n"+string.Join("\n",names),form.T("Database backup approval","Veritabanı yedekleme onayı"),MessageBoxButtons.YesNo,MessageBoxIcon.Warning,MessageBoxDefaultButton.Button2)!=DialogResult.Yes)return false;stopServices=string.Join(",",names);}
                     // Smart plans get a final summary confirmation.
-                    if(smart && MessageBox.Show(f,rx.T("Folders: ","Klasörler: ")+string.Join("\n",selectedPaths)+"\n\n"+rx.T("Destination: ","Hedef: ")+folder+"\n"+repeat+" · "+date.ToString("yyyy-MM-dd HH:mm")+"\n"+(idle?rx.T("Wait for idle","Boşta kalmayı bekle"):rx.T("Run at scheduled time","Planlanan saatte çalış")),rx.T("Confirm smart backup","Akıllı yedeği doğrulayın"),MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return false;
+                    if(smart && MessageBox.Show(dialog,form.T("Folders: ","Klasörler: ")+string.Join("\n",selectedPaths)+"\n\n"+form.T("Destination: ","Hedef: ")+folder+"\n"+repeat+" · "+date.ToString("yyyy-MM-dd HH:mm")+"\n"+(idle?form.T("Wait for idle","Boşta kalmayı bekle"):form.T("Run at scheduled time","Planlanan saatte çalış")),form.T("Confirm smart backup","Akıllı yedeği doğrulayın"),MessageBoxButtons.YesNo,MessageBoxIcon.Question)!=DialogResult.Yes)return false;
                     return true;
                 }
-                catch(Exception ex){MessageBox.Show(f,ex.Message,rx.T("Backup plan","Yedekleme planı"),MessageBoxButtons.OK,MessageBoxIcon.Error);return false;}
+                catch(Exception ex){MessageBox.Show(dialog,ex.Message,form.T("Backup plan","Yedekleme planı"),MessageBoxButtons.OK,MessageBoxIcon.Error);return false;}
             }
         }
 
         /// <summary>
         /// Registers a plan with the schedule agent JaltaTec.exe: the create/update command line and
-        /// its standard input (protocol §7.3), sent through ExecuteSchedule. An empty source is a disk plan.
+        /// its standard input, sent through ExecuteSchedule. An empty source is a disk plan.
         /// </summary>
         private static class TaskRegistrar
         {
             public static void Register(ScheduleWizard plan, string name, string source, string folder, string schedule, DateTime at, int keepDays, bool idleOnly, bool cloud, string googleDestination, bool dedup, bool split, string editingId)
             {
                 string[] agent = Command(plan, name, source, folder, schedule, at, keepDays, idleOnly, cloud, googleDestination, dedup, split, editingId);
-                plan.rx.ExecuteSchedule(agent[0], agent[1]);
-                plan.rx.RememberBackupDirectory(Path.Combine(folder,"planned.dkf"));
+                plan.form.ExecuteSchedule(agent[0], agent[1]);
+                plan.form.RememberBackupDirectory(Path.Combine(folder,"planned.dkf"));
             }
 
             /// <summary>The agent's arguments (element 0) and standard input (element 1).</summary>
             internal static string[] Command(ScheduleWizard plan, string name, string source, string folder, string schedule, DateTime at, int keepDays, bool idleOnly, bool cloud, string googleDestination, bool dedup, bool split, string editingId)
             {
-                MainForm f=plan.rx;
+                MainForm f=plan.form;
                 string[] days=new[]{"SUN","MON","TUE","WED","THU","FRI","SAT"};
                 // The weekday comes from the start date, so a weekly plan starting on a Tuesday gets TUE.
                 string command=(editingId!=null?"--update":cloud?"--create-folder":source.Length==0?"--create":"--create-files")+" --id "+f.Quote(name.Trim())+" --folder "+f.Quote(folder)+" --retention-days "+keepDays+" --schedule "+schedule+" --at "+at.ToString("HH:mm")+" --start-date "+at.ToString("yyyy-MM-dd")+" --day "+days[(int)at.DayOfWeek]+" --idle-only "+idleOnly.ToString().ToLowerInvariant();

@@ -187,7 +187,7 @@ namespace DalviDex
                             // Older run records may lack LastSuccessUtc. In that case FinishedUtc
                             // counts as the success time only for "success" or "unchanged" runs.
                             if (string.IsNullOrEmpty(success) && (PlanValue(run,"Status") == "success" || PlanValue(run,"Status") == "unchanged")) success = PlanValue(run, "FinishedUtc");
-                            // The latest value is computed here but is not read in the code shown.
+                            // The latest value is computed here but is not read.
                             DateTime parsed; if (DateTime.TryParse(success, out parsed) && (!latest.HasValue || parsed > latest.Value)) latest = parsed;
                             // A negative value from FreeBytes means the destination could not be
                             // read. Bytes become GiB by dividing by 1073741824, so 5368709120
@@ -252,7 +252,6 @@ namespace DalviDex
             }
 
             string authorization = null;
-            EventHandler uploadHandler = null;
             using (Form dialog = new Form())
             {
                 dialog.Text = T("Google Drive backup copies", "Google Drive yedek kopyaları"); dialog.Icon = Icon; dialog.ClientSize = new Size(680, 440);
@@ -331,8 +330,7 @@ namespace DalviDex
                 disconnect.Click += delegate { try { new GoogleDriveClient(DriveStore.Owner).Disconnect(); } finally { refresh(); } };
                 // The upload button calls UploadGoogleDrive with the main form as sender, which
                 // checks busy and the connection again.
-                uploadHandler = delegate { UploadGoogleDrive(this, EventArgs.Empty); };
-                upload.Click += uploadHandler;
+                upload.Click += delegate { UploadGoogleDrive(this, EventArgs.Empty); };
                 dialog.Controls.AddRange(new Control[] { title, info, state, connect, disconnect, upload, close });
                 DialogDesign.Show(dialog, this);
             }

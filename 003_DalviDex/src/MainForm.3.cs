@@ -266,8 +266,8 @@ namespace DalviDex
                     foreach (object raw in parsed)
                     {
                         IDictionary item = (IDictionary)raw;
-                        bool isBoot = (bool)item["IsBoot"], isSystem = (bool)item["IsSystem"], online = (bool)item["IsOffline"];
-                        string status = isBoot || isSystem ? "System disk" : (online ? "Offline" : "Online");
+                        bool isBoot = (bool)item["IsBoot"], isSystem = (bool)item["IsSystem"], offline = (bool)item["IsOffline"];
+                        string status = isBoot || isSystem ? "System disk" : (offline ? "Offline" : "Online");
                         ListViewItem row = new ListViewItem(item["Number"].ToString());
                         row.SubItems.Add(item["FriendlyName"] + " / " + item["SerialNumber"]);
                         row.SubItems.Add(item.Contains("MediaType") && item["MediaType"] != null ? item["MediaType"].ToString() : "Unknown");

@@ -278,9 +278,9 @@ namespace DalviDex
               if (status == "System disk") { MessageBox.Show(this, "The running Windows system disk cannot be erased.", UiLanguage.Text("Secure erase"), MessageBoxButtons.OK, MessageBoxIcon.Warning); return; }
               string text = "SIL DISK " + n;
               if (MessageBox.Show(this, "Target: Disk " + n + "\n\nAll data on the selected disk will be permanently erased. This cannot be undone.\n\nDo you want to continue?", "Confirm secure erase", MessageBoxButtons.OKCancel, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) != DialogResult.OK) return;
-              // SSDs never reach the overwrite path below. RunSsdSanitize only shows a notice, and
+              // SSDs never reach the overwrite path below. ShowSsdSanitizeNotice only shows a notice, and
               // its parameters are unused.
-              if (string.Equals(mediaType, "SSD", StringComparison.OrdinalIgnoreCase)) { RunSsdSanitize(int.Parse(n), bus, status == "Online"); return; }
+              if (string.Equals(mediaType, "SSD", StringComparison.OrdinalIgnoreCase)) { ShowSsdSanitizeNotice(int.Parse(n), bus, status == "Online"); return; }
               string pv = Prompt(UiLanguage.Text("Secure erase"), "Enter 1–7 overwrite passes for the HDD:");
               if (string.IsNullOrEmpty(pv)) return;
               int passes;
@@ -299,7 +299,7 @@ namespace DalviDex
           using (var p = Process.Start(psi)) { string err = p.StandardError.ReadToEnd(); p.WaitForExit();
           if (p.ExitCode != 0) throw new Exception(string.IsNullOrWhiteSpace(err) ? "The disk state could not be changed." : err.Trim()); }
       }
-      private void RunSsdSanitize(int disk, string bus, bool restoreOnline)
+      private void ShowSsdSanitizeNotice(int disk, string bus, bool restoreOnline)
       {
           MessageBox.Show(this, "Hardware sanitize support could not be verified for this SSD. Overwriting cannot guarantee removal from hidden or spare cells, so this build does not start an automatic SSD erase.", "SSD erase support", MessageBoxButtons.OK, MessageBoxIcon.Information);
       }

@@ -58,14 +58,12 @@ namespace DalviDex {
             }
             string pass = AskPassword(create);
             if (pass == null) return;
-            string selected = archive;
-            string mountPoint = mount;
             var helper = new Process();
             // The helper command line is: an optional mode flag, then the quoted archive, then the
             // mount point. When a vault is created, the capacity in bytes is added at the end in
             // invariant culture. For example, 21474836480 (20 GiB, the default).
             helper.StartInfo = new ProcessStartInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DalviDexMount.exe"),
-                (writable ? (create ? "--vault-create " : readOnlyVault ? "--vault-open-ro " : "--vault-open ") : "") + Quote(selected) + " " + Quote(mountPoint) + (create ? " " + capacity.ToString(CultureInfo.InvariantCulture) : "")) {
+                (writable ? (create ? "--vault-create " : readOnlyVault ? "--vault-open-ro " : "--vault-open ") : "") + Quote(archive) + " " + Quote(mount) + (create ? " " + capacity.ToString(CultureInfo.InvariantCulture) : "")) {
                 UseShellExecute=false,CreateNoWindow=true,RedirectStandardInput=true,RedirectStandardOutput=true,RedirectStandardError=true,StandardOutputEncoding=System.Text.Encoding.UTF8,StandardErrorEncoding=System.Text.Encoding.UTF8
             };
             StreamWriter mountInput = null;
@@ -112,17 +110,17 @@ namespace DalviDex {
                 SetBusy(false); waiting.Close();
                 // After a cancelled create, the new vault file is deleted so no half-made vault is
                 // left behind. An existing archive is never touched here.
-                if (cancelledOpen) { if (create) { try { File.Delete(selected); } catch { } } return; }
+                if (cancelledOpen) { if (create) { try { File.Delete(archive); } catch { } } return; }
                 // The result is only true when the background open succeeded. Otherwise the
                 // combined failure message below is shown.
                 if (e.Result is bool && (bool)e.Result) {
                     bool closeAfterWrite = writable && chkCloseAfterVaultWrite.Checked;
                     var mounted = new MountedArchive { Archive = archive, Drive = mount, Process = helper, Input = mountInput, Writable = writable };
                     mountedArchives.Add(mounted);
-                    Job deskItem = CurrentJob();
+                    Job job = CurrentJob();
                     // A writable mount makes the current job's output point at this vault, and the
                     // jobs are saved at once.
-                    if (writable && deskItem != null) { deskItem.Output = archive; SaveJobs(); }
+                    if (writable && job != null) { job.Output = archive; SaveJobs(); }
                     Process.Start(new ProcessStartInfo("explorer.exe", mount) { UseShellExecute = true });
                     if (closeAfterWrite) {
                         waiting.Text = T("Files saved; closing vault", "Dosyalar kaydedildi; kasa kapatılıyor");
@@ -344,9 +342,9 @@ namespace DalviDex {
             // thread.
             if (line.StartsWith("DALVIDEX_DETAIL=")) {
                 try {
-                    var serializer = new JavaScriptSerializer(); var detail = serializer.Deserialize<Dictionary<string,object>>(line.Substring(16));
+                    var detail = new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(line.Substring(16));
                     string text = DetailText(Convert.ToString(detail["phase"]), Convert.ToString(detail["file"]));
-                    BeginInvoke(new Action(delegate { operationDetail.Text = text; operationTip.SetToolTip(operationDetail, text + "\n" + Convert.ToString(detail["file"])); SetState(T("Working: ", "İşleniyor: ") + Convert.ToString(detail["phase"]), operationProgress.Value); }));
+                    BeginInvoke(new Action(delegate { operationDetail.Text = text; operationTip.SetToolTip(operationDetail, text + "\n" + Convert.ToString(detail["file"])); SetState(T("Working: ", "İşleniyor: ") + Convert.ToString(detail["phase"]), progress.Value); }));
                 } catch { }
                 return true;
             }

@@ -41,7 +41,7 @@ internal sealed partial class MainForm : Form {
         security.Controls.Add(sidebarSecurityDescription = new Label { Text = T("Archive passwords stay with you.", "Arşiv parolalarınız sizde kalır."), Dock=DockStyle.None, Location=new Point(13,39), Size=new Size(186,48), ForeColor=Color.FromArgb(185,199,212) });
         sidebarSecurityTitle.BringToFront();
         rail.Controls.Add(security);
-        rail.Controls.Add(sidebarVersion = new Label { Text = "1.0.46" + T("  ·  Early access", "  ·  Erken erişim"), ForeColor=Color.FromArgb(138,165,188), Anchor=AnchorStyles.Left|AnchorStyles.Top, Location=new Point(24,732), AutoSize=true });
+        rail.Controls.Add(sidebarVersion = new Label { Text = ProductRelease.Version + T("  ·  Early access", "  ·  Erken erişim"), ForeColor=Color.FromArgb(138,165,188), Anchor=AnchorStyles.Left|AnchorStyles.Top, Location=new Point(24,732), AutoSize=true });
 
         TableLayoutPanel content = new TableLayoutPanel { Dock=DockStyle.Fill, RowCount=4, ColumnCount=1, Padding=new Padding(30,20,30,14), BackColor=Color.FromArgb(247,249,250) };
         // The rows are a 48-pixel title, a 42-pixel subtitle, the page host taking the remaining
@@ -101,7 +101,7 @@ internal sealed partial class MainForm : Form {
         if (sidebarTagline != null) sidebarTagline.Text = T("BACK UP  ·  PROTECT  ·  RECOVER", "YEDEKLE  ·  KORU  ·  KURTAR");
         if (sidebarSecurityTitle != null) sidebarSecurityTitle.Text = T("AES-256 encrypted", "AES-256 ile şifreli");
         if (sidebarSecurityDescription != null) sidebarSecurityDescription.Text = T("Archive passwords stay with you.", "Arşiv parolalarınız sizde kalır.");
-        if (sidebarVersion != null) sidebarVersion.Text = "1.0.46" + T("  ·  Early access", "  ·  Erken erişim");
+        if (sidebarVersion != null) sidebarVersion.Text = ProductRelease.Version + T("  ·  Early access", "  ·  Erken erişim");
         if (disks.ContextMenuStrip != null) {
             ContextMenuStrip disksMenu = disks.ContextMenuStrip;
             // The menu indexes are fixed positions from BuildShell. Positions 1 and 3 are

@@ -264,7 +264,7 @@ namespace DalviDex
         /// The selected disk must be a numeric disk index; int.Parse throws on anything else, which
         /// SafeUiAction then reports.
         /// </summary>
-        void OnlineSelected(object sender, EventArgs e) { string disk = SelectedDisk(); SetDiskOffline(int.Parse(disk), false); RefreshDisks(null, null); }
+        void OnlineSelected(object sender, EventArgs e) { SetDiskOffline(int.Parse(SelectedDisk()), false); RefreshDisks(null, null); }
         void BackupFiles(object sender, EventArgs e)
         {
             using (var picker = new OpenFileDialog { Multiselect = true, Title = T("Select files to back up", "Yedeklenecek dosyaları seçin"), RestoreDirectory = true })

@@ -171,7 +171,7 @@ internal sealed partial class MainForm : Form {
                 // The base is kept within 0..total so later phase math cannot start below zero or
                 // beyond the phase size.
                 phaseBaseDone=Math.Max(0,Math.Min(total,done-activityBytes));
-                Reporter(new Dictionary<string,object>{{"Phase",phase},{"Percent",percent},{"CurrentVolume",part},{"TotalVolumes",parts},{"ProcessedBytes",done},{"TotalBytes",total},{"ElapsedSeconds",elapsed},{"BytesPerSecond",rate}});
+                ShowPartProgress(new Dictionary<string,object>{{"Phase",phase},{"Percent",percent},{"CurrentVolume",part},{"TotalVolumes",parts},{"ProcessedBytes",done},{"TotalBytes",total},{"ElapsedSeconds",elapsed},{"BytesPerSecond",rate}});
             };
             // The parser runs off the UI thread, so updates are marshalled with BeginInvoke.
             // BeginInvoke throws on a form that is disposed or has no handle yet, so those cases
@@ -187,8 +187,7 @@ internal sealed partial class MainForm : Form {
     /// </summary>
     internal static string UserFolder(string id){
         IntPtr raw;
-        int result=SHGetKnownFolderPath(new Guid(id),0,IntPtr.Zero,out raw);
-        if(result!=0)return null;
+        if(SHGetKnownFolderPath(new Guid(id),0,IntPtr.Zero,out raw)!=0)return null;
         // The shell allocates the string with the COM task allocator. It is freed in finally so
         // the buffer is released even if the conversion throws.
         try{return Marshal.PtrToStringUni(raw);}finally{Marshal.FreeCoTaskMem(raw);}
@@ -213,13 +212,13 @@ internal sealed partial class MainForm : Form {
             if(string.IsNullOrEmpty(path)||!Directory.Exists(path))continue;
             // Only the first three entries in knownIds start checked. Rows for the others are
             // added unchecked.
-            var item=new ListViewItem(new[]{knownNames[knownIndex],path,T("Calculating…","Hesaplanıyor…")}){Tag=path,Checked=knownIndex<3};list.Items.Add(item);
+            list.Items.Add(new ListViewItem(new[]{knownNames[knownIndex],path,T("Calculating…","Hesaplanıyor…")}){Tag=path,Checked=knownIndex<3});
         }
         var bottom=new Panel(){Dock=DockStyle.Bottom,Height=95};
         bottom.Controls.Add(new Label(){Text=T("Cloud-only files must be downloaded first. Missing sources fail visibly; system and application folders are not selected.","Yalnızca bulutta bulunan dosyalar önce indirilmelidir. Eksik kaynaklar açık hata verir; sistem ve uygulama klasörleri seçilmez."),Location=new Point(12,4),Size=new Size(730,42)});
-        var halt=new Button(){Text=T("Next: schedule","Devam: zamanlama"),Location=new Point(530,50),Size=new Size(205,34),BackColor=accent,ForeColor=Color.White,FlatStyle=FlatStyle.Flat};
-        halt.Click+=(s,x)=>{if(!list.Items.Cast<ListViewItem>().Any(i=>i.Checked)){MsgBox(T("Select at least one Windows user folder.","En az bir Windows kullanıcı klasörü seçin."),MessageBoxIcon.Error);return;}dialog.DialogResult=DialogResult.OK;dialog.Close();};
-        bottom.Controls.Add(halt);dialog.Controls.Add(list);dialog.Controls.Add(bottom);dialog.Controls.Add(help);
+        var next=new Button(){Text=T("Next: schedule","Devam: zamanlama"),Location=new Point(530,50),Size=new Size(205,34),BackColor=accent,ForeColor=Color.White,FlatStyle=FlatStyle.Flat};
+        next.Click+=(s,x)=>{if(!list.Items.Cast<ListViewItem>().Any(i=>i.Checked)){MsgBox(T("Select at least one Windows user folder.","En az bir Windows kullanıcı klasörü seçin."),MessageBoxIcon.Error);return;}dialog.DialogResult=DialogResult.OK;dialog.Close();};
+        bottom.Controls.Add(next);dialog.Controls.Add(list);dialog.Controls.Add(bottom);dialog.Controls.Add(help);
         var cancelEstimates=new System.Threading.CancellationTokenSource();var estimateToken=cancelEstimates.Token;
         // The paths are copied out before the background estimate starts, so the worker thread
         // never reads the ListView.
@@ -254,7 +253,7 @@ internal sealed partial class MainForm : Form {
             var clean=new Button{Text=T("Clean selected","Seçilenleri temizle"),Width=190,Height=36,Enabled=false,BackColor=accent,ForeColor=Color.White,FlatStyle=FlatStyle.Flat};
             var stop=new Button{Text=T("Stop","Durdur"),Width=130,Height=36,Enabled=false};
             var windowsCleanup=new Button{Text=T("Windows cleanup…","Windows temizliği…"),Width=190,Height=36};
-            filesBottom.Controls.AddRange(new Control[]{scan,clean,stop,windowsCleanup});windowsCleanup.Click+=new CleanupDialogScope{f=window}.OpenDiskCleanup;
+            filesBottom.Controls.AddRange(new Control[]{scan,clean,stop,windowsCleanup});windowsCleanup.Click+=new CleanupDialogScope{window=window}.OpenDiskCleanup;
             var note=new Label{Dock=DockStyle.Top,Height=78,Padding=new Padding(10),Text=T("Only temporary files and archived Windows error reports older than 7 days are proposed. Nothing is selected automatically. Personal files, backups, cloud folders and the Recycle Bin are excluded. Locked or changed files are skipped.","Yalnızca 7 günden eski geçici dosyalar ve arşivlenmiş Windows hata raporları önerilir. Hiçbir kategori otomatik seçilmez. Kişisel dosyalar, yedekler, bulut klasörleri ve Geri Dönüşüm Kutusu dahil edilmez. Kilitli veya değişmiş dosyalar atlanır.")};
             filesTab.Controls.Add(files);filesTab.Controls.Add(filesBottom);filesTab.Controls.Add(note);
             var apps=new ListView{Dock=DockStyle.Fill,View=View.Details,FullRowSelect=true};
@@ -264,7 +263,7 @@ internal sealed partial class MainForm : Form {
                 item.Name,item.Bytes>0?CleanupSize(item.Bytes):T("Not reported","Bildirilmedi"),item.Publisher}));
             var appNote=new Label{Dock=DockStyle.Top,Height=70,Padding=new Padding(10),Text=T("Review large apps you no longer need. Sizes are reported by installers; DalviDex cannot reliably tell whether an app is unused. Removal opens Windows Installed apps; no application is automatically uninstalled.","Artık ihtiyaç duymadığınız büyük uygulamaları inceleyin. Boyutlar kurulumun bildirdiği değerlerdir; DalviDex uygulamanın kullanılmadığını kesin belirleyemez. Kaldırma Windows'un Yüklü uygulamalar ekranından yapılır; otomatik kaldırma yapılmaz.")};
             var open=new Button{Dock=DockStyle.Bottom,Height=45,Text=T("Open Windows Installed apps","Windows Yüklü uygulamalar ekranını aç")};
-            open.Click+=new CleanupDialogScope{f=window}.OpenInstalledApps;
+            open.Click+=new CleanupDialogScope{window=window}.OpenInstalledApps;
             appsTab.Controls.Add(apps);appsTab.Controls.Add(open);appsTab.Controls.Add(appNote);
             tabs.TabPages.Add(filesTab);tabs.TabPages.Add(appsTab);
             var state=new Label{Dock=DockStyle.Bottom,Height=46,Padding=new Padding(10),Text=T("Scan to see reclaimable temporary files.","Temizlenebilecek geçici dosyaları görmek için tarayın.")};
@@ -293,7 +292,7 @@ internal sealed partial class MainForm : Form {
                 var token=cancellation.Token;
                 // The continuation is scheduled on the UI synchronization context, so it can touch
                 // the list and labels directly.
-                Task.Factory.StartNew(()=>PcCleanup.InventoryAvailableLimits(roots,token),token).ContinueWith(result=>{
+                Task.Factory.StartNew(()=>PcCleanup.Scan(roots,token),token).ContinueWith(result=>{
                     if(result.IsCanceled){state.Text=T("Scan stopped.","Tarama durduruldu.");finish();}
                     else if(result.IsFaulted){state.Text=T("Cleanup could not be scanned.","Temizlenebilir alan taranamadı.");finish();}
                     else{

@@ -38,11 +38,11 @@ namespace DalviDex {
         /// </summary>
         internal static bool SafePath(string path,string root){
             // Adding a trailing separator to root stops C:\Temp from matching C:\Temp2.
-            try{string full=Path.GetFullPath(root);root=full.TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;path=Path.GetFullPath(path);if(!path.StartsWith(root,StringComparison.OrdinalIgnoreCase))return false;
+            try{root=Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar;path=Path.GetFullPath(path);if(!path.StartsWith(root,StringComparison.OrdinalIgnoreCase))return false;
                 for(string current=path;current!=null;current=Path.GetDirectoryName(current)){if((File.GetAttributes(current)&FileAttributes.ReparsePoint)!=0)return false;if(string.Equals(current.TrimEnd(Path.DirectorySeparatorChar),root.TrimEnd(Path.DirectorySeparatorChar),StringComparison.OrdinalIgnoreCase))return true;}return false;
             }catch{return false;}
         }
-        internal static List<TempCandidate> InventoryAvailableLimits(Dictionary<string,string> roots,System.Threading.CancellationToken cancel){
+        internal static List<TempCandidate> Scan(Dictionary<string,string> roots,System.Threading.CancellationToken cancel){
             // Only files last written more than seven days ago are collected.
             var result=new List<TempCandidate>();DateTime cutoff=DateTime.UtcNow.AddDays(-7);
             foreach(var pair in roots){
@@ -71,7 +71,7 @@ namespace DalviDex {
             // and deletion apply to the same file.
             using(var handle=CreateFile(file.Path,0x00010000|0x00000080,0,IntPtr.Zero,3,0x00200000,IntPtr.Zero)){
                 if(handle.IsInvalid)return false; FileInfoNative info;
-                const uint protectedAttrs=0x00001000|0x00000400|0x00000010|0x00000004|0x00000001;
+                const uint protectedAttrs=(uint)(FileAttributes.Offline|FileAttributes.ReparsePoint|FileAttributes.Directory|FileAttributes.System|FileAttributes.ReadOnly);
                 // Files marked as system, read-only, offline, directory or reparse point, and files with more than one
                 // hard link, are refused because deleting a name would not free the data or could
                 // affect another path.

@@ -112,8 +112,7 @@ namespace DalviDex
                 Text = "DalviDex Recovery, bilgisayar Windows açılmadığında bu USB bellekten çalışır.",
                 ForeColor = Color.FromArgb(71, 85, 105), Location = new Point(31, 67), AutoSize = true
             });
-            Label archiveLabel = new Label { Text = "Seçili yedek: " + archive, Location = new Point(30, 105), Size = new Size(625, 44), BorderStyle = BorderStyle.FixedSingle, Padding = new Padding(8), AutoEllipsis = true, BackColor = Color.White };
-            Controls.Add(archiveLabel);
+            Controls.Add(new Label { Text = "Seçili yedek: " + archive, Location = new Point(30, 105), Size = new Size(625, 44), BorderStyle = BorderStyle.FixedSingle, Padding = new Padding(8), AutoEllipsis = true, BackColor = Color.White });
             requirement.Location = new Point(30, 160); requirement.Size = new Size(625, 48);
             requirement.ForeColor = Color.FromArgb(146, 64, 14); Controls.Add(requirement);
             Controls.Add(new Label { Text = "USB bellek", Location = new Point(30, 224), AutoSize = true, Font = new Font("Segoe UI", 9, FontStyle.Bold) });
@@ -457,13 +456,13 @@ namespace DalviDex
                 Directory.CreateDirectory(target);
                 foreach (string source in Directory.GetFiles(fonts))
                 {
-                    string loaded = Path.GetFileName(source);
-                    File.Copy(source, Path.Combine(target, loaded), true);
+                    string name = Path.GetFileName(source);
+                    File.Copy(source, Path.Combine(target, name), true);
                     // Each font is stored under its own name and again with "_EX." replaced by
                     // ".", for example "segoe_EX.ttf" also becomes "segoe.ttf", so either name the
                     // boot manager looks up will be present.
-                    string fallback = loaded.Replace("_EX.", ".");
-                    if (fallback != loaded) File.Copy(source, Path.Combine(target, fallback), true);
+                    string fallback = name.Replace("_EX.", ".");
+                    if (fallback != name) File.Copy(source, Path.Combine(target, fallback), true);
                 }
             }
             bootExApplied = true;

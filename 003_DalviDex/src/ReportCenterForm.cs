@@ -93,12 +93,12 @@ namespace DalviDex
                     // The list is rebuilt from PendingReports. A report that is no longer pending
                     // drops out, and the first remaining one is selected.
                     LoadReports();
-                    System.Windows.Forms.MessageBox.Show(this, "Rapor gönderildi.");
+                    MessageBox.Show(this, "Rapor gönderildi.");
                 }
                 catch (Exception ex)
                 {
                     // Only the sanitized form of the exception message is shown.
-                    System.Windows.Forms.MessageBox.Show(this, "Rapor gönderilemedi ve bilgisayarda saklanmaya devam edecek:\n" + Diagnostics.Sanitize(ex.Message), "DalviDex", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show(this, "Rapor gönderilemedi ve bilgisayarda saklanmaya devam edecek:\n" + Diagnostics.Sanitize(ex.Message), "DalviDex", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             };
             export.Click += delegate
@@ -129,7 +129,7 @@ namespace DalviDex
                 using (var form = new DiagnosticEndpointForm(Diagnostics.Endpoint))
                     if (DialogDesign.Show(form, this) == DialogResult.OK)
                         try { Diagnostics.Endpoint = form.Value; }
-                        catch (Exception ex) { System.Windows.Forms.MessageBox.Show(this, ex.Message); }
+                        catch (Exception ex) { MessageBox.Show(this, ex.Message); }
             };
             LoadReports();
         }

@@ -50,7 +50,7 @@ namespace DalviDex
                 // The 1 TB limit is checked here and not through the control maximum, because
                 // 1048576 GB would pass the NumericUpDown. An overflow in Bytes also ends up in
                 // this message box.
-                try { long r = Bytes; if (r > 1024L * 1024 * 1024 * 1024) throw new Exception(T("Maximum part size is 1 TB.", "En fazla parça boyutu 1 TB olabilir.")); DialogResult = DialogResult.OK; }
+                try { if (Bytes > 1024L * 1024 * 1024 * 1024) throw new Exception(T("Maximum part size is 1 TB.", "En fazla parça boyutu 1 TB olabilir.")); DialogResult = DialogResult.OK; }
                 catch (Exception ex) { MessageBox.Show(this, ex.Message, Text); }
             };
             var cancelSplit = new Button { Text = T("Cancel", "Vazgeç"), Location = new Point(450, 302), Size = new Size(95, 34), DialogResult = DialogResult.Cancel };
@@ -65,7 +65,7 @@ namespace DalviDex
                 var capLabel = new Label { Text = T("Vault capacity", "Kasa kapasitesi"), Location = new Point(24, 320), Size = new Size(225, 28) };
                 capacityAmount = new NumericUpDown { Location = new Point(255, 316), Size = new Size(140, 30), Minimum = 1, Maximum = 65536, Value = 20, ThousandsSeparator = true }; capacityUnit = new ComboBox { Location = new Point(410, 316), Size = new Size(110, 30), DropDownStyle = ComboBoxStyle.DropDownList }; capacityUnit.Items.AddRange(new object[] { "MB", "GB" }); capacityUnit.SelectedIndex = currentCapacity % (1024L * 1024 * 1024) == 0 ? 1 : 0; capacityAmount.Value = Math.Min(capacityAmount.Maximum, Math.Max(1, currentCapacity / (capacityUnit.SelectedIndex == 1 ? 1024L * 1024 * 1024 : 1024L * 1024)));
                 var writableNote = new Label { Text = T("For manual file/folder backups only. Creates .dkv: add, edit or delete files after opening it as a drive. Changes update the vault. It grows as needed; capacity is not reserved. Writable vaults cannot be split into parts or used for Windows system recovery.", "Yalnızca elle başlatılan dosya/klasör yedekleri içindir. .dkv oluşturur: sürücü olarak açıp dosya ekleyebilir, düzenleyebilir ve silebilirsiniz. Değişiklikler kasayı günceller. Kasa gerektiği kadar büyür; kapasite önceden ayrılmaz. Parçalara bölünemez ve Windows sistem kurtarmasında kullanılamaz."), Location = new Point(24, 365), Size = new Size(520, 118), ForeColor = Color.FromArgb(96, 112, 137) };
-                Action refresh = delegate { enabled.Enabled = !Writable; amount.Enabled = unit.Enabled = !Writable && enabled.Checked; bool capWritable; capacityUnit.Enabled = capacityAmount.Enabled = capWritable = Writable; capLabel.Enabled = capWritable; };
+                Action refresh = delegate { enabled.Enabled = !Writable; amount.Enabled = unit.Enabled = !Writable && enabled.Checked; capacityUnit.Enabled = capacityAmount.Enabled = capLabel.Enabled = Writable; };
                 // The split setting is remembered while the vault option is checked, so unchecking
                 // the vault brings back the user's earlier split choice.
                 bool rememberedSplit = enabled.Checked;

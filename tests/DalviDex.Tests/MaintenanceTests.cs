@@ -126,12 +126,12 @@ namespace DalviDex.Tests
         public void ScanStorageOffersOnlyOldTemporaryFilesAndAStopEndsAsStopped()
         {
             string root; var roots = TempRoot(out root);
-            var found = PcCleanup.InventoryAvailableLimits(roots, CancellationToken.None);
+            var found = PcCleanup.Scan(roots, CancellationToken.None);
             Assert.Equal(new[] { "old1.log", "old2.tmp" }, found.Select(item => Path.GetFileName(item.Path)).OrderBy(x => x));
             Assert.All(found, item => Assert.Equal("User temporary files", item.Kind));
             Assert.Equal(found.Sum(item => new FileInfo(item.Path).Length), found.Sum(item => item.Bytes));
             // The Scan button's worker reports "Scan stopped." when the inventory ends in OperationCanceledException.
-            Assert.ThrowsAny<OperationCanceledException>(() => PcCleanup.InventoryAvailableLimits(roots, new CancellationToken(true)));
+            Assert.ThrowsAny<OperationCanceledException>(() => PcCleanup.Scan(roots, new CancellationToken(true)));
         }
 
         [Fact]
@@ -140,7 +140,7 @@ namespace DalviDex.Tests
             string root; var roots = TempRoot(out root);
             string moved = Path.Combine(root, "old1.log"), changed = Path.Combine(root, "sub", "old2.tmp"), linked = Path.Combine(root, "old3.log");
             File.WriteAllText(linked, "linked"); File.SetLastWriteTimeUtc(linked, DateTime.UtcNow.AddDays(-10));
-            var items = PcCleanup.InventoryAvailableLimits(roots, CancellationToken.None);
+            var items = PcCleanup.Scan(roots, CancellationToken.None);
             string hash = Hash(moved);
             File.AppendAllText(changed, "!"); File.SetLastWriteTimeUtc(changed, DateTime.UtcNow.AddDays(-10));
             using (var ln = Process.Start(new ProcessStartInfo("ln", WindowsCommandLine.Quote(linked) + " " + WindowsCommandLine.Quote(Path.Combine(work, "second-name"))) { UseShellExecute = false })) ln.WaitForExit();

@@ -205,7 +205,7 @@ namespace DalviDex.Tests
         {
             var type = typeof(MainForm).GetNestedType("ScheduleWizard", All); object plan = Activator.CreateInstance(type);
             Action<string, object> set = (n, v) => type.GetField(n).SetValue(plan, v);
-            set("rx", form); set("kind", kind); set("smart", smart); set("protection", protection); set("planSplitBytes", 536870912L);
+            set("form", form); set("kind", kind); set("smart", smart); set("protection", protection); set("planSplitBytes", 536870912L);
             set("selectedPaths", new List<string> { Path.Combine(work, "a"), Path.Combine(work, "b") });
             if (disk != null) set("source", Activator.CreateInstance(typeof(MainForm).GetNestedType("ScheduleDiskChoice", All), disk, "UID-" + disk, "Disk " + disk));
             return plan;
@@ -265,10 +265,10 @@ namespace DalviDex.Tests
         public void ASourceThatAnotherPlanBacksUpIsRefusedExceptForThePlanItself()
         {
             Plan plan = Saved("folder");
-            Assert.True((bool)Call(form, "LfSkySafeScheduled", work + Path.DirectorySeparatorChar, form, null));
+            Assert.True((bool)Call(form, "IsAlreadyScheduled", work + Path.DirectorySeparatorChar, form, null));
             Assert.Contains(seen, s => s.Contains(plan.Id));
-            Assert.False((bool)Call(form, "LfSkySafeScheduled", work, form, plan.Id));
-            Assert.False((bool)Call(form, "LfSkySafeScheduled", Path.Combine(work, "other"), form, null));
+            Assert.False((bool)Call(form, "IsAlreadyScheduled", work, form, plan.Id));
+            Assert.False((bool)Call(form, "IsAlreadyScheduled", Path.Combine(work, "other"), form, null));
         }
 
         [Fact]
