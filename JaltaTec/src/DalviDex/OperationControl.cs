@@ -17,7 +17,7 @@ public static bool Valid(string path){try{return !String.IsNullOrEmpty(path)&&Pa
 /// <summary>
 /// An empty string means the path is invalid or unreadable, or the file has no command.
 /// </summary>
-public static string Read(string path){if(!Valid(path))return "";try{var r=new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string,object>>(File.ReadAllText(path));return Convert.ToString(r["command"]);}catch{return "";}}
+public static string Read(string path){if(!Valid(path))return "";try{return Convert.ToString(new JavaScriptSerializer().Deserialize<System.Collections.Generic.Dictionary<string,object>>(File.ReadAllText(path))["command"]);}catch{return "";}}
 /// <summary>
 /// Only running, paused and cancel can be written; anything else throws before any file is touched.
 /// </summary>
