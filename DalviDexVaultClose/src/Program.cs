@@ -96,7 +96,7 @@ namespace DalviDex
             name = VaultCloseProtocol.PipeName(drive);
             close = callback;
             pipe = Create();
-            thread = new Thread(new ThreadStart(Serve)) { IsBackground = true };
+            thread = new Thread(Serve) { IsBackground = true };
             thread.Start();
         }
 
@@ -180,11 +180,11 @@ namespace DalviDex
         {
             uint serial, maximum, flags;
             StringBuilder volume = new StringBuilder(256);
-            StringBuilder file = new StringBuilder(256);
-            if (!GetVolumeInformation(root, volume, 256, out serial, out maximum, out flags, file, 256)) return false;
+            StringBuilder fileSystem = new StringBuilder(256);
+            if (!GetVolumeInformation(root, volume, 256, out serial, out maximum, out flags, fileSystem, 256)) return false;
             // Both the file system name and the volume label prefix must match. A drive that
             // cannot be queried counts as not a vault.
-            return file.ToString() == "DalviDex" && volume.ToString().StartsWith("DalviDex", StringComparison.Ordinal);
+            return fileSystem.ToString() == "DalviDex" && volume.ToString().StartsWith("DalviDex", StringComparison.Ordinal);
         }
 
         internal static string Close(string path)
