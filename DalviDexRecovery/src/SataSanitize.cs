@@ -71,9 +71,9 @@ namespace DalviDexRecovery
                 cmd.CurrentTaskFile = new byte[8];
                 cmd.CurrentTaskFile[0] = (byte)(cryptoErase ? 0x11 : 0x12); // feature: CRYPTO SCRAMBLE EXT or BLOCK ERASE EXT
                 // The LBA field must carry the sub-command's signature key, low bytes in
-                // CurrentTaskFile[2..4] and high bytes in PreviousTaskFile[2..4]: 4372797074h
-                // ("Crypt") or 426B4572h ("BkEr").
-                byte[] key = cryptoErase ? new byte[] { 0x74, 0x70, 0x79, 0x72, 0x43, 0 } : new byte[] { 0x72, 0x45, 0x6B, 0x42, 0, 0 };
+                // CurrentTaskFile[2..4] and high bytes in PreviousTaskFile[2..4]: 43727970h
+                // ("Cryp") or 426B4572h ("BkEr").
+                byte[] key = cryptoErase ? new byte[] { 0x70, 0x79, 0x72, 0x43, 0, 0 } : new byte[] { 0x72, 0x45, 0x6B, 0x42, 0, 0 };
                 for (int i = 0; i < 3; i++) { cmd.CurrentTaskFile[2 + i] = key[i]; cmd.PreviousTaskFile[2 + i] = key[3 + i]; }
                 cmd.CurrentTaskFile[6] = 0xB4; // ATA SANITIZE DEVICE
                 int returned;
