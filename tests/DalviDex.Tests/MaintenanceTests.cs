@@ -12,7 +12,7 @@ using static DalviDex.Tests.FormTesting;
 
 namespace DalviDex.Tests
 {
-    // Backup checks, PC cleanup and restart protection (issue 7), with the engine stand-in beside DalviDex.exe.
+    // Backup checks, PC cleanup and restart protection, with the engine stand-in beside DalviDex.exe.
     public class MaintenanceTests : IDisposable
     {
         readonly string work = Path.Combine(Path.GetTempPath(), "dalvidex-maint-" + Guid.NewGuid().ToString("N"));
