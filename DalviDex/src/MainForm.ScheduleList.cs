@@ -90,8 +90,7 @@ namespace DalviDex
                         Run(args, null,
                             s =>
                                 MessageBox.Show(this,
-                                    "Chunks were uploaded and read back successfully. Keep the receipt and archive password safe.")
-                            , null);
+                                    "Chunks were uploaded and read back successfully. Keep the receipt and archive password safe."), null);
                     }
                 }
             }
